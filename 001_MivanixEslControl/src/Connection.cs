@@ -1,0 +1,19 @@
+using Newtonsoft.Json;
+
+namespace Mivanix.EslControl
+{
+    /// <summary>
+    /// Any of the three transports may be absent; null values are left out when written.
+    /// </summary>
+    public class Connection
+    {
+        [JsonProperty("ssh", NullValueHandling = NullValueHandling.Ignore)]
+        public Ssh Ssh { get; set; }
+
+        [JsonProperty("sql", NullValueHandling = NullValueHandling.Ignore)]
+        public Sql Sql { get; set; }
+
+        [JsonProperty("apicsv", NullValueHandling = NullValueHandling.Ignore)]
+        public ApiCsv ApiCsv { get; set; }
+    }
+}

@@ -1,0 +1,121 @@
+using System;
+using static Mivanix.EslControl.Properties.Settings;
+
+namespace Mivanix.EslControl
+{
+    /// <summary>
+    /// Builds the Test settings from the application defaults.
+    /// </summary>
+    public class DatabaseSettingsHelper
+    {
+        /// <summary>
+        /// Replaces DatabaseSettings.Test with settings built from Properties.Settings.Default; the
+        /// template and backup connections are left null.
+        /// </summary>
+        public static void InitializeDatabaseSettingsTest()
+        {
+            DatabaseSettings settings = new DatabaseSettings();
+            settings.DataConnection = new Connection()
+            {
+                Sql = new Sql()
+                {
+                    SqlFormat = Default.DbFormat == DBaseType.ODBC_ODBC ? Default.OdbcFormat : Default.DbFormat,
+                    SqlConnectionFormat = Default.DbFormat,
+                    ServerName = Default.SqlServer,
+                    Port = Default.SqlPort,
+                    UserName = Default.SqlUserId,
+                    Password = Default.SqlPassword,
+                    Database = Default.SqlDatabase,
+                    ConnectionMethod = ConnectionMethod.TCP_IP,
+                },
+                Ssh = new Ssh()
+                {
+                    HostName = null,
+                    UserName = null,
+                    Password = null,
+                }
+            };
+
+            settings.LoggingConnection = new Connection()
+            {
+                Sql = new Sql()
+                {
+                    SqlFormat = Default.LogDbFormat == DBaseType.ODBC_ODBC ? Default.OdbcFormat : Default.LogDbFormat,
+                    SqlConnectionFormat = Default.LogDbFormat,
+                    ServerName = Default.SqlServer,
+                    Port = Default.SqlPort,
+                    UserName = Default.SqlUserId,
+                    Password = Default.SqlPassword,
+                    Database = Default.SqlDatabase,
+                    ConnectionMethod = ConnectionMethod.TCP_IP,
+                },
+                Ssh = new Ssh()
+                {
+                    HostName = null,
+                    UserName = null,
+                    Password = null,
+                }
+            };
+
+            settings.Settings = new _Settings()
+            {
+                RequireDatabaseOnStartUp = true,
+                DeleteDataFileAfterSFTPTransfer = false,
+                OverwriteLocalChanges = Mivanix.EslControl.OverwriteLocalChanges.IfChanged,
+                FieldSeparatorChar = Default.FieldSeparator,
+
+                Data = new Data()
+                {
+                    RefreshMethod = Default.DbFormat == DBaseType.TXT_CSV ? DataRefreshMethod.ManualCSV : DataRefreshMethod.SQL,
+                    RefreshSchedule = new DataRefreshSchedule()
+                    {
+                        Interval = TimeSpan.FromSeconds(Default.SqlProcessStagingInterval),
+                    },
+                    PrimaryKey = new[] { Default.SqlBarcodeField ?? Default.SqlIdField },
+                    Option = Default.LoadOnlyLinkedProducts ? DataOption.OnlyInLink : DataOption.Default,
+                    Writeable = !Default.ReadOnlyProductTable,
+                    Columns = new Columns()
+                    {
+                        Id = Default.SqlIdField,
+                        Barcode = string.IsNullOrWhiteSpace(Default.SqlBarcodeField) ? null : Default.SqlBarcodeField,
+                        Description = Default.SqlDescriptionField,
+                    },
+                },
+
+                Tables = new TableNames()
+                {
+                    Data = Default.SqlProductTable ?? "products",
+                    DataStaging = Default.SqlProductStagingTable ?? "products_staging",
+                    LinkedData = Default.SqlLinkedProductTable ?? "products_linked",
+                    Link = Default.SqlLinkTable ?? "links",
+                    LinkStaging = Default.SqlLinkStagingTable ?? "links_staging",
+                    User = Default.SqlUserTable ?? "users",
+                    Role = Default.SqlRoleTable ?? "roles",
+                    Notification = Default.SqlNotificationsTable ?? "notifications",
+                    UnmarkedNotification = Default.SqlUnmarkedNotificationsTable ?? "unmarkednotifications",
+                    Image = Default.SqlImageTable ?? "images",
+                    Keys = Default.SqlKeysTable ?? "keys",
+                    EbsStatus = Default.SqlBaseStationTable ?? "basestationstatus",
+                    EslStatus = Default.SqlEslStatusTable ?? "labelstatus",
+                    LogMessage = Default.SqlLogMessageTable ?? "esllog",
+                    ChangeLog = Default.SqlChangeLogTable ?? "changelog",
+                    EventLog = Default.SqlEventLogTable ?? "eventlog",
+                    EventAction = Default.SqlEventActionTable ?? "event_actions"
+                },
+            };
+
+            DatabaseSettings.Test = settings;
+        }
+
+        /// <summary>
+        /// Like InitializeDatabaseSettingsTest, but it carries over Default's backup and template
+        /// connections by reference, so editing them in Test also changes Default.
+        /// </summary>
+        public static void InitializeDatabaseSettingsTestForDbWizard()
+        {
+            InitializeDatabaseSettingsTest();
+            DatabaseSettings.Test.BackupConnection = DatabaseSettings.Default.BackupConnection;
+            DatabaseSettings.Test.TemplateConnection = DatabaseSettings.Default.TemplateConnection;
+        }
+    }
+}
