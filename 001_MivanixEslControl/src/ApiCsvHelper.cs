@@ -110,7 +110,7 @@ namespace Mivanix.EslControl
             }
             catch (Exception ex)
             {
-                Extensions.Trace.WriteLine(ex.Message);
+                Trace.WriteLine(ex.Message);
                 return "ERROR: Downloading CSV through API failed. Error: " + ex.Message;
             }
         }

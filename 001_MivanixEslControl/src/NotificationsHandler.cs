@@ -6,6 +6,7 @@ using System.Data;
 using Mivanix.EslControl.Languages;
 using System.Text;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using System.Linq;
 
 namespace Mivanix.EslControl
