@@ -14,7 +14,8 @@ namespace Mivanix.EslControl.Tests
             Assert.Equal(System.DBNull.Value, pg.Parameters[1].Value);
 
             Assert.Equal(":p0", new SqlQueryParameters(DBaseType.Oracle).Add(1, DbType.Int32));
-            Assert.Equal("?", new SqlQueryParameters(DBaseType.SQLite).Add(1, DbType.Int32));
+            Assert.Equal("@p0", new SqlQueryParameters(DBaseType.SQLite).Add(1, DbType.Int32));
+            Assert.Equal("?", new SqlQueryParameters(DBaseType.Firebird).Add(1, DbType.Int32));
         }
     }
 }

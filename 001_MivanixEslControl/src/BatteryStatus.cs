@@ -1,6 +1,3 @@
-using Mivanix.EslNetworkController;
-using Mivanix.EslNetworkController.NetworkMessages.EslStatusControl;
-using Mivanix.EslNetworkController.NetworkMessages.EslStatusResponse;
 
 namespace Mivanix.EslControl
 {

@@ -15,5 +15,8 @@ namespace Mivanix.EslControl
 
         [JsonProperty("apicsv", NullValueHandling = NullValueHandling.Ignore)]
         public ApiCsv ApiCsv { get; set; }
+
+        [JsonProperty("ftp", NullValueHandling = NullValueHandling.Ignore)]
+        public Ftp Ftp { get; set; }
     }
 }

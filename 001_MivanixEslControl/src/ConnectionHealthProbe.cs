@@ -101,7 +101,7 @@ namespace Mivanix.EslControl
             Connection configured, CancellationToken stoppingToken)
         {
             stoppingToken.ThrowIfCancellationRequested();
-            if (configured?.Sql == null || configured.Sql.SqlConnectionFormat == SqlConnectionFormat.Unknown)
+            if (configured?.Sql == null || configured.Sql.SqlConnectionFormat == DBaseType.Unknown)
                 return new ConnectionHealthSnapshot(ConnectionHealthStatus.NotApplicable, DateTimeOffset.UtcNow, null, ConnectionSourceType.None);
             if (configured.Sql.ConnectionMethod == ConnectionMethod.TCP_IP_over_SSH)
                 return new ConnectionHealthSnapshot(ConnectionHealthStatus.Unsupported, DateTimeOffset.UtcNow,

@@ -19,8 +19,8 @@ namespace Mivanix.EslControl
             {
                 Sql = new Sql()
                 {
-                    SqlFormat = Default.DbFormat == DBaseType.ODBC_ODBC ? Default.OdbcFormat : Default.DbFormat,
-                    SqlConnectionFormat = Default.DbFormat,
+                    SqlFormat = (DBaseType)(int)(Default.DbFormat == (decimal)DBaseType.ODBC_ODBC ? Default.OdbcFormat : Default.DbFormat),
+                    SqlConnectionFormat = (DBaseType)(int)Default.DbFormat,
                     ServerName = Default.SqlServer,
                     Port = Default.SqlPort,
                     UserName = Default.SqlUserId,
@@ -40,8 +40,8 @@ namespace Mivanix.EslControl
             {
                 Sql = new Sql()
                 {
-                    SqlFormat = Default.LogDbFormat == DBaseType.ODBC_ODBC ? Default.OdbcFormat : Default.LogDbFormat,
-                    SqlConnectionFormat = Default.LogDbFormat,
+                    SqlFormat = (DBaseType)(int)(Default.LogDbFormat == (decimal)DBaseType.ODBC_ODBC ? Default.OdbcFormat : Default.LogDbFormat),
+                    SqlConnectionFormat = (DBaseType)(int)Default.LogDbFormat,
                     ServerName = Default.SqlServer,
                     Port = Default.SqlPort,
                     UserName = Default.SqlUserId,
@@ -66,13 +66,13 @@ namespace Mivanix.EslControl
 
                 Data = new Data()
                 {
-                    RefreshMethod = Default.DbFormat == DBaseType.TXT_CSV ? DataRefreshMethod.ManualCSV : DataRefreshMethod.SQL,
+                    RefreshMethod = Default.DbFormat == (decimal)DBaseType.TXT_CSV ? DataRefreshMethod.ManualCSV : DataRefreshMethod.SQL,
                     RefreshSchedule = new DataRefreshSchedule()
                     {
                         Interval = TimeSpan.FromSeconds(Default.SqlProcessStagingInterval),
                     },
                     PrimaryKey = new[] { Default.SqlBarcodeField ?? Default.SqlIdField },
-                    Option = Default.LoadOnlyLinkedProducts ? DataOption.OnlyInLink : DataOption.Default,
+                    Option = Default.LoadOnlyLinkedProducts ? DataOption.NoCaching : DataOption.Default,
                     Writeable = !Default.ReadOnlyProductTable,
                     Columns = new Columns()
                     {

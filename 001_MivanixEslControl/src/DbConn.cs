@@ -752,7 +752,7 @@ namespace Mivanix.EslControl
 			return LogMessageSchemaMigration.EnsureLength(SqlConn, Transaction, DbaseType, convertedTableName, length);
 		}
 
-		public int ExecuteNonQuery(string Command, Dictionary<string, string> Parameters = null, bool handle_exceptions = true)
+		public int ExecuteNonQuery(string Command, Dictionary<string, string> Parameters = null, bool ignoreExceptions = true)
 		{
 			if (SqlConn.State == ConnectionState.Closed)
 				SqlConn.Open();
@@ -761,7 +761,7 @@ namespace Mivanix.EslControl
 
 			using (DbCommand command = SqlHelper.CreateCommand(SqlConn, Command, Parameters, Transaction))
 			{
-				if (!handle_exceptions)
+				if (!ignoreExceptions)
 					return command.ExecuteNonQuery();
 
 				try

@@ -508,7 +508,15 @@ namespace Mivanix.EslControl
         PgSQL,
         ODBC,
         DB2,
-        Firebird
+        Firebird,
+
+        // Other spellings used by the connection classes and the settings (same numbers)
+        PostgreSQL = PgSQL,
+        FireBird = Firebird,
+        ODBC_ODBC = ODBC,
+        TXT_CSV = CSV,
+        // No connection format set
+        Unknown = -1
     }
 
     /// <summary>

@@ -1,4 +1,3 @@
-using EslControl;
 using EslNetworkController;
 using Ical.Net;
 using System;
@@ -41,14 +40,14 @@ namespace Mivanix.EslControl
         {
 
             // register for events from the controller
-            EslNetworkController.EslNetworkController.BaseStationConnectionEvent += new EslNetworkController.EslNetworkController.BaseStationConnectionDelegate(EventWatcher_BaseStationConnectionEvent);
-            EslNetworkController.EslNetworkController.EslAssociateEvent += new EslNetworkController.EslNetworkController.EslAssociateDelegate(EventWatcher_EslAssociateEvent);
-            EslNetworkController.EslNetworkController.EslPollEvent += new EslNetworkController.EslNetworkController.EslPollDelegate(EventWatcher_EslPollEvent);
+            EslNetworkController.BaseStationConnectionEvent += new EslNetworkController.BaseStationConnectionDelegate(EventWatcher_BaseStationConnectionEvent);
+            EslNetworkController.EslAssociateEvent += new EslNetworkController.EslAssociateDelegate(EventWatcher_EslAssociateEvent);
+            EslNetworkController.EslPollEvent += new EslNetworkController.EslPollDelegate(EventWatcher_EslPollEvent);
 
-            EslNetworkController.EslNetworkController.EslImageUpdateEvent += new EslNetworkController.EslNetworkController.EslImageUpdateDelegate(EventWatcher_EslImageUpdateEvent);
-            EslNetworkController.EslNetworkController.EslFirmwareUpdateEvent += new EslNetworkController.EslNetworkController.EslFirmwareUpdateDelegate(EventWatcher_EslFirmwareUpdateEvent);
-            EslNetworkController.EslNetworkController.EslErrorEvent += new EslNetworkController.EslNetworkController.EslErrorDelegate(EventWatcher_EslErrorEvent);
-            EslNetworkController.EslNetworkController.EslInputEvent += new EslNetworkController.EslNetworkController.EslInputDelegate(EventWatcher_EslInputEvent);
+            EslNetworkController.EslImageUpdateEvent += new EslNetworkController.EslImageUpdateDelegate(EventWatcher_EslImageUpdateEvent);
+            EslNetworkController.EslFirmwareUpdateEvent += new EslNetworkController.EslFirmwareUpdateDelegate(EventWatcher_EslFirmwareUpdateEvent);
+            EslNetworkController.EslErrorEvent += new EslNetworkController.EslErrorDelegate(EventWatcher_EslErrorEvent);
+            EslNetworkController.EslInputEvent += new EslNetworkController.EslInputDelegate(EventWatcher_EslInputEvent);
                        
             running = true;
             DailyEventWatchThread = new Thread(DoWatchTimeEvents) { Name = "DailyEventWatchThread" };
@@ -341,7 +340,7 @@ namespace Mivanix.EslControl
                                     {
                                         try
                                         {
-                                            args.esl.InputResponse(args.data[0], EslNetworkController.EslNetworkController.BUTTON_OK, SeqNr);
+                                            args.esl.InputResponse(args.data[0], EslNetworkController.BUTTON_OK, SeqNr);
                                         }
                                         catch { }
                                     }
@@ -356,7 +355,7 @@ namespace Mivanix.EslControl
 
                         break;
                     default:
-                        EslNetworkController.EslNetworkController.LogException("Unknown button event: " + args.data[0].ToString());
+                        EslNetworkController.LogException("Unknown button event: " + args.data[0].ToString());
                         break;
                 }
             }
@@ -453,7 +452,7 @@ namespace Mivanix.EslControl
 
         public static void InitLogging()
         {
-            EslNetworkController.EslNetworkController.EslLogExceptionEvent += LogException;
+            EslNetworkController.EslLogExceptionEvent += LogException;
             // Both handlers write to the event log and may fire rules, so a rule can react to
             // exceptions and user actions.
             EslController.EslLogUserActionEvent += LogUserAction;
@@ -540,10 +539,10 @@ namespace Mivanix.EslControl
             return CheckEventActionRow(EventRow, Ebs, Esl);
         }
 
-        public static bool CheckEventActions(TriggerSource Source, ActionEvent Event, string Value, string Message, string User, EslBaseStation Ebs, EslImageInfo EslInfo)
+        public static bool CheckEventActions(TriggerSource Source, ActionEvent Event, string Value, string Message = null, string User = null, EslBaseStation Ebs = null, EslImageInfo eslInfo = null)
         {
-            DataRow EventRow = LogTableHelper.AddEventLogRecord(Source, Event, Value, Message, User, Ebs, EslInfo, false);
-            return (EventRow == null) ? false : CheckEventActionRow(EventRow, Ebs, EslInfo);
+            DataRow EventRow = LogTableHelper.AddEventLogRecord(Source, Event, Value, Message, User, Ebs, eslInfo, false);
+            return (EventRow == null) ? false : CheckEventActionRow(EventRow, Ebs, eslInfo);
         }
 
         private void EventWatcher_BaseStationConnectionEvent(EbsEventArgs args)

@@ -1,10 +1,8 @@
-using Mivanix.Security;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.Linq;
-using Mivanix.EslMessage;
 using Mivanix.EslControl.Properties;
 using EslNetworkController;
 

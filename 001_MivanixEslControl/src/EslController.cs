@@ -783,7 +783,7 @@ namespace Mivanix.EslControl
             LogUserAction(User, null, null, message, null, null);
         }
 
-        public static void LogUserAction(string User, string message, string from, string to)
+        public static void LogUserAction(string User, string message, string from, string to = null)
         {
             LogUserAction(User, null, null, message, from, to);
         }

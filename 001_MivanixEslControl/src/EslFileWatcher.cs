@@ -845,7 +845,7 @@ namespace Mivanix.EslControl
                                     }
 
                                     Dictionary<String, List<EslLink>> LinksByID = LinkTableHelper.IndexedLinksByID;
-                                    Dictionary<Int64, List<EslLink>> LinksByMAC = LinkTableHelper.IndexedLinksByMac;
+                                    Dictionary<UInt64, List<EslLink>> LinksByMAC = LinkTableHelper.IndexedLinksByMac;
 
                                     EslImageGenerator.CreateEslInfo(out var _espInfo);
                                     List<int> KeyColumns = new List<int>();

@@ -2254,7 +2254,7 @@ namespace Mivanix.EslControl
             { ESL_COLUMNS.TOTAL_STATUS, "TotalStatus" }
         };
 
-        public object[] ToStrings(ESL_COLUMNS[] EslVisibleColumns)
+        public object[] ToStrings(params ESL_COLUMNS[] EslVisibleColumns)
         {
             Dictionary<ESL_COLUMNS, object>     dValues = ToDictionary();
             List<object>    oColumns = new List<object>();

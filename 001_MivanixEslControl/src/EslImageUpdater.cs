@@ -8,7 +8,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using Mivanix.EslControl.Properties;
-using EslSecurity;
 using System.IO;
 using System.Threading;
 using Ical.Net;

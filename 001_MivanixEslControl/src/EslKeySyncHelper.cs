@@ -250,7 +250,7 @@ namespace Mivanix.EslControl
                     return "The workspace API key cannot access this workspace. Check that it belongs to the intended workspace and has key-sync access.";
                 case HttpStatusCode.NotFound:
                     return "The ESLConnect Cloud key service was not found. Check the cloud endpoint or try again later.";
-                case HttpStatusCode.TooManyRequests:
+                case (HttpStatusCode)429:
                     return "ESLConnect Cloud is temporarily busy. Wait a moment and try again.";
                 default:
                     // Any 5xx status not matched above is reported as temporarily unavailable.
@@ -301,7 +301,7 @@ namespace Mivanix.EslControl
         private static bool IsRetryableStatusCode(HttpStatusCode statusCode)
         {
             return statusCode == HttpStatusCode.RequestTimeout ||
-                statusCode == HttpStatusCode.TooManyRequests ||
+                statusCode == (HttpStatusCode)429 ||
                 (int)statusCode >= 500;
         }
 

@@ -121,7 +121,7 @@ namespace Mivanix.EslControl
             }
         } //  constructor
 
-        public EslLink(string ID, EslVariant Variant, MAC_Address MAC, string Layer)
+        public EslLink(string ID, EslVariant Variant, MAC_Address MAC, string Layer = null)
         {
             UniqueId = ID;
             eVariant = Variant;
@@ -172,7 +172,7 @@ namespace Mivanix.EslControl
         /// changed rows to ProcessLinkTable. Returns the number of rows it counts as changed, or 0
         /// on any exception.
         /// </summary>
-        public static int LinkEsls(List<EslLink> Links, bool unlink, IReadOnlyCollection<ulong> explicitDefaultImageOnUnlinkMacs = null)
+        public static int LinkEsls(List<EslLink> Links, bool unlink = false, IReadOnlyCollection<ulong> explicitDefaultImageOnUnlinkMacs = null)
         {
             if (!unlink)
             {

@@ -18,7 +18,6 @@ using ZXing.Common;
 using Newtonsoft.Json;
 using System.Reflection;
 using static Mivanix.EslControl.SqlController;
-using static Mivanix.EslControl.TestStep_Heartbeat;
 using static Mivanix.EslControl.EslService;
 
 namespace Mivanix.EslControl

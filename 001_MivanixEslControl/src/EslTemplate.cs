@@ -1,4 +1,4 @@
-using EslImgLayout;
+using static Mivanix.EslControl.EslImgLayout;
 using SkiaSharp;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,5 +1,6 @@
 using FluentFTP;
 using FluentFTP.Helpers;
+using FluentFTP.Exceptions;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -11,7 +11,6 @@ using System.Linq;
 using System.Timers;
 using System.Xml.Serialization;
 using System.Xml;
-using Mivanix.EslControl.Tasks;
 
 namespace Mivanix.EslControl
 {
@@ -236,7 +235,9 @@ namespace Mivanix.EslControl
         private static MemoryStream CreateZipStreamFromFolder(string folder)
         {
             MemoryStream outputStream = new MemoryStream();
-            ZipFile.CreateFromDirectory(folder, outputStream);
+            using (ZipArchive archive = new ZipArchive(outputStream, ZipArchiveMode.Create, true))
+                foreach (string file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
+                    archive.CreateEntryFromFile(file, Path.GetRelativePath(folder, file).Replace('\\', '/'));
 
             // Reset stream position before returning
             outputStream.Seek(0, SeekOrigin.Begin);
@@ -264,7 +265,7 @@ namespace Mivanix.EslControl
 
             // export settings
             string filename = Path.Combine(temp_folder, "ESL Server_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".config");
-            Configuration configFile = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal);
+            System.Configuration.Configuration configFile = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal);
             if (configFile.HasFile)
                 File.Copy(configFile.FilePath, filename);
 
@@ -273,7 +274,7 @@ namespace Mivanix.EslControl
                 File.Copy(Properties.Settings.Default.LicenseFile, Path.Combine(temp_folder, Path.GetFileName(Properties.Settings.Default.LicenseFile)));
 
             string filenameSettings = Path.Combine(temp_folder, _fileDatabaseSettings);
-            File.WriteAllText(filenameSettings, ParsingHelper.Serialize.ToJson(DatabaseSettings.Default), Encoding.UTF8);
+            File.WriteAllText(filenameSettings, Serialize.ToJson(DatabaseSettings.Default), Encoding.UTF8);
 
             // export input	
             string inputPath = Path.Combine(temp_folder, ImportExportHelper._folderInput);
@@ -306,7 +307,7 @@ namespace Mivanix.EslControl
             }
 
             DatabaseHelper.ShowCreateTable(temp_folder, DatabaseSettings.Default.Settings.Tables.Data);
-            if ((DatabaseSettings.Default.Settings.Data.Option & DataOption.Staging) != DataOption.None)
+            if ((DatabaseSettings.Default.Settings.Data.Option & DataOption.Staging) != DataOption.Default)
                 DatabaseHelper.ShowCreateTable(temp_folder, DatabaseSettings.Default.Settings.Tables.DataStaging);
 
             DatabaseHelper.ShowCreateTable(temp_folder, DatabaseSettings.Default.Settings.Tables.Link);
@@ -326,9 +327,9 @@ namespace Mivanix.EslControl
             int startRecord = 0;
             int blocksize = 10000;
 
-            DatabaseHelper.CreateCSVFile(LogTableHelper.GetLog(LogTableType.ChangeLog, 0, false, ref startRecord, ref blocksize, out maxRows, out int totalRecords), Path.Combine(backupPath, _fileChangeLog));
-            DatabaseHelper.CreateCSVFile(LogTableHelper.GetLog(LogTableType.LogMessages, 0, false, ref startRecord, ref blocksize, out totalRecords, out maxRows), Path.Combine(backupPath, _fileLogMessage));
-            DatabaseHelper.CreateCSVFile(LogTableHelper.GetLog(LogTableType.EventLog, 0, false, ref startRecord, ref blocksize, out maxRows, out totalRecords), Path.Combine(backupPath, _fileEventLog));
+            DatabaseHelper.CreateCSVFile(LogTableHelper.GetLog(nameof(LogTableHelper.LoggingTables.ChangeLog), 0, false, ref startRecord, ref blocksize, out maxRows, out int totalRecords), Path.Combine(backupPath, _fileChangeLog));
+            DatabaseHelper.CreateCSVFile(LogTableHelper.GetLog(nameof(LogTableHelper.LoggingTables.LogMessages), 0, false, ref startRecord, ref blocksize, out totalRecords, out maxRows), Path.Combine(backupPath, _fileLogMessage));
+            DatabaseHelper.CreateCSVFile(LogTableHelper.GetLog(nameof(LogTableHelper.LoggingTables.EventLog), 0, false, ref startRecord, ref blocksize, out maxRows, out totalRecords), Path.Combine(backupPath, _fileEventLog));
 
             return CreateZipStreamFromFolder(temp_folder);
         }
@@ -783,7 +784,7 @@ namespace Mivanix.EslControl
                 if (foundSqlFile)
                 {
                     // SQL files imported: ensure staging triggers and reload products and links
-                    if ((DatabaseSettings.Default.Settings.Data.Option & DataOption.Staging) != DataOption.None && !ProductTableHelper.ProductTableHasTriggers(DatabaseSettings.Default))
+                    if ((DatabaseSettings.Default.Settings.Data.Option & DataOption.Staging) != DataOption.Default && !ProductTableHelper.ProductTableHasTriggers(DatabaseSettings.Default))
                         ProductTableHelper.CreateProductTableTriggers(DatabaseSettings.Default.DataConnection);
 
                     DatabaseHelper.ReloadProductsAndLinks();
@@ -900,7 +901,7 @@ namespace Mivanix.EslControl
                 if (linksCsvPath != null)
                 {
                     if (TableHelper.Links != null)
-                        LinkTableHelper.SaveCsvLinks(Path.Combine(Properties.Settings.Default.NormalizedOutputFolder, $"{LinkTableHelper.LinkCsvFileName}.{DateTime.Now:yyyyMMdd_HHmmss}"));
+                        LinkTableHelper.SaveCsvLinks(Path.Combine(Properties.Settings.Default.NormalizedOutputFolder, $"{LinkTableHelper.CsvLinkFile}.{DateTime.Now:yyyyMMdd_HHmmss}"));
 
                     var table = LinkTableHelper.LoadCsvLinks(linksCsvPath);
 
@@ -917,7 +918,7 @@ namespace Mivanix.EslControl
                 {
                     Trace.WriteLine("Going to import dbase.csv. Should persist to the product table called: " + DatabaseSettings.Default.Settings.Tables.Data);
 
-                    var productOutputFile = Path.Combine(Properties.Settings.Default.NormalizedOutputFolder, ProductTableHelper.ProductCsvFileName);
+                    var productOutputFile = Path.Combine(Properties.Settings.Default.NormalizedOutputFolder, ProductTableHelper.ProductCsvFile);
                     if (File.Exists(productOutputFile))
                     {
                         try
@@ -1090,7 +1091,7 @@ namespace Mivanix.EslControl
                         {
                             newRow[column] = string.IsNullOrWhiteSpace((string)row[column.ColumnName])
                                 ? column.AllowDBNull ? DBNull.Value : column.DefaultValue
-                                : column.DataType != typeof(byte[]) ? row[column.ColumnName] : BinArray.HexStringToByteArray((string)row[column.ColumnName]);
+                                : column.DataType != typeof(byte[]) ? row[column.ColumnName] : TemplateHelper.HexStringToByteArray((string)row[column.ColumnName]);
                         }
                         else
                         {
@@ -1146,7 +1147,7 @@ namespace Mivanix.EslControl
             ConfigurationFileMap configMap = new ConfigurationFileMap(filename);
 
             // Open the configuration file and retrieve the userSettings section group.
-            Configuration config = ConfigurationManager.OpenMappedMachineConfiguration(configMap);
+            System.Configuration.Configuration config = ConfigurationManager.OpenMappedMachineConfiguration(configMap);
             var sgCollection = config.GetSectionGroup("userSettings");
 
             var sCollection = ((ClientSettingsSection)sgCollection.Sections.Get(nameSpace)).Settings;
@@ -1305,7 +1306,7 @@ namespace Mivanix.EslControl
                 if (!Directory.Exists(Path.GetDirectoryName(DatabaseSettings.FilePath)))
                     Properties.Settings.Default.Save();
 
-                var settings_json = ParsingHelper.Serialize.ToJson(DatabaseSettings.Default);
+                var settings_json = Serialize.ToJson(DatabaseSettings.Default);
 
                 using StreamWriter sw = new StreamWriter(DatabaseSettings.FilePath);
                 sw.NewLine = Environment.NewLine;

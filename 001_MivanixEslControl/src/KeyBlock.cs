@@ -10,6 +10,7 @@ namespace Mivanix.EslControl
         public enum KeyBlockByteTypes
         {
             unknown = 0,
+            v1 = unknown,   // no type set (version 1 has no v2Mask bit)
             esl = 1,
             keygen = 2,
             license = 3,

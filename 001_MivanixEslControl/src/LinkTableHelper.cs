@@ -339,7 +339,7 @@ namespace Mivanix.EslControl
                                     else
                                     {
                                         // the addresses matched
-                                        EslVariant foundVariant = EslNetworkController.EslNetworkController.EslVariantByAddress(macAddress);
+                                        EslVariant foundVariant = EslNetworkController.EslVariantByAddress(macAddress);
                                         if (foundVariant != EslVariant.UNKNOWN)
                                         {
                                             // A Variant column of length 1 stores the short
@@ -1381,7 +1381,7 @@ namespace Mivanix.EslControl
         }
 
         // Save a link file
-        public static void SaveCsvLinks(string linkFile, bool isModFile)
+        public static void SaveCsvLinks(string linkFile, bool isModFile = false)
         {
             lock (LinkTableLockObject)
             {

@@ -145,7 +145,7 @@ namespace Mivanix.EslControl
                 // explicit user/logging initialization point.
                 if (initializeLocalDatabase &&
                     sqlSettings.SqlConnectionFormat == DBaseType.SQLite &&
-                    sqlSettings.ConnectionMethod == SQLConnectionMethod.FullPath)
+                    sqlSettings.Database != ":memory:")
                 {
                     using (var connection = SqlHelper.MakeConnection(sqlSettings))
                     {

@@ -123,8 +123,8 @@ namespace Mivanix.EslControl
             OfflineEslsProcessTimer.Elapsed += ProcessLatestOfflineEsls;
             OfflineEslsProcessTimer.Start();
 
-            EslNetworkController.EslNetworkController.EslOfflineEvent += OnEslOfflineEvent;
-            EslNetworkController.EslNetworkController.BaseStationConnectionEvent += OnBaseStationConnectionEvent;
+            EslNetworkController.EslOfflineEvent += OnEslOfflineEvent;
+            EslNetworkController.BaseStationConnectionEvent += OnBaseStationConnectionEvent;
         }
 
         private static void OnEslOfflineEvent(MAC_Address? MAC)

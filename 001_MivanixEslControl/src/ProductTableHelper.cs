@@ -2151,7 +2151,7 @@ namespace Mivanix.EslControl
                                 || returnedData.Columns.Count == 0
                                     ? ProductSyncStatus.Failed
                                     : leaveTableAcceptedAndNotProcessed
-                                        ? ProductSyncStatus.NoChanges
+                                        ? ProductSyncStatus.Unchanged
                                         : ProductSyncStatus.Succeeded,
                             "Product synchronization did not complete successfully. See the application log for details.");
                     }

@@ -8,13 +8,13 @@ using System.Runtime.InteropServices;
 
 namespace Mivanix.EslControl;
 
-public class SecureStringExt
+public static class SecureStringExt
 {
     private static byte[] entropy = Encoding.Unicode.GetBytes("Enter \"Password\" here...you're gonna have a bad time!");
     private static byte[] _key = Encoding.ASCII.GetBytes("REPLACE_WITH_32_BYTE_SECRET_KEY!");
     private static byte[] _IV = { 16, 15, 14, 13, 12, 11, 10, 9, 8, 7, 6, 5, 4, 3, 2, 1 };
 
-    public static string EncryptString(SecureString input)
+    public static string EncryptString(this SecureString input)
     {
         if (input == null || input.Length <= 0)
         {
@@ -45,7 +45,7 @@ public class SecureStringExt
         return "AES:" + Convert.ToBase64String(encrypted);
     }
 
-    public static SecureString DecryptString(string encryptedData)
+    public static SecureString DecryptString(this string encryptedData)
     {
         try
         {
@@ -111,7 +111,7 @@ public class SecureStringExt
         return ss;
     }
 
-    public static string ToInsecureString(SecureString input)
+    public static string ToInsecureString(this SecureString input)
     {
         string returnValue = string.Empty;
         IntPtr ptr = Marshal.SecureStringToBSTR(input);

@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using Mivanix.EslControl.Languages;
 using Mivanix.EslControl.Properties;
-using Mivanix.IO;
 using Renci.SshNet;
 using Renci.SshNet.Common;
 using System;

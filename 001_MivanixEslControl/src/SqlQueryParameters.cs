@@ -44,8 +44,8 @@ namespace Mivanix.EslControl
 		}
 
 		/// <summary>
-		/// For SQLite and Firebird the name is dropped and "?" is returned, so those parameters
-		/// bind only by position.
+		/// For Firebird the name is dropped and "?" is returned, so those parameters bind only by
+		/// position.
 		/// </summary>
 		public static string Placeholder(DBaseType databaseType, string name)
 		{
@@ -53,7 +53,6 @@ namespace Mivanix.EslControl
 			{
 				case DBaseType.Oracle:
 					return ":" + name;
-				case DBaseType.SQLite:
 				case DBaseType.Firebird:
 					return "?";
 				default:

@@ -153,6 +153,30 @@ namespace Mivanix.EslControl
         }
 
 
+        /// <summary>
+        /// Two uppercase hex digits per byte, e.g. {0x0A, 0xFF} gives "0AFF".
+        /// </summary>
+        public static string ByteArrayToHexString(byte[] data)
+        {
+            return string.Concat(data.Select(b => b.ToString("X2")));
+        }
+
+        /// <summary>
+        /// Reverse of ByteArrayToHexString, e.g. "0AFF" gives {0x0A, 0xFF}. Text that is not hex
+        /// (or has an odd length) gives null.
+        /// </summary>
+        public static byte[] HexStringToByteArray(string hex)
+        {
+            try
+            {
+                return Enumerable.Range(0, (hex.Length + 1) / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
         public class TemplateSettings
         {
             public bool ShowDefaultImageAfterUnlink { get; set; }

@@ -512,9 +512,9 @@ namespace EslServer
                 if (TemplateEditor.HideLayerMode)
                 {
                     if (TemplateEditor.PreviewMode)
-                        layout.CreateBitmap(ref image, Template, TemplateEditor.SampleData, true, 0, link, true);
+                        EslImgLayout.CreateBitmap(ref image, Template, TemplateEditor.SampleData, true, 0, link, true);
                     else
-                        layout.CreateBitmap(ref image, Template, TemplateEditor.SampleData, true, ZoomLevel < 1.0F ? 2 : 1, link, true);
+                        EslImgLayout.CreateBitmap(ref image, Template, TemplateEditor.SampleData, true, ZoomLevel < 1.0F ? 2 : 1, link, true);
                 }
                 else
                 {
@@ -526,11 +526,11 @@ namespace EslServer
                         foreach (EslTemplate template in slides)
                         {
                             if (TemplateEditor.PreviewMode)
-                                layout.CreateBitmap(ref image, template, TemplateEditor.SampleData, true, 0, link, true);
+                                EslImgLayout.CreateBitmap(ref image, template, TemplateEditor.SampleData, true, 0, link, true);
                             else if (template.Equals(TemplateEditor.ActiveEditorField.Template))
-                                layout.CreateBitmap(ref image, template, TemplateEditor.SampleData, true, ZoomLevel < 1.0F ? 2 : 1, link, true);
+                                EslImgLayout.CreateBitmap(ref image, template, TemplateEditor.SampleData, true, ZoomLevel < 1.0F ? 2 : 1, link, true);
                             else
-                                layout.CreateBitmap(ref image, template, TemplateEditor.SampleData, true, 0, link, false);
+                                EslImgLayout.CreateBitmap(ref image, template, TemplateEditor.SampleData, true, 0, link, false);
                         }
                     }
                 }

@@ -3,7 +3,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using Microsoft.AspNetCore.Cryptography.KeyDerivation;
 using Mivanix.EslControl;
-using Mivanix.EslControl.EslImgLayout;
+using static Mivanix.EslControl.EslImgLayout;
 
 namespace EslServer
 {

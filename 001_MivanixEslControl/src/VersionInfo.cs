@@ -1,0 +1,12 @@
+using System.Reflection;
+
+namespace Mivanix.EslControl
+{
+    public static class VersionInfo
+    {
+        /// <summary>
+        /// Version of this assembly, e.g. "1.0.0.0".
+        /// </summary>
+        public static string AssemblyVersion => typeof(VersionInfo).Assembly.GetName().Version?.ToString() ?? "";
+    }
+}
