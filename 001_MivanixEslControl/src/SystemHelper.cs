@@ -22,6 +22,7 @@ namespace Mivanix.EslControl
             public string Family;
             public bool Bold;
             public bool Italic;
+            public bool NormalWidth;
             public string File;
         }
 
@@ -176,7 +177,9 @@ namespace Mivanix.EslControl
 
             List<FontFileInfo> fonts = FontFiles;
             string baseFamily = GetFontFamily(family, out _);
-            List<FontFileInfo> sameFamily = fonts.Where(f => string.Equals(f.Family, baseFamily, StringComparison.OrdinalIgnoreCase)).ToList();
+            // normal width before condensed or expanded faces of the family
+            List<FontFileInfo> sameFamily = fonts.Where(f => string.Equals(f.Family, baseFamily, StringComparison.OrdinalIgnoreCase))
+                .OrderBy(f => f.NormalWidth ? 0 : 1).ToList();
             if (sameFamily.Count > 0)
             {
                 return (sameFamily.FirstOrDefault(f => f.Bold == bold && f.Italic == italic) ?? sameFamily[0]).File;
@@ -255,6 +258,7 @@ namespace Mivanix.EslControl
                                 Family = typeface.FamilyName,
                                 Bold = typeface.FontStyle.Weight >= (int)SKFontStyleWeight.SemiBold,
                                 Italic = typeface.FontStyle.Slant != SKFontStyleSlant.Upright,
+                                NormalWidth = typeface.FontStyle.Width == (int)SKFontStyleWidth.Normal,
                                 File = file
                             });
                         }
