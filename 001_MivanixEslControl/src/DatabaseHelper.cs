@@ -344,11 +344,12 @@ namespace Mivanix.EslControl
         }
 
         /// <summary>
-        /// Keeps the newest maxRecords rows (by ID) of a log table.
+        /// Keeps the newest maxRecords rows (by ID) of a log table. A table not created yet (first
+        /// start: the log readers create it) is left alone.
         /// </summary>
         public static void LimitTableSize(string tableName, int maxRecords)
         {
-            if (maxRecords <= 0)
+            if (maxRecords <= 0 || !TableExists(tableName))
                 return;
             try
             {

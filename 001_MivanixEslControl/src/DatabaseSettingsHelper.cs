@@ -22,7 +22,7 @@ namespace Mivanix.EslControl
                     SqlFormat = (DBaseType)(int)(Default.DbFormat == (decimal)DBaseType.ODBC_ODBC ? Default.OdbcFormat : Default.DbFormat),
                     SqlConnectionFormat = (DBaseType)(int)Default.DbFormat,
                     ServerName = Default.SqlServer,
-                    Port = Default.SqlPort,
+                    InitPort = Default.SqlPort, // sets Port too; a stored initPort of 0 would clear Port on reading
                     UserName = Default.SqlUserId,
                     Password = Default.SqlPassword,
                     Database = Default.SqlDatabase,
@@ -43,7 +43,7 @@ namespace Mivanix.EslControl
                     SqlFormat = (DBaseType)(int)(Default.LogDbFormat == (decimal)DBaseType.ODBC_ODBC ? Default.OdbcFormat : Default.LogDbFormat),
                     SqlConnectionFormat = (DBaseType)(int)Default.LogDbFormat,
                     ServerName = Default.SqlServer,
-                    Port = Default.SqlPort,
+                    InitPort = Default.SqlPort, // sets Port too; a stored initPort of 0 would clear Port on reading
                     UserName = Default.SqlUserId,
                     Password = Default.SqlPassword,
                     Database = Default.SqlDatabase,

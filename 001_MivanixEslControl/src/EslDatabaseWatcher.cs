@@ -21,6 +21,7 @@ namespace Mivanix.EslControl
         private static volatile bool running = false;
         private static DateTime NextRefresh = DateTime.MinValue;
         private static DateTime NextConnectionCheck = DateTime.MinValue;
+        private static DateTime LastStatusUpdate = DateTime.MinValue;
 
         private static readonly TimeSpan TickInterval = TimeSpan.FromSeconds(1);
         private static readonly TimeSpan DefaultRefreshInterval = TimeSpan.FromSeconds(60);
@@ -134,6 +135,12 @@ namespace Mivanix.EslControl
                     NextConnectionCheck = now + ConnectionCheckInterval;
                     ProductTableHelper.CheckDataConnection(out _);
                     LogTableHelper.CheckLoggingConnection(out _);
+                }
+                // status and log tables are kept in memory and written every SqlUpdateIntervalStatusTables seconds
+                if (now >= LastStatusUpdate.AddSeconds(Properties.Settings.Default.SqlUpdateIntervalStatusTables))
+                {
+                    LastStatusUpdate = now;
+                    DatabaseHelper.UpdateStatusTables();
                 }
                 if (now >= NextRefresh)
                 {

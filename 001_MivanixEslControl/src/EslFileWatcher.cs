@@ -618,6 +618,8 @@ namespace Mivanix.EslControl
 
                     EslImageGenerator.CreateEslInfo(out var _espInfo);
                     List<EslLink> Links = new List<EslLink>();
+                    // New MACs accepted from this file count towards the demo limit as well
+                    int newSmall = 0, newLarge = 0;
 
                     foreach (DataRow row in NewLinks.Rows)
                     {
@@ -650,7 +652,7 @@ namespace Mivanix.EslControl
                         {
                             DataRow existingRow = LinkTableHelper.FindLinkRow(NewEslLink);
                             bool actionIsForRemoval = linkAction == 'D' || existingRow != null && existingRow.RowState == DataRowState.Detached;
-                            if (actionIsForRemoval || existingRow != null || !LicenseController.LicenseESLLimitReached(ExistingLinks, NewEslLink.eVariant))
+                            if (actionIsForRemoval || existingRow != null || !LicenseController.LicenseESLLimitReached(ExistingLinks, newSmall + (NewEslLink.eVariant.Width <= 296 ? 1 : 0), newLarge + (NewEslLink.eVariant.Width > 296 ? 1 : 0)))
                             {
                                 if (actionIsForRemoval)
                                 {
@@ -663,6 +665,10 @@ namespace Mivanix.EslControl
                                     NewEslLink.eVariant = new EslVariant(EslVariant.UNKNOWN);
                                 }
                                 Links.Add(NewEslLink);
+                                if (!actionIsForRemoval && existingRow == null)
+                                {
+                                    if (NewEslLink.eVariant.Width <= 296) newSmall++; else newLarge++;
+                                }
                             }
                         }
                     }

@@ -266,7 +266,7 @@ namespace Mivanix.EslControl
             // export settings
             string filename = Path.Combine(temp_folder, "ESL Server_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".config");
             System.Configuration.Configuration configFile = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal);
-            if (configFile.HasFile)
+            if (configFile.HasFile && File.Exists(configFile.FilePath)) // Mono reports HasFile for a user.config that is not there
                 File.Copy(configFile.FilePath, filename);
 
             // export license file

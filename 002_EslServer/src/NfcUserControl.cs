@@ -78,6 +78,9 @@ namespace EslServer
             }
             this.textBoxSalt.Text = eslNfcRecord.Salt;
             this.textBoxPassphrase.Text = eslNfcRecord.Passphrase;
+            // Every edit writes the hex box back as the key, so a stored hex key is loaded into it.
+            if (!eslNfcRecord.UsePassphrase)
+                this.textBoxHexKey.Text = eslNfcRecord.Key;
 
             this.groupBoxPassphrase.Enabled = (eslNfcRecord.ProtectionMode != 0);
 

@@ -1,6 +1,8 @@
 using System;
 using System.Threading;
 using Mivanix.EslControl;
+using Mono.Unix;
+using Mono.Unix.Native;
 
 namespace EslServer
 {
@@ -16,7 +18,6 @@ namespace EslServer
         public static bool SilentMode = true;
 
         private static readonly ManualResetEvent StopRequested = new ManualResetEvent(false);
-        private static int Stopped = 0;
 
         [STAThread]
         static int Main(string[] args)
@@ -29,19 +30,13 @@ namespace EslServer
             }
 
             Console.CancelKeyPress += (sender, e) => { e.Cancel = true; StopRequested.Set(); };
-            AppDomain.CurrentDomain.ProcessExit += (sender, e) => Shutdown();
+            new Thread(() => { UnixSignal.WaitAny(new[] { new UnixSignal(Signum.SIGTERM) }); StopRequested.Set(); }) { IsBackground = true }.Start();
             new Thread(() => { Console.In.ReadLine(); StopRequested.Set(); }) { IsBackground = true }.Start();
 
             Console.WriteLine("ESL Controller running; press Enter or Ctrl+C to stop.");
             StopRequested.WaitOne();
-            Shutdown();
+            EslController.Stop();
             return 0;
-        }
-
-        private static void Shutdown()
-        {
-            if (Interlocked.Exchange(ref Stopped, 1) == 0)
-                EslController.Stop();
         }
     }
 }

@@ -56,6 +56,9 @@ namespace EslNetworkController
             Connected = true;
             Net.Answer(() =>
             {
+                // a station removed before it answered reports nothing
+                if (!Connected)
+                    return;
                 Net.RaiseBaseStationConnection(new EbsEventArgs { ebs = this, Connected = true });
                 Net.JoinLabelsInRange(this);
             });

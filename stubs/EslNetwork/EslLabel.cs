@@ -81,6 +81,8 @@ namespace MivanixSecurityControl
                 BatteryStatus = BatteryLevels.Range_80_100,
                 BatteryVoltage = 3.0f,
                 HasInfo = ebs != null,
+                // A label reports its firmware version with its info; same form as a station's FirmwareLoaded.
+                Version = Variant + "_1.0",
                 ImageId = 0,
                 LQI = 50,
                 LQI_RX = 50,

@@ -92,8 +92,20 @@ namespace Mivanix.EslControl
         /// <summary> Short delay before a stand-in label or station answers. </summary>
         internal const int AnswerDelayMs = 50;
 
-        /// <summary> Every station added through AddBaseStation. </summary>
-        public static List<EslBaseStation> BaseStations { get; } = new List<EslBaseStation>();
+        /// <summary>
+        /// Every station added through AddBaseStation: a copy, so a caller may remove stations
+        /// while it walks the list (EbsController.RemoveBaseStationsFromConfig).
+        /// </summary>
+        public static List<EslBaseStation> BaseStations
+        {
+            get
+            {
+                lock (Stations)
+                    return new List<EslBaseStation>(Stations);
+            }
+        }
+
+        private static readonly List<EslBaseStation> Stations = new List<EslBaseStation>();
 
         /// <summary> Live labels keyed by MAC_Address.Int64; lock it while reading. </summary>
         public static Dictionary<ulong, EslLabel> EslList { get; } = new Dictionary<ulong, EslLabel>();
@@ -146,10 +158,10 @@ namespace Mivanix.EslControl
         {
             Stop();
             List<EslBaseStation> stations;
-            lock (BaseStations)
+            lock (Stations)
             {
-                stations = new List<EslBaseStation>(BaseStations);
-                BaseStations.Clear();
+                stations = new List<EslBaseStation>(Stations);
+                Stations.Clear();
             }
             foreach (EslBaseStation ebs in stations)
             {
@@ -167,13 +179,13 @@ namespace Mivanix.EslControl
 
         public static EslBaseStation AddBaseStation(IPAddress ip, MAC_Address mac, ushort port, EslBaseStationVariant variant, string user, string password)
         {
-            lock (BaseStations)
+            lock (Stations)
             {
-                EslBaseStation ebs = BaseStations.Find(b => Equals(b.IpAddress, ip) && b.Port == port);
+                EslBaseStation ebs = Stations.Find(b => Equals(b.IpAddress, ip) && b.Port == port);
                 if (ebs == null)
                 {
                     ebs = new EslBaseStation(ip, mac, port, variant);
-                    BaseStations.Add(ebs);
+                    Stations.Add(ebs);
                 }
                 return ebs;
             }
@@ -183,9 +195,9 @@ namespace Mivanix.EslControl
         {
             if (ebs == null)
                 return;
-            lock (BaseStations)
+            lock (Stations)
             {
-                BaseStations.Remove(ebs);
+                Stations.Remove(ebs);
             }
             ebs.Dispose();
         }
@@ -197,9 +209,9 @@ namespace Mivanix.EslControl
 
         public static EslBaseStation FindBaseStation(IPAddress ip)
         {
-            lock (BaseStations)
+            lock (Stations)
             {
-                return BaseStations.Find(b => Equals(b.IpAddress, ip));
+                return Stations.Find(b => Equals(b.IpAddress, ip));
             }
         }
 
@@ -207,9 +219,9 @@ namespace Mivanix.EslControl
         {
             if (mac == null)
                 return null;
-            lock (BaseStations)
+            lock (Stations)
             {
-                return BaseStations.Find(b => b.MAC != null && b.MAC.Int64 == mac.Int64);
+                return Stations.Find(b => b.MAC != null && b.MAC.Int64 == mac.Int64);
             }
         }
 
@@ -326,9 +338,9 @@ namespace Mivanix.EslControl
 
         private static EslBaseStation FirstConnectedStation()
         {
-            lock (BaseStations)
+            lock (Stations)
             {
-                return BaseStations.Find(b => b.Connected);
+                return Stations.Find(b => b.Connected);
             }
         }
 

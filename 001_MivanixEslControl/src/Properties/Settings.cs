@@ -67,10 +67,20 @@ namespace Mivanix.EslControl.Properties
                 ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EslControl");
         }
 
-        // An absolute folder stays as it is; a relative one is placed under the data folder.
+        // An absolute folder stays as it is; a relative one is placed under the data folder. The
+        // folder is created on first use (the watchers and template code expect it to exist); when
+        // that fails, the callers' own checks report it.
         private static string NormalizeFolder(string folder)
         {
-            return Path.GetFullPath(Path.Combine(GetDataDir(), folder ?? ""));
+            string path = Path.GetFullPath(Path.Combine(GetDataDir(), folder ?? ""));
+            try
+            {
+                Directory.CreateDirectory(path);
+            }
+            catch
+            {
+            }
+            return path;
         }
 
         public string NormalizedInputFolder => NormalizeFolder(InputFolder);
