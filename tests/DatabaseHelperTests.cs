@@ -155,5 +155,23 @@ namespace Mivanix.EslControl.Tests
             Assert.Equal(1, csv.Exceptions);
             Assert.Contains("not unique", csv.LastException);
         }
+
+        [Fact]
+        public void A_write_is_run_again_when_postgresql_ended_the_session()
+        {
+            if (!Use("PgSQL"))
+                return;
+            Connection connection = DatabaseSettings.Default.DataConnection;
+            DatabaseHelper.DropTable("retried_rows");
+            DatabaseHelper.CreateSqlTable("retried_rows", "[ID] VARCHAR(40) NOT NULL PRIMARY KEY");
+            DataTable rows = DatabaseHelper.GetSqlTable("retried_rows");
+            // The server ends the session of the cached connection, as a restart does (57P01).
+            using (var db = new DbConn(connection))
+            using (var admin = new DbConn(new Connection { Sql = connection.Sql }))
+                Assert.Equal(1, admin.ExecuteScalar($"SELECT CAST(pg_terminate_backend({db.ExecuteScalar("SELECT pg_backend_pid()")}, 5000) AS INT)"));
+
+            DatabaseHelper.UpdateData("retried_rows", rows.Rows.Add("R1"), DataRowState.Added);
+            Assert.Equal("R1", DatabaseHelper.GetSqlTable("retried_rows").Rows.Cast<DataRow>().Single()["ID"]);
+        }
     }
 }

@@ -40,5 +40,38 @@ namespace Mivanix.EslControl.Tests
                 ProductTableHelper.ReloadProductData(data.RefreshMethod, out _);
             }
         }
+
+        [Fact]
+        public void An_edit_saved_in_legacy_mode_reaches_the_product_table_through_staging_in_one_refresh()
+        {
+            DatabaseSettings settings = DatabaseSettings.Default;
+            Data data = settings.Settings.Data;
+            TableNames tables = settings.Settings.Tables;
+            var saved = (settings.DataConnection, data.RefreshMethod, data.Option, tables.Data, tables.DataStaging);
+            settings.DataConnection = new Connection { Sql = new Sql { SqlFormat = DBaseType.SQLite, SqlConnectionFormat = DBaseType.SQLite, Database = Path.Combine(DataFolder.Root, "legacy") } };
+            (data.RefreshMethod, data.Option, tables.Data, tables.DataStaging) = (DataRefreshMethod.SQL, DataOption.Legacy, "legacy_products", "legacy_products_staging");
+            try
+            {
+                DatabaseHelper.CreateSqlTable("legacy_products", "[ID] VARCHAR(40) NOT NULL PRIMARY KEY,[NAME] VARCHAR(40)");
+                using (var db = new DbConn(settings.DataConnection))
+                    db.ExecuteNonQuery($"INSERT INTO {DatabaseHelper.GetFullyQualifiedTableName("legacy_products")} ([ID],[NAME]) VALUES ('L1','old')", null, false);
+                EslDatabaseWatcher.Refresh();
+
+                ProductTableHelper.GetRealRow("L1")["NAME"] = "new";
+                ProductTableHelper.SaveData(Properties.Settings.Default.NormalizedOutputFolder, ProductTableHelper.ProductTable);
+                Assert.Single(DatabaseHelper.GetSqlTable("legacy_products_staging").Rows);
+                Assert.Equal("old", DatabaseHelper.GetSqlTable("legacy_products").Rows[0]["NAME"]);
+
+                EslDatabaseWatcher.Refresh();
+                Assert.Equal("new", DatabaseHelper.GetSqlTable("legacy_products").Rows[0]["NAME"]);
+                Assert.Empty(DatabaseHelper.GetSqlTable("legacy_products_staging").Rows);
+                Assert.Equal("new", ProductTableHelper.GetRealRow("L1")?["NAME"]);
+            }
+            finally
+            {
+                (settings.DataConnection, data.RefreshMethod, data.Option, tables.Data, tables.DataStaging) = saved;
+                ProductTableHelper.ReloadProductData(data.RefreshMethod, out _);
+            }
+        }
     }
 }

@@ -1,4 +1,6 @@
 using System.Data;
+using System.IO;
+using System.Reflection;
 using EslNetworkController;
 using Xunit;
 
@@ -64,6 +66,32 @@ namespace Mivanix.EslControl.Tests
             {
                 foreach (string mac in macs)
                     _service.DeleteLink(mac);
+            }
+        }
+
+        [Fact]
+        public void The_midnight_tick_backs_up_the_links_only_when_they_changed()
+        {
+            // The handler the started controller subscribed to the midnight event.
+            var midnight = (EslActionEventWatcher.DailyMidnightDelegate)typeof(EslActionEventWatcher)
+                .GetField(nameof(EslActionEventWatcher.DailyMidnightEvent), BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Delegate backup = Assert.Single(midnight.GetInvocationList(), d => d.Method.Name == "DailyBackupOfLinksTable");
+
+            string folder = Path.Combine(Properties.Settings.Default.NormalizedOutputFolder, "Log");
+            string[] Backups() => Directory.Exists(folder) ? Directory.GetFiles(folder, LinkTableHelper.CsvLinkFile + ".*").OrderBy(f => f).ToArray() : new string[0];
+            Assert.Equal("OK", _service.AddLink("B2000C01", "7301").Result);
+            try
+            {
+                backup.DynamicInvoke(null, EventArgs.Empty, DateTime.Now);
+                string[] backups = Backups();
+                Assert.Contains("B2000C01", File.ReadAllText(backups.Last()));
+
+                backup.DynamicInvoke(null, EventArgs.Empty, DateTime.Now);
+                Assert.Equal(backups, Backups());
+            }
+            finally
+            {
+                Assert.Equal("OK", _service.DeleteLink("B2000C01").Result);
             }
         }
     }

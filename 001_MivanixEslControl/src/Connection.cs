@@ -3,7 +3,7 @@ using Newtonsoft.Json;
 namespace Mivanix.EslControl
 {
     /// <summary>
-    /// Any of the three transports may be absent; null values are left out when written.
+    /// Any of the four transports may be absent; null values are left out when written.
     /// </summary>
     public class Connection
     {

@@ -26,62 +26,56 @@ namespace Mivanix.EslControl
         /// With forceRowState every row is written as rowStates: Deleted deletes every row by key,
         /// Modified updates or inserts every added or changed row.
         /// With changes (key "v1|v2" of the primary key values → dirty flag per column) only rows
-        /// with a flag set are written, only their flagged columns are updated (or the whole row
-        /// inserted), and the flags are cleared.
-        /// Afterwards the table's changes are accepted.
+        /// with a flag set are written and only their flagged columns are updated (or the whole
+        /// row inserted).
+        /// The changed rows are written from a DataTableWriteSnapshot; afterwards the rows and
+        /// flags written are accepted and cleared in the table.
         /// </summary>
         public static void UpdateData(string tableName, DataTable table, Dictionary<string, bool[]> changes, bool forceRowState, Connection connection, DataRowState rowStates)
         {
             if (table == null)
                 return;
             connection = connection ?? GetConnection(tableName);
-            DataColumn[] keys = GetKeyColumns(table, null);
             string fullTableName = GetFullyQualifiedTableName(tableName, connection);
-            var written = new List<bool[]>();
 
-            using (DbConn db = new DbConn(connection))
+            using (DataTableWriteSnapshot snapshot = DataTableWriteSnapshot.Create(table, changes, true))
             {
-                db.BeginTransaction();
-                foreach (DataRow row in table.Rows.Cast<DataRow>().ToList())
+                DataColumn[] keys = GetKeyColumns(snapshot.Table, null);
+                WriteTransaction(connection, db =>
                 {
-                    if (row.RowState == DataRowState.Detached)
-                        continue;
-
-                    if (row.RowState == DataRowState.Deleted || (forceRowState && rowStates == DataRowState.Deleted))
+                    foreach (DataRow row in snapshot.Table.Rows)
                     {
-                        if ((rowStates & DataRowState.Deleted) != 0)
-                            DeleteRow(db, fullTableName, row, keys);
-                        continue;
-                    }
-
-                    if (changes != null)
-                    {
-                        if (!changes.TryGetValue(string.Join("|", keys.Select(k => row[k].ToString())), out bool[] flags) || !flags.Any(f => f))
+                        if (row.RowState == DataRowState.Deleted || (forceRowState && rowStates == DataRowState.Deleted))
+                        {
+                            if ((rowStates & DataRowState.Deleted) != 0)
+                                DeleteRow(db, fullTableName, row, keys);
                             continue;
-                        var changedColumns = table.Columns.Cast<DataColumn>().Where(c => c.Ordinal < flags.Length && flags[c.Ordinal]).ToArray();
-                        UpsertRow(db, fullTableName, row, keys, changedColumns);
-                        written.Add(flags);
-                    }
-                    else if (forceRowState)
-                    {
-                        if (row.RowState == DataRowState.Added || row.RowState == DataRowState.Modified)
-                            UpsertRow(db, fullTableName, row, keys, null);
-                    }
-                    else if (row.RowState == DataRowState.Added && (rowStates & DataRowState.Added) != 0)
-                    {
-                        InsertRow(db, fullTableName, row);
-                    }
-                    else if (row.RowState == DataRowState.Modified && (rowStates & DataRowState.Modified) != 0)
-                    {
-                        UpdateRow(db, fullTableName, row, keys, null);
-                    }
-                }
-                db.Commit();
-            }
+                        }
 
-            foreach (bool[] flags in written)
-                Array.Clear(flags, 0, flags.Length);
-            table.AcceptChanges();
+                        if (snapshot.ChangeList != null)
+                        {
+                            if (!snapshot.ChangeList.TryGetValue(string.Join("|", keys.Select(k => row[k].ToString())), out bool[] flags) || !flags.Any(f => f))
+                                continue;
+                            var changedColumns = snapshot.Table.Columns.Cast<DataColumn>().Where(c => c.Ordinal < flags.Length && flags[c.Ordinal]).ToArray();
+                            UpsertRow(db, fullTableName, row, keys, changedColumns);
+                        }
+                        else if (forceRowState)
+                        {
+                            if (row.RowState == DataRowState.Added || row.RowState == DataRowState.Modified)
+                                UpsertRow(db, fullTableName, row, keys, null);
+                        }
+                        else if (row.RowState == DataRowState.Added && (rowStates & DataRowState.Added) != 0)
+                        {
+                            InsertRow(db, fullTableName, row);
+                        }
+                        else if (row.RowState == DataRowState.Modified && (rowStates & DataRowState.Modified) != 0)
+                        {
+                            UpdateRow(db, fullTableName, row, keys, null);
+                        }
+                    }
+                });
+                snapshot.AcceptPersistedRows(changes);
+            }
         }
 
         public static void UpdateData(string tableName, DataRow row, DataRowState rowState, Connection connection)
@@ -105,15 +99,13 @@ namespace Mivanix.EslControl
             connection = connection ?? GetConnection(tableName, settings);
             DataColumn[] keys = GetKeyColumns(row.Table, primaryKey);
             string fullTableName = GetFullyQualifiedTableName(tableName, connection);
-            using (DbConn db = new DbConn(connection))
+            WriteTransaction(connection, db =>
             {
-                db.BeginTransaction();
                 if (rowState == DataRowState.Deleted || row.RowState == DataRowState.Deleted)
                     DeleteRow(db, fullTableName, row, keys);
                 else
                     UpsertRow(db, fullTableName, row, keys, changedColumns);
-                db.Commit();
-            }
+            });
         }
 
         /// <summary>
@@ -127,9 +119,9 @@ namespace Mivanix.EslControl
             Connection connection = GetConnection(stagingTable);
             DataColumn[] keys = GetKeyColumns(changes, null);
             string fullTableName = GetFullyQualifiedTableName(stagingTable, connection);
-            using (DbConn db = new DbConn(connection))
+            var columns = changes.Columns.Cast<DataColumn>().Where(c => c.ColumnName != "DELETE").ToList();
+            WriteTransaction(connection, db =>
             {
-                db.BeginTransaction();
                 foreach (DataRow row in changes.Rows)
                 {
                     bool deleted = row.RowState == DataRowState.Deleted;
@@ -137,12 +129,35 @@ namespace Mivanix.EslControl
 
                     DataRowVersion version = deleted ? DataRowVersion.Original : DataRowVersion.Current;
                     var parameters = NewParameters(db.DbaseType);
-                    var columns = changes.Columns.Cast<DataColumn>().Where(c => c.ColumnName != "DELETE").ToList();
                     string values = string.Join(",", columns.Select(c => AddParameter(parameters, row[c, version], c.DataType)));
                     string deleteFlag = parameters.Add(deleted ? "1" : null, DbType.String);
                     Execute(db, $"INSERT INTO {fullTableName} ({string.Join(",", columns.Select(c => $"[{c.ColumnName}]"))},[DELETE]) VALUES ({values},{deleteFlag})", parameters);
                 }
-                db.Commit();
+            });
+        }
+
+        /// <summary>
+        /// Runs write in one transaction on a new DbConn. A failure that DbConn counts as
+        /// transient (PostgreSQL just after a restart) runs the whole transaction again, up to
+        /// DbConn.GetRetryableTransactionAttempts times.
+        /// </summary>
+        private static void WriteTransaction(Connection connection, Action<DbConn> write)
+        {
+            for (int attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    using (DbConn db = new DbConn(connection))
+                    {
+                        db.BeginTransaction();
+                        write(db);
+                        db.Commit();
+                    }
+                    return;
+                }
+                catch (Exception ex) when (attempt < DbConn.GetRetryableTransactionAttempts(connection) && DbConn.IsRetryableTransactionException(connection, ex))
+                {
+                }
             }
         }
 
@@ -213,7 +228,7 @@ namespace Mivanix.EslControl
         {
             if (value == null || value == DBNull.Value)
                 return parameters.Add(DBNull.Value, ToDbType(columnType));
-            // Unsigned values are sent as signed 64-bit numbers, which every provider accepts.
+            // Integers other than int and long are sent as 64-bit numbers, which every provider accepts.
             if (value is ushort || value is uint || value is ulong || value is byte || value is sbyte || value is short)
                 return parameters.Add(Convert.ToInt64(value, CultureInfo.InvariantCulture), DbType.Int64);
             return parameters.Add(value, ToDbType(value.GetType()));
@@ -320,7 +335,7 @@ namespace Mivanix.EslControl
                 case DateTime d:
                     return "'" + d.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "'";
                 case byte[] bytes:
-                    string hex = string.Concat(bytes.Select(x => x.ToString("X2")));
+                    string hex = TemplateHelper.ByteArrayToHexString(bytes);
                     if (type == DBaseType.PgSQL)
                         return $"'\\x{hex}'::bytea";
                     return type == DBaseType.MsSql ? "0x" + hex : $"X'{hex}'";

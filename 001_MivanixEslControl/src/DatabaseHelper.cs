@@ -316,6 +316,9 @@ namespace Mivanix.EslControl
                 ? "CREATE TABLE IF NOT EXISTS "
                 : "CREATE TABLE ";
             string definition = body.TrimStart().StartsWith("AS ", StringComparison.OrdinalIgnoreCase) ? " " + body.Trim() : " (" + body + ")";
+            // SQLite takes no parenthesised query after AS, so it selects from it
+            if (connection.Sql.SqlFormat == DBaseType.SQLite && definition.StartsWith(" AS (", StringComparison.OrdinalIgnoreCase))
+                definition = " AS SELECT * FROM " + definition.Substring(4);
             return new List<string> { create + GetFullyQualifiedTableName(tableName, connection) + definition };
         }
 
@@ -358,13 +361,11 @@ namespace Mivanix.EslControl
                     if (oldest.Rows.Count == 0)
                         return;
                     Connection connection = GetConnection(tableName);
-                    using (DbConn db = new DbConn(connection))
+                    WriteTransaction(connection, db =>
                     {
-                        db.BeginTransaction();
                         var parameters = NewParameters(db.DbaseType);
                         Execute(db, $"DELETE FROM {GetFullyQualifiedTableName(tableName, connection)} WHERE [ID] <= {parameters.Add(Convert.ToInt64(oldest.Rows[0][0]), DbType.Int64)}", parameters);
-                        db.Commit();
-                    }
+                    });
                 }
             }
             catch (Exception ex)

@@ -477,6 +477,7 @@ namespace Mivanix.EslControl
                 EslImageGenerator.ProductChangedEvent += OnProductChangedEvent;
 
                 ActionEventWatcher = new EslActionEventWatcher();
+                EslActionEventWatcher.DailyMidnightEvent += LinkTableHelper.DailyBackupOfLinksTable;
 
                 // The SFTP template and backup timers start only when they are enabled, their
                 // interval is positive and the unit text parses to an IntervalUnits value.

@@ -15,7 +15,6 @@ namespace Mivanix.EslControl
     {
         private static System.Threading.Timer RefreshTimer;
         private static readonly object RefreshLock = new object();
-        private static readonly object _pauseLock = new object();
         private static readonly object StagingLock = new object();
         private static volatile bool Paused = false;
         private static volatile bool running = false;
@@ -68,10 +67,7 @@ namespace Mivanix.EslControl
         /// </summary>
         public static void Pause()
         {
-            lock (_pauseLock)
-            {
-                Paused = true;
-            }
+            Paused = true;
             // a refresh in progress holds RefreshLock; wait for it, but not forever
             if (Monitor.TryEnter(RefreshLock, TimeSpan.FromSeconds(10)))
             {
@@ -85,10 +81,7 @@ namespace Mivanix.EslControl
         /// </summary>
         public static void Resume(bool refreshNow)
         {
-            lock (_pauseLock)
-            {
-                Paused = false;
-            }
+            Paused = false;
             if (refreshNow && running)
             {
                 Task.Run(() => Refresh());
@@ -195,6 +188,10 @@ namespace Mivanix.EslControl
                             OnDatabaseChangedEvent();
                         return;
                     }
+                    // Legacy: the rows SaveData staged reach the product table first, and the
+                    // reload below brings them in
+                    if (data.Option == DataOption.Legacy)
+                        ApplyLegacyStagingTable();
                     break;
                 case DataRefreshMethod.SFTP:
                 case DataRefreshMethod.ApiCsv:
@@ -219,7 +216,7 @@ namespace Mivanix.EslControl
                 if (staging == null || staging.Rows.Count == 0)
                     return false;
 
-                string deleteColumn = staging.Columns.Contains("DEL") ? "DEL" : staging.Columns.Contains("DELETE") ? "DELETE" : null;
+                string deleteColumn = DeleteColumn(staging);
                 List<bool> deleted = staging.Rows.Cast<DataRow>().Select(r => deleteColumn != null && IsSet(r[deleteColumn])).ToList();
                 if (deleteColumn != null)
                     staging.Columns.Remove(deleteColumn);
@@ -246,6 +243,34 @@ namespace Mivanix.EslControl
             }
         }
 
+        /// <summary>
+        /// Legacy: writes the staged rows to the product table (rows with the delete flag are
+        /// not written) and removes them from the staging table.
+        /// </summary>
+        private static void ApplyLegacyStagingTable()
+        {
+            using (DataTable staging = ProductTableHelper.ProductStagingTable)
+            {
+                if (staging == null || staging.Rows.Count == 0)
+                    return;
+
+                ProductTableHelper.UpdateProductTableFromStaging();
+                foreach (DataRow row in staging.Rows.Cast<DataRow>().ToList())
+                {
+                    row.Delete();
+                }
+                DatabaseHelper.UpdateData(DatabaseSettings.Default.Settings.Tables.DataStaging, staging);
+            }
+        }
+
+        /// <summary>
+        /// The delete flag column of a staging table: DEL (used on some engines) before DELETE.
+        /// </summary>
+        private static string DeleteColumn(DataTable staging)
+        {
+            return staging.Columns.Contains("DEL") ? "DEL" : staging.Columns.Contains("DELETE") ? "DELETE" : null;
+        }
+
         private static bool IsSet(object value)
         {
             return value != null && !Convert.IsDBNull(value) && !string.IsNullOrEmpty(value.ToString()) && value.ToString() != "0";
@@ -263,7 +288,7 @@ namespace Mivanix.EslControl
 
             lock (StagingLock)
             {
-                string deleteColumn = linkStagingTable.Columns.Contains("DEL") ? "DEL" : linkStagingTable.Columns.Contains("DELETE") ? "DELETE" : null;
+                string deleteColumn = DeleteColumn(linkStagingTable);
                 DataTable changes = linkStagingTable.Clone();
                 foreach (DataRow row in linkStagingTable.Rows)
                 {

@@ -2129,7 +2129,7 @@ namespace Mivanix.EslControl
                     // Some sources hand back the current ProductTable instance itself. Calling
                     // AcceptChanges on it would erase the pending row states that later steps use
                     // to detect edits, so only a different table is accepted. A reused table is
-                    // reported as NoChanges instead of Succeeded.
+                    // reported as Unchanged instead of Succeeded.
                     var leaveTableAcceptedAndNotProcessed = returnedData != null && ReferenceEquals(returnedData, ProductTable);
                     if (!ReferenceEquals(returnedData, ProductTable))
                     {

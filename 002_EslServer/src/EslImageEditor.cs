@@ -71,7 +71,6 @@ namespace EslServer
         private NumericUpDown numericWidth;
         private NumericUpDown numericHeight;
         private TextBox textBoxContent;
-        private Button buttonImageFile;
         private Label labelStatus;
 
         public EslImageEditor(string fileName)
@@ -153,7 +152,6 @@ namespace EslServer
                 numericWidth.Value = obj.Width;
                 numericHeight.Value = obj.Height;
                 textBoxContent.Text = obj.Content ?? "";
-                buttonImageFile.Enabled = obj.Image != null;
             }
             else
             {
@@ -348,11 +346,6 @@ namespace EslServer
                 UpdateSelectedObjectsEvent?.Invoke();
         }
 
-        private void buttonImageFile_Click(object sender, EventArgs e)
-        {
-            OpenImageFileBrowser(false);
-        }
-
         /// <summary>
         /// Delete and the arrow keys act on the selected object while the mouse is over the canvas
         /// and no text field has the focus.
@@ -418,7 +411,6 @@ namespace EslServer
             numericWidth = NewNumericField();
             numericHeight = NewNumericField();
             textBoxContent = new TextBox();
-            buttonImageFile = new Button();
             labelStatus = NewLabel("");
             SuspendLayout();
             //
@@ -450,11 +442,8 @@ namespace EslServer
             //
             textBoxContent.Size = new Size(200, 20);
             textBoxContent.TextChanged += objectField_Changed;
-            buttonImageFile.Text = "Image...";
-            buttonImageFile.AutoSize = true;
-            buttonImageFile.Click += buttonImageFile_Click;
             panelObject.Controls.AddRange(new Control[] { NewLabel("X:"), numericX, NewLabel("Y:"), numericY, NewLabel("Width:"), numericWidth,
-                                                          NewLabel("Height:"), numericHeight, NewLabel("Content:"), textBoxContent, buttonImageFile });
+                                                          NewLabel("Height:"), numericHeight, NewLabel("Content:"), textBoxContent });
             panelObject.Dock = DockStyle.Bottom;
             panelObject.Height = 58;
             //

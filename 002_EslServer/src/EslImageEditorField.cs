@@ -503,7 +503,6 @@ namespace EslServer
         {
             try
             {
-                EslImgLayout layout = new EslImgLayout();
                 EslLink link = new EslLink(Template.Variant) { UniqueId = TemplateEditor.SampleID };
 
                 List<EslTemplate> slides = TemplateEditor.CurrentTemplates;

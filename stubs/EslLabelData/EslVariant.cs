@@ -160,7 +160,7 @@ namespace EslNetworkController
         }
 
         /// <summary> By one-letter code; an unknown code gives UNKNOWN. </summary>
-        public EslVariant(char code) : this(Catalogue.FirstOrDefault(v => char.ToUpperInvariant(code) == v.Code) ?? UNKNOWN, 0)
+        public EslVariant(char code) : this(Find(code.ToString()), 0)
         {
         }
 

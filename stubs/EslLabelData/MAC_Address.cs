@@ -141,15 +141,5 @@ namespace EslNetworkController
         {
             return Int64.GetHashCode();
         }
-
-        public static bool operator ==(MAC_Address a, MAC_Address b)
-        {
-            return ReferenceEquals(a, null) ? ReferenceEquals(b, null) : a.Equals(b);
-        }
-
-        public static bool operator !=(MAC_Address a, MAC_Address b)
-        {
-            return !(a == b);
-        }
     }
 }

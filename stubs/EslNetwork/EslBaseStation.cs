@@ -178,18 +178,12 @@ namespace EslNetworkController
         {
             Hostname = hostname;
             Port = port;
-            Version = version;
             MAC = mac;
-            Variant = variant;
-            Fingerprint = fingerprint;
         }
 
         public string Hostname { get; }
         public int Port { get; }
-        public string Version { get; }
         public string MAC { get; }
-        public EslBaseStationVariant Variant { get; }
-        public string Fingerprint { get; }
     }
 
     /// <summary> Options of the network library. </summary>
@@ -228,8 +222,6 @@ namespace EslNetworkController
 
     public enum FirmwareUpdateState
     {
-        Loading,
-        Failed,
         Complete,
         FinishedSuccessfully = Complete,
     }

@@ -43,8 +43,6 @@ namespace MivanixSecurityControl
     /// <summary> Last response sent to a label input. </summary>
     public class EslInputResponse
     {
-        public byte EventCode { get; set; }
-        public byte Response { get; set; }
         public uint SeqNumber { get; set; }
     }
 
@@ -89,7 +87,6 @@ namespace MivanixSecurityControl
                 LastInfo = DateTime.UtcNow,
                 LastPoll = DateTime.UtcNow,
             };
-            LastPoll = DateTime.UtcNow;
             SettingsInfo = new EslSettings
             {
                 ActivePollInterval = 30,
@@ -114,7 +111,7 @@ namespace MivanixSecurityControl
         public int? ImageId => StatusInfo.ImageId;
         public bool HasDefaultImage => StatusInfo.ImageId == 0;
         public int lqi => StatusInfo.LQI ?? 0;
-        public DateTime LastPoll { get; private set; }
+        public DateTime LastPoll => StatusInfo.LastPoll;
         public EslInputResponse LastInputResponse { get; private set; }
 
         public int NrOfImages
@@ -247,7 +244,7 @@ namespace MivanixSecurityControl
 
         public void InputResponse(byte eventCode, byte response, uint seqNr)
         {
-            LastInputResponse = new EslInputResponse { EventCode = eventCode, Response = response, SeqNumber = seqNr };
+            LastInputResponse = new EslInputResponse { SeqNumber = seqNr };
             Command(null);
         }
 
@@ -400,8 +397,7 @@ namespace MivanixSecurityControl
             {
                 if (BaseStation?.Connected != true || StatusInfo.Status != Net.EslStatus.Associated)
                     return;
-                LastPoll = DateTime.UtcNow;
-                StatusInfo.LastPoll = LastPoll;
+                StatusInfo.LastPoll = DateTime.UtcNow;
                 Net.RaisePoll(BaseStation, new EslEventArgs { esl = this });
             }
         }

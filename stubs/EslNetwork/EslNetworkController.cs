@@ -123,15 +123,9 @@ namespace Mivanix.EslControl
         private static Timer PollTimer;
         private static int Polling;
 
-        private static bool AutoBalancing;
-        private static int AutoBalancingInterval;
-        private static DateTime AutoBalancingTime;
-
+        /// <summary> Every label joins the first connected station, so the stand-in has no load to balance. </summary>
         public static void EnabledAutoBalancing(bool autoBalancing, int autoBalancingInt, DateTime autoBalancingTime)
         {
-            AutoBalancing = autoBalancing;
-            AutoBalancingInterval = autoBalancingInt;
-            AutoBalancingTime = autoBalancingTime;
         }
 
         public static void Init(HostInfo hostInfo)
@@ -245,8 +239,7 @@ namespace Mivanix.EslControl
 
         public static bool EslVariantByAddress(MAC_Address mac, ref EslVariant variant)
         {
-            NoteLabel(mac);
-            EslVariant found = EslVariant.ByAddress(mac);
+            EslVariant found = EslVariantByAddress(mac);
             if (found == EslVariant.UNKNOWN)
                 return false;
             variant = found;

@@ -59,7 +59,7 @@ namespace Mivanix.EslControl.Properties
 
         /// <summary>
         /// Data folder of the program: the persistent data root, otherwise a folder under the local
-        /// application data. Relative Input/Output/Template/Image folders are taken from here.
+        /// application data. Relative Input/Output/Template folders are taken from here.
         /// </summary>
         private static string GetDataDir()
         {
@@ -88,8 +88,6 @@ namespace Mivanix.EslControl.Properties
         public string NormalizedOutputFolder => NormalizeFolder(OutputFolder);
 
         public string NormalizedTemplateFolder => NormalizeFolder(TemplateFolder);
-
-        public string NormalizedImageFolder => NormalizeFolder(ImageFolder);
 
         /// <summary>
         /// EslConnectApiKey is stored encrypted ("AES:" prefix); this is its plain text.
