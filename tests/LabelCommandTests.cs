@@ -28,6 +28,39 @@ namespace Mivanix.EslControl.Tests
         }
 
         [Fact]
+        public void Poll_and_scan_settings_reach_the_label_and_are_read_back()
+        {
+            using (var station = new Station(_service))
+            {
+                string mac = station.Link("B2000403");
+                foreach (var (property, value) in new[] { ("POLL_INTERVAL", "45"), ("POLL_TIMEOUT", "600"), ("SCAN_INTERVAL", "90") })
+                {
+                    Assert.Equal("OK", _service.SetEslProperty(mac, property, new[] { value }).Result);
+                    Assert.Equal(value, _service.GetEslProperty(mac, property).Param1);
+                }
+                Assert.Equal("ERROR: " + Strings.InvalidInput, _service.SetEslProperty(mac, "POLL_INTERVAL", new[] { "soon" }).Result);
+                Assert.Equal("45", _service.GetEslProperty(mac, "POLL_INTERVAL").Param1);
+            }
+        }
+
+        [Fact]
+        public void Led_sound_midi_and_nfc_commands_complete_and_the_led_keeps_its_mode_and_colour()
+        {
+            using (var station = new Station(_service))
+            {
+                string mac = station.Link("B2000404");
+                var commands = new[] { ("LED", new[] { "Red", "2", "1", "NLed1Flash" }), ("SOUND", new[] { "440", "100" }), ("MIDI", new[] { "TVRoZA==" }), ("NFC", new[] { "enable", "url", "https://example.com" }) };
+                foreach (var (property, args) in commands)
+                {
+                    Assert.Equal("OK", _service.SetEslProperty(mac, property, args).Result);
+                    Assert.True(Station.WaitFor(() => _service.GetEslProperty(mac, property).Result == "Completed"));
+                }
+                Assert.Equal("NLed1Flash|Red", _service.GetEslProperty(mac, "LED").Param1);
+                Assert.Equal("ERROR: " + Strings.InvalidInput, _service.SetEslProperty(mac, "LED", new[] { "Purple", "2" }).Result);
+            }
+        }
+
+        [Fact]
         public void Unknown_actions_offline_labels_and_links_without_a_product_are_errors()
         {
             Assert.StartsWith("ERROR: Unknown action", _service.ExecuteAction("NO_SUCH_ACTION").Result);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Net;
+using Mivanix.EslControl.Languages;
 
 namespace Mivanix.EslControl
 {
@@ -41,6 +42,8 @@ namespace Mivanix.EslControl
                 name = name.Substring(4);
             }
             name = name.ToUpperInvariant();
+            // SetEslProperty's names for two label commands
+            name = name == "MIDI" ? ESL_ACTION.MIDI_SOUND.ToString() : name == "NFC" ? ESL_ACTION.NFC_WRITE.ToString() : name;
 
             if (!Enum.IsDefined(typeof(ESL_ACTION), name) || name == ESL_ACTION.NONE.ToString() || name == ESL_ACTION.ERROR.ToString())
             {
@@ -145,6 +148,39 @@ namespace Mivanix.EslControl
                 case ESL_ACTION.LINK:
                     return Link(address, args);
 
+                case ESL_ACTION.POLL_INTERVAL:
+                case ESL_ACTION.POLL_TIMEOUT:
+                case ESL_ACTION.SCAN_INTERVAL:
+                case ESL_ACTION.INPUT_RESPONSE:
+                case ESL_ACTION.LED:
+                case ESL_ACTION.SOUND:
+                case ESL_ACTION.MIDI_SOUND:
+                case ESL_ACTION.NFC_WRITE:
+                    return LabelCommand(action, address, args);
+
+                case ESL_ACTION.REACTIVATE:
+                    {
+                        // variant, first and last MAC of the range
+                        bool started = EbsController.TryStartReactivation(address, Arg(args, 0), Arg(args, 1), Arg(args, 2), user, out _, out string message);
+                        return started ? "OK, " + message : "ERROR: " + message;
+                    }
+
+                case ESL_ACTION.DEACTIVATE_RANGE:
+                    {
+                        // variant, first and last MAC, as for REACTIVATE: DEACTIVATE on the station's labels in that range
+                        if (ebs == null)
+                            return "ERROR: Base station not found: " + mac;
+                        EslVariant variant = new EslVariant(Arg(args, 0));
+                        MAC_Address from = new MAC_Address(Arg(args, 1)), to = new MAC_Address(Arg(args, 2));
+                        if (variant == EslVariant.UNKNOWN || !from.IsValid || !to.IsValid)
+                            return "ERROR: " + Strings.InvalidRange;
+                        string[] macs = EslImageUpdater.EslList.List.Values
+                            .Where(i => i?.Esl?.BaseStation == ebs && i.Variant == variant && i.MAC.Int64 >= from.Int64 && i.MAC.Int64 <= to.Int64)
+                            .Select(i => i.MAC.ToString())
+                            .ToArray();
+                        return macs.Length > 0 ? RunEslAction(ESL_ACTION.DEACTIVATE, macs, args) : "ERROR: No labels in range";
+                    }
+
                 default:
                     return RunEslAction(action, new[] { mac }, args);
             }
@@ -178,6 +214,86 @@ namespace Mivanix.EslControl
 
             EslLink.LinkEsls(new List<EslLink> { link }, false);
             return "OK";
+        }
+
+        /// <summary>
+        /// Settings and commands of one live label. POLL_INTERVAL, POLL_TIMEOUT, SCAN_INTERVAL:
+        /// seconds, applied as EslAction applies SCAN_CHANNELS. INPUT_RESPONSE: event, response and
+        /// sequence number (hex), as %EVENT% and %SEQNR% give them to a BUTTON rule. LED, SOUND, MIDI,
+        /// NFC: the arguments of EslService.SetEslProperty, MIDI frames in base64; the label reports
+        /// their status (EslImageInfo.CommandStatus).
+        /// </summary>
+        private static string LabelCommand(ESL_ACTION action, MAC_Address address, string[] args)
+        {
+            EslLabel esl = EslImageUpdater.EslList.GetItem(address)?.Esl;
+            if (esl == null)
+                return "ERROR: " + Strings.InvalidActionForOfflineESL;
+            try
+            {
+                switch (action)
+                {
+                    case ESL_ACTION.POLL_INTERVAL:
+                        esl.PollInterval = Number(args, 0);
+                        esl.ApplySettings();
+                        break;
+
+                    case ESL_ACTION.POLL_TIMEOUT:
+                        esl.PollTimeout = Number(args, 0);
+                        esl.ApplySettings();
+                        break;
+
+                    case ESL_ACTION.SCAN_INTERVAL:
+                        esl.AssociateInterval = Number(args, 0);
+                        esl.ApplySettings();
+                        break;
+
+                    case ESL_ACTION.INPUT_RESPONSE:
+                        esl.InputResponse((byte)(ActionEvent)Enum.Parse(typeof(ActionEvent), Arg(args, 0), true),
+                            (byte)(InputResponses)Enum.Parse(typeof(InputResponses), Arg(args, 1), true),
+                            uint.Parse(Arg(args, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture));
+                        break;
+
+                    case ESL_ACTION.LED:
+                        // color, frequency, on_time, pattern (the LED mode), repeats
+                        esl.LedFlash((EslLedColor)Enum.Parse(typeof(EslLedColor), Arg(args, 0), true), Number(args, 1), Number(args, 2, true),
+                            Arg(args, 3) == null ? null : (EslLedMode)Enum.Parse(typeof(EslLedMode), Arg(args, 3), true), Number(args, 4, true));
+                        break;
+
+                    case ESL_ACTION.SOUND:
+                        // pitch, length, nr_of_notes, interval
+                        esl.Sound(Number(args, 0), Number(args, 1), Number(args, 2, true), Number(args, 3, true));
+                        break;
+
+                    case ESL_ACTION.MIDI_SOUND:
+                        if (args.Length == 0)
+                            return "ERROR: " + Strings.InvalidInput;
+                        esl.Midi(args.Select(Convert.FromBase64String).ToArray());
+                        break;
+
+                    case ESL_ACTION.NFC_WRITE:
+                        // "enable" with the message type and content, or "disable"
+                        string type = Arg(args, 1)?.ToLowerInvariant();
+                        if (string.Equals(Arg(args, 0), "disable", StringComparison.OrdinalIgnoreCase))
+                            esl.Nfc(false, null, null);
+                        else if (string.Equals(Arg(args, 0), "enable", StringComparison.OrdinalIgnoreCase) && new[] { "text", "url", "email", "wifi" }.Contains(type) && Arg(args, 2) != null)
+                            esl.Nfc(true, type, Arg(args, 2));
+                        else
+                            return "ERROR: " + Strings.InvalidInput;
+                        break;
+                }
+            }
+            catch (Exception ex) when (ex is FormatException || ex is ArgumentException || ex is OverflowException)
+            {
+                return "ERROR: " + Strings.InvalidInput;
+            }
+            return "OK";
+        }
+
+        /// <summary> A number argument; a missing optional one is 0. </summary>
+        private static ushort Number(string[] args, int index, bool optional = false)
+        {
+            string arg = Arg(args, index);
+            return arg == null && optional ? (ushort)0 : ushort.Parse(arg ?? "", CultureInfo.InvariantCulture);
         }
 
         private static string RunEslAction(ESL_ACTION action, string[] macs, string[] args)

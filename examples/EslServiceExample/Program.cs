@@ -18,7 +18,8 @@ namespace EslServiceExample
             "  GetProduct article\n" +
             "  GetBaseStations | AddEbs mac ip port variant | GetEbsInfo mac\n" +
             "  FileUpload path | FileRemove filename\n" +
-            "  ExecuteAction action [param]";
+            "  ExecuteAction action [param] | SetEslProperty mac property [args] | GetEslProperty mac property\n" +
+            "Calls separated by + run one after the other in the same engine; Wait ms pauses between them.";
 
         static int Main(string[] args)
         {
@@ -38,8 +39,15 @@ namespace EslServiceExample
             int exitCode = 0;
             try
             {
-                object result = Call(new EslService(), args);
-                Console.WriteLine(result == null ? "(no result)" : JsonConvert.SerializeObject(result, Formatting.Indented));
+                var service = new EslService();
+                for (int start = 0, end; start < args.Length; start = end + 1)
+                {
+                    end = Array.IndexOf(args, "+", start);
+                    if (end < 0)
+                        end = args.Length;
+                    object result = Call(service, args.Skip(start).Take(end - start).ToArray());
+                    Console.WriteLine(result == null ? "(no result)" : JsonConvert.SerializeObject(result, Formatting.Indented));
+                }
             }
             catch (Exception ex)
             {
@@ -73,6 +81,9 @@ namespace EslServiceExample
                         return service.FileUpload(Path.GetFileName(Arg(1)), stream);
                 case "fileremove": return service.FileRemove(Arg(1));
                 case "executeaction": return service.ExecuteAction(Arg(1), args.Length > 2 ? args[2] : "");
+                case "seteslproperty": return service.SetEslProperty(Arg(1), Arg(2), args.Skip(3).ToArray());
+                case "geteslproperty": return service.GetEslProperty(Arg(1), Arg(2));
+                case "wait": Thread.Sleep(int.Parse(Arg(1))); return null;
                 default: throw new ArgumentException(Usage);
             }
         }

@@ -91,8 +91,11 @@ namespace EslNetworkController
             {
                 foreach (EslLabel esl in Net.LabelsOn(this))
                 {
-                    if (rangeStart != null && rangeEnd != null && (esl.MAC.Int64 < rangeStart.Int64 || esl.MAC.Int64 > rangeEnd.Int64))
+                    if (rangeStart != null && rangeEnd != null && (esl.MAC.Int64 < rangeStart.Int64 || esl.MAC.Int64 > rangeEnd.Int64 || esl.Variant != variant))
                         continue;
+                    // a deactivated label wakes and joins again
+                    if (esl.Status != Net.EslStatus.Associated)
+                        esl.ReportAssociation();
                     var args = new EslEventArgs { esl = esl };
                     EslReactivateEvent?.Invoke(this, args);
                     Net.RaiseReactivate(this, args);

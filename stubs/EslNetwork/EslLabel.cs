@@ -135,9 +135,25 @@ namespace MivanixSecurityControl
             set { SettingsInfo.ScanChannels = value; }
         }
 
-        public ushort? PollInterval => SettingsInfo.PollInterval;
-        public ushort? PollTimeout => SettingsInfo.PollTimeout;
-        public ushort? AssociateInterval => SettingsInfo.AssociateInterval;
+        /// <summary> The label polls at the interval it is given. </summary>
+        public ushort? PollInterval
+        {
+            get { return SettingsInfo.PollInterval; }
+            set { SettingsInfo.PollInterval = SettingsInfo.ActivePollInterval = value; }
+        }
+
+        public ushort? PollTimeout
+        {
+            get { return SettingsInfo.PollTimeout; }
+            set { SettingsInfo.PollTimeout = value; }
+        }
+
+        public ushort? AssociateInterval
+        {
+            get { return SettingsInfo.AssociateInterval; }
+            set { SettingsInfo.AssociateInterval = value; }
+        }
+
         public EslLedOptionType? LedOptions { get; set; }
         public EslNfcOptionType? NfcOptions { get; set; }
 
@@ -251,6 +267,31 @@ namespace MivanixSecurityControl
         public void InputResponse(EslInputResponse response)
         {
             Command(null);
+        }
+
+        /// <summary> Flashes the LED; the label keeps the colour and the pattern as its LED mode (without one, its own mode). </summary>
+        public void LedFlash(EslLedColor color, ushort frequency, ushort onTime, EslLedMode? pattern, ushort repeats)
+        {
+            Command(EslCmdType.LedFlash, () =>
+            {
+                SettingsInfo.LedColor = color;
+                SettingsInfo.LedMode = pattern ?? SettingsInfo.LedMode ?? 0;
+            });
+        }
+
+        public void Sound(ushort pitch, ushort length, ushort nrOfNotes, ushort interval)
+        {
+            Command(EslCmdType.Sound, null);
+        }
+
+        public void Midi(byte[][] frames)
+        {
+            Command(EslCmdType.Midi, null);
+        }
+
+        public void Nfc(bool enable, string type, string content)
+        {
+            Command(EslCmdType.NFC, null);
         }
 
         #endregion
@@ -415,6 +456,19 @@ namespace MivanixSecurityControl
                     apply?.Invoke();
                     Net.RaiseCommand(ebs, new EslEventArgs { esl = this });
                 }
+            });
+        }
+
+        /// <summary> A command whose status the label reports: Queued when sent, Completed once applied. </summary>
+        private void Command(EslCmdType type, Action apply)
+        {
+            if (BaseStation?.Connected != true)
+                return;
+            StatusInfo.CommandStatus[type] = Net.EslStatus.Queued;
+            Command(() =>
+            {
+                apply?.Invoke();
+                StatusInfo.CommandStatus[type] = Net.EslStatus.Completed;
             });
         }
 

@@ -34,6 +34,9 @@ namespace Mivanix.EslControl
             Bound,
             Deleted,
             TrashBin,
+            /// <summary> Status of a label command (EslStatusses.CommandStatus). </summary>
+            Queued,
+            Completed,
         }
 
         /// <summary> Error codes a label returns; carried as a byte in EslEventArgs.data[0]. </summary>
