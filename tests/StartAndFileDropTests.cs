@@ -10,7 +10,8 @@ namespace Mivanix.EslControl.Tests
     /// <summary>
     /// The program's run (issue 10): the engine is started as EslServer starts it, a product CSV
     /// and a link CSV are dropped into Input, and each linked label gets a rendered image that
-    /// the base-station stand-in reports delivered.
+    /// the base-station stand-in reports delivered; a link removed by file or API takes the
+    /// product and image off its label (issue 13).
     /// </summary>
     [Collection("Engine")]
     public class StartAndFileDropTests
@@ -20,6 +21,9 @@ namespace Mivanix.EslControl.Tests
         public StartAndFileDropTests(EngineFixture engine)
         {
             _engine = engine;
+            // the shipped default template
+            foreach (string template in Directory.GetFiles(ShippedTemplates(), "*.xml"))
+                File.Copy(template, Path.Combine(Settings.Default.NormalizedTemplateFolder, Path.GetFileName(template)), true);
         }
 
         [Fact]
@@ -38,10 +42,8 @@ namespace Mivanix.EslControl.Tests
             EslNetworkController.EslImageUpdateEvent += onImageUpdate;
             try
             {
-                // A base station on loopback for the labels to join, and the shipped default template.
+                // A base station on loopback for the labels to join.
                 Assert.Equal("OK", _engine.Service.AddEbs(ebsMac, "127.0.0.1", 7353, "EBS30").Result);
-                foreach (string template in Directory.GetFiles(ShippedTemplates(), "*.xml"))
-                    File.Copy(template, Path.Combine(Settings.Default.NormalizedTemplateFolder, Path.GetFileName(template)), true);
 
                 Drop("dbase.csv", "ID;DESCRIPTION;GROUP;FROMPRICE;PRICE", "9101;Apples;Fruit;2.49;1.99", "9102;Pears;Fruit;2.99;2.49");
                 Drop("shelf-links.csv", "9101;ESL29_BWR;" + macs[0], "9102;ESL29_BWR;" + macs[1]);
@@ -74,6 +76,33 @@ namespace Mivanix.EslControl.Tests
                 EslNetworkController.EslImageUpdateEvent -= onImageUpdate;
                 EslLink.UnlinkEsls(macs.Select(mac => new EslLink(new object[] { "", "", mac })).ToList());
                 _engine.Service.RemoveEbs(ebsMac);
+            }
+        }
+
+        [Fact]
+        public void A_removal_row_dropped_into_Input_takes_the_product_and_image_off_the_label()
+        {
+            AssertUnlinkedAfter("B2000A03", mac => Drop("remove-link.csv", "D;9103;ESL29_BWR;" + mac));
+        }
+
+        [Fact]
+        public void UnlinkEsl_takes_the_product_and_image_off_the_label()
+        {
+            AssertUnlinkedAfter("B2000A04", mac => Assert.Equal("Unlinked successfully", _engine.Service.UnlinkEsl(mac).Result));
+        }
+
+        // Links the label to a product, waits for its image, unlinks it and checks what is left.
+        private void AssertUnlinkedAfter(string mac, Action<string> unlink)
+        {
+            using (new ProductFile("ID;DESCRIPTION;PRICE", "9103;Plums;2.99"))
+            using (var station = new Station(_engine.Service))
+            {
+                station.Link(mac, "9103");
+                Assert.True(Station.WaitFor(() => ImageTableHelper.HasImageInDatabase(new MAC_Address(mac)), 20000));
+                unlink(mac);
+                Assert.True(Station.WaitFor(() => !ImageTableHelper.HasImageInDatabase(new MAC_Address(mac))));
+                Assert.Null(_engine.Service.GetLink(mac));
+                Assert.True(Station.WaitFor(() => _engine.Service.GetEsls().Any(e => e.MAC == mac && e.ID == "" && e.DESCRIPTION == "")));
             }
         }
 

@@ -318,8 +318,9 @@ namespace Mivanix.EslControl
 
         /// <summary>
         /// Applies link changes to the link table and the database: added rows link (or relink)
-        /// a label, deleted rows unlink it. Changed labels get new images; for unlinked labels
-        /// in defaultImageOnUnlink the default image is requested.
+        /// a label, deleted rows and rows without an ID unlink it. Changed labels get new images,
+        /// unlinked ones lose theirs; for unlinked labels in defaultImageOnUnlink the default
+        /// image is requested.
         /// </summary>
         public static void ProcessLinkTable(DataTable changes, bool fromEslControl, HashSet<ulong> defaultImageOnUnlink)
         {
@@ -353,6 +354,7 @@ namespace Mivanix.EslControl
                     object[] items = unlink
                         ? changes.Columns.Cast<DataColumn>().Select(c => row[c, DataRowVersion.Original]).ToArray()
                         : row.ItemArray;
+                    unlink |= Convert.IsDBNull(items[0]);
                     EslLink link = new EslLink(items, 0);
                     if (!link.MAC.IsValid)
                         continue;
@@ -420,7 +422,7 @@ namespace Mivanix.EslControl
                 }
             }
 
-            if (updated.Count > 0)
+            if (updated.Count > 0 || removed.Count > 0)
             {
                 LinkTableHelper.UpdateLinks(updated);
             }
