@@ -14,7 +14,7 @@ namespace EslServiceExample
         const string Usage =
             "Usage: EslServiceExample.exe <command> [arguments]\n" +
             "  GetEsls | GetEslInfo mac_or_id\n" +
-            "  GetLink mac_or_id | AddLink mac product_id [layer] | DeleteLink mac_or_id\n" +
+            "  GetLink mac_or_id | AddLink mac product_id [layer] | DeleteLink mac_or_id | UnlinkEsl mac\n" +
             "  GetProduct article\n" +
             "  GetBaseStations | AddEbs mac ip port variant | GetEbsInfo mac\n" +
             "  FileUpload path | FileRemove filename\n" +
@@ -64,6 +64,7 @@ namespace EslServiceExample
                 case "getlink": return service.GetLink(Arg(1));
                 case "addlink": return service.AddLink(Arg(1), Arg(2), args.Length > 3 ? args[3] : "");
                 case "deletelink": return service.DeleteLink(Arg(1));
+                case "unlinkesl": return service.UnlinkEsl(Arg(1));
                 case "getproduct": return service.GetProduct(Arg(1));
                 case "getbasestations": return service.GetBaseStations();
                 case "addebs": return service.AddEbs(Arg(1), Arg(2), Arg(3), Arg(4));
