@@ -32,8 +32,10 @@ namespace Mivanix.EslControl.Tests
             File.WriteAllText(Path.Combine(folder, mac + ".xml"), $"<EslImageInfo><ImageFile>{mac}.png</ImageFile><Label>{mac}</Label><ID>P{mac}</ID></EslImageInfo>");
         }
 
-        [Fact]
-        public void A_package_dropped_into_Input_is_stored_and_delivered_to_its_label()
+        [Theory]
+        [InlineData(0)]
+        [InlineData(1000)] // the image arrives a second after its XML
+        public void A_package_dropped_into_Input_is_stored_and_delivered_to_its_label(int imageDelay)
         {
             // Packages come from an outside content system: the data source is ManualCMS.
             Data data = DatabaseSettings.Default.Settings.Data;
@@ -46,8 +48,9 @@ namespace Mivanix.EslControl.Tests
             {
                 string staging = Directory.CreateDirectory(Path.Combine(DataFolder.Root, "package")).FullName;
                 WritePackage(staging, "B2000C01", 296, 128);
-                File.Move(Path.Combine(staging, "B2000C01.png"), Path.Combine(Settings.Default.NormalizedInputFolder, "B2000C01.png"));
                 File.Move(Path.Combine(staging, "B2000C01.xml"), Path.Combine(Settings.Default.NormalizedInputFolder, "B2000C01.xml"));
+                Thread.Sleep(imageDelay);
+                File.Move(Path.Combine(staging, "B2000C01.png"), Path.Combine(Settings.Default.NormalizedInputFolder, "B2000C01.png"));
 
                 DataRow row = null;
                 bool Delivered() => ImageTableHelper.GetImageFromDatabase(mac, out row)

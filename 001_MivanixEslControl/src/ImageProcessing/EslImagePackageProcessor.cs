@@ -41,28 +41,31 @@ namespace Mivanix.EslControl.ImageProcessing
             // processedFiles on either result.
             processedFiles.Add(xmlPath);
 
-            EslImageInfo? parsedInfo;
-            using (var xmlStream = File.OpenRead(xmlPath)) {
-                if (!TryParseXmlStream(xmlStream, out parsedInfo, out error))
-                    return false;
-            }
-
-            EslImageInfo targetInfo;
-            // For a known label, the shared list entry is updated through Merge. Staging and
-            // events then work on that entry, not on the freshly parsed object.
-            if (EslImageUpdater.EslList.ContainsKey(parsedInfo.MAC)) {
-                targetInfo = EslImageUpdater.EslList.GetItem(parsedInfo.MAC);
-                targetInfo.Merge(parsedInfo);
-            }
-            else targetInfo = parsedInfo;
-
-            List<StagedRow> stg = new List<StagedRow>();
             var src = new FolderImageSource(folderPath);
 
             const int maxAttempts = 3;
 
             for (int attempt = 1; attempt <= maxAttempts; attempt++)
             {
+                // Each attempt starts from the XML as read, since a failed attempt clears the
+                // entry's images and Id.
+                EslImageInfo? parsedInfo;
+                using (var xmlStream = File.OpenRead(xmlPath)) {
+                    if (!TryParseXmlStream(xmlStream, out parsedInfo, out error))
+                        return false;
+                }
+
+                EslImageInfo targetInfo;
+                // For a known label, the shared list entry is updated through Merge. Staging and
+                // events then work on that entry, not on the freshly parsed object.
+                if (EslImageUpdater.EslList.ContainsKey(parsedInfo.MAC)) {
+                    targetInfo = EslImageUpdater.EslList.GetItem(parsedInfo.MAC);
+                    targetInfo.Merge(parsedInfo);
+                }
+                else targetInfo = parsedInfo;
+
+                List<StagedRow> stg = new List<StagedRow>();
+
                 // Both steps must succeed in the same attempt, so nothing is committed unless
                 // every image loaded and passed the size check.
                 if (FetchStagedImageRowsForImageInfo(targetInfo, src, stg, out error, xmlFilename) &&
