@@ -48,6 +48,10 @@ namespace Mivanix.EslControl.Tests
                 rows[1].Controls.Find("comboBoxField2", true)[0].Text = "7";
                 ((RadioButton)box.Controls.Find("radioButtonOR", true)[0]).Checked = true;
                 Assert.Equal("%2%>7 OR %3% OR %4%<9", box.Condition);
+
+                // a row added and left blank adds nothing
+                add.PerformClick();
+                Assert.Equal("%2%>7 OR %3% OR %4%<9", box.Condition);
                 box.Close();
             }
         }

@@ -231,9 +231,10 @@ public class Condition
         System.Text.StringBuilder sb = new();
         foreach (var c in conditions)
         {
-            if (sb.Length > 0)
+            var term = ReadCondition(c.Item1, c.Item2, c.Item3, c.Item4, c.Item5);
+            if (sb.Length > 0 && term.Length > 0)
                 sb.Append(or ? " OR " : " AND ");
-            sb.Append(ReadCondition(c.Item1, c.Item2, c.Item3, c.Item4, c.Item5));
+            sb.Append(term);
         }
         return sb.ToString();
     }
