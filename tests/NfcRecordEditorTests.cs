@@ -56,6 +56,9 @@ namespace Mivanix.EslControl.Tests
             Find("textBoxURL").Text = "https://example.org/{mac}";
             Assert.Equal("A1B2C3D4E5F6", nfc.eslNfcRecord.Key);
             Assert.Null(nfc.eslNfcRecord.ToNfcSettings().Salt);
+            // a hex key typed in is the key at once
+            Find("textBoxHexKey").Text = "0A1B2C3D4E5F";
+            Assert.Equal("0A1B2C3D4E5F", nfc.eslNfcRecord.Key);
 
             // dynamic keys always come from a salted passphrase
             ((RadioButton)Find("radioButtonDynamicPassword")).Checked = true;

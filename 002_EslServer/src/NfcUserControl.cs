@@ -58,6 +58,7 @@ namespace EslServer
             this.checkBoxSalt.CheckedChanged -= new System.EventHandler(this.CheckBoxSalt_CheckedChanged);
             this.textBoxSalt.TextChanged -= new System.EventHandler(this.TextBoxSalt_TextChanged);
             this.textBoxURL.TextChanged -= new System.EventHandler(this.TextBoxURL_TextChanged);
+            this.textBoxHexKey.TextChanged -= new System.EventHandler(this.TextBoxHexKey_TextChanged);
 
             // ProtectionMode 0 means none. When it is above 0, PasswordType 0 means static and 1
             // means dynamic.
@@ -110,6 +111,7 @@ namespace EslServer
             this.checkBoxSalt.CheckedChanged += new System.EventHandler(this.CheckBoxSalt_CheckedChanged);
             this.textBoxSalt.TextChanged += new System.EventHandler(this.TextBoxSalt_TextChanged);
             this.textBoxURL.TextChanged += new System.EventHandler(this.TextBoxURL_TextChanged);
+            this.textBoxHexKey.TextChanged += new System.EventHandler(this.TextBoxHexKey_TextChanged);
             // Loading is not an edit, so the flag is cleared after the handlers are back.
             Unsaved_changes = false;
         }
@@ -374,6 +376,11 @@ namespace EslServer
             UpdateSelectedObject();
         }
 
+        private void TextBoxHexKey_TextChanged(object sender, EventArgs e)
+        {
+            UpdateSelectedObject();
+        }
+
         private void ButtonGenerateHexKey_Click(object sender, EventArgs e)
         {
             // 16 GUID bytes make 32 hex characters. The first 12 give a 48-bit key.
@@ -502,6 +509,7 @@ namespace EslServer
             this.textBoxHexKey.Size = new System.Drawing.Size(94, 20);
             this.textBoxHexKey.TabIndex = 78;
             this.textBoxHexKey.Text = "1234567890AB";
+            this.textBoxHexKey.TextChanged += new System.EventHandler(this.TextBoxHexKey_TextChanged);
             // 
             // textBoxPassphrase
             // 
