@@ -1,4 +1,6 @@
 using System.Collections.Specialized;
+using System.Net;
+using EslNetworkController;
 using Mivanix.EslControl.Properties;
 using Xunit;
 
@@ -67,6 +69,61 @@ namespace Mivanix.EslControl.Tests
                 Settings.Default.BaseStations.AddRange(saved);
                 SettingsManager.Save();
             }
+        }
+
+        [Fact]
+        public void Settings_go_to_the_station_and_its_row_and_bad_or_deprecated_ones_are_refused()
+        {
+            using (new Station(_service))
+            {
+                foreach (var (property, value) in new[] { ("LOCAL_NAME", "Aisle 4"), ("CHANNEL", "15"), ("PANID", "1a2b"), ("LANID", "00C3"), ("API_ENDPOINT", "http://10.0.0.9/api") })
+                    Assert.Equal("OK", _service.SetEbsProperty(Station.Mac, property, value).Result);
+                string Get(string property) => _service.GetEbsProperty(Station.Mac, property);
+                Assert.Equal(("Aisle 4", "15", "1A2B", "00C3"), (Get("LOCAL_NAME"), Get("CHANNEL"), Get("PANID"), Get("LANID")));
+                Assert.Equal("Aisle 4", Assert.Single(_service.GetBaseStations()).LOCAL_NAME);
+
+                Assert.StartsWith("ERROR", _service.SetEbsProperty(Station.Mac, "CHANNEL", "x").Result);
+                Assert.StartsWith("ERROR", _service.SetEbsProperty(Station.Mac, "PANID", "FFFF").Result);
+                Assert.StartsWith("ERROR", _service.SetEbsProperty(Station.Mac, "API_ENDPOINT", "api").Result);
+                Assert.StartsWith("ERROR", _service.SetEbsProperty(Station.Mac, "NAME", "Aisle 5").Result);
+                Assert.Equal(("Aisle 4", "15", "1A2B"), (Get("LOCAL_NAME"), Get("CHANNEL"), Get("PANID")));
+            }
+        }
+
+        [Fact]
+        public void Discover_finds_the_connected_stations_and_balance_spreads_the_labels_over_them()
+        {
+            using (var station = new Station(_service))
+            {
+                // a second station as the start adds a saved one (AddEbs keeps to the demo licence)
+                EbsController.AddBaseStation(IPAddress.Loopback, 7354, EslBaseStationVariant.EBS40, new MAC_Address("AABBCCDDEE53"));
+                try
+                {
+                    Assert.Equal(new[] { "AA.BB.CC.DD.EE.50", "AA.BB.CC.DD.EE.53" }, _service.DiscoverEbs().Select(e => e.MAC).OrderBy(m => m));
+                    station.Link("B2000001");
+                    station.Link("B2000002");
+                    int[] Loads() => new[] { "AA.BB.CC.DD.EE.50", "AA.BB.CC.DD.EE.53" }.Select(m => _service.GetEsls().Count(e => e.BASE_STATION == m)).ToArray();
+                    Assert.Equal(0, Loads()[1]);
+
+                    Assert.StartsWith("OK", _service.BalanceEsls().Result);
+                    Assert.InRange(Loads()[0] - Loads()[1], -1, 1);
+                }
+                finally
+                {
+                    _service.RemoveEbs("AABBCCDDEE53");
+                }
+            }
+        }
+
+        [Fact]
+        public void A_station_added_without_MAC_reports_it_when_it_connects_and_can_be_removed()
+        {
+            Assert.Equal("OK", _service.AddEbs("", "127.0.0.1", 7353, "EBS40").Result);
+            EbsInfo ebs = null;
+            Assert.True(Station.WaitFor(() => (ebs = _service.GetBaseStations().SingleOrDefault()) != null));
+            Assert.Equal("Connected", ebs.STATUS);
+            Assert.Equal("OK", _service.RemoveEbs(ebs.MAC).Result);
+            Assert.Empty(_service.GetBaseStations());
         }
     }
 }

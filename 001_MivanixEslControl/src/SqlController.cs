@@ -53,9 +53,10 @@ namespace Mivanix.EslControl
                 + (arguments.Length > 0 ? " (" + string.Join(", ", arguments) + ")" : ""));
 
             string result;
+            List<EBSfinder.EBSboardInfo> found = new List<EBSfinder.EBSboardInfo>();
             try
             {
-                result = Execute(user, eslAction, mac ?? "", arguments);
+                result = Execute(user, eslAction, mac ?? "", arguments, found);
             }
             catch (Exception ex)
             {
@@ -66,7 +67,7 @@ namespace Mivanix.EslControl
             {
                 EslController.LogException("Action " + eslAction + (string.IsNullOrEmpty(mac) ? "" : " on " + mac) + ": " + result);
             }
-            return new EslServerApiObject(eslAction, mac, result, args);
+            return new EslServerApiObject(eslAction, mac, result, args) { BaseStations = found };
         }
 
         private static string Arg(string[] args, int index)
@@ -74,7 +75,7 @@ namespace Mivanix.EslControl
             return args.Length > index ? args[index] : null;
         }
 
-        private static string Execute(string user, ESL_ACTION action, string mac, string[] args)
+        private static string Execute(string user, ESL_ACTION action, string mac, string[] args, List<EBSfinder.EBSboardInfo> found)
         {
             MAC_Address address = new MAC_Address(mac);
             EslBaseStation ebs = address.IsValid ? EslNetworkController.FindBaseStation(address) : null;
@@ -119,8 +120,20 @@ namespace Mivanix.EslControl
                     return "OK, " + EslImageUpdater.RefreshLabels() + " labels refreshed";
 
                 case ESL_ACTION.BALANCE_ESLS:
+                    return "OK, " + EslNetworkController.BalanceEsls() + " labels moved";
+
                 case ESL_ACTION.DISCOVER:
-                    return "ERROR: " + action + " is not supported by the network controller";
+                    found.AddRange(EBSfinder.EBSfinder.Discover());
+                    return "OK, " + found.Count + " base stations found";
+
+                case ESL_ACTION.LOCAL_NAME:
+                case ESL_ACTION.CHANNEL:
+                case ESL_ACTION.PANID:
+                case ESL_ACTION.LANID:
+                case ESL_ACTION.API_ENDPOINT:
+                    if (ebs != null)
+                        return SetBaseStation(ebs, action, Arg(args, 0));
+                    return RunEslAction(action, new[] { mac }, args);
 
                 case ESL_ACTION.RESET:
                     if (ebs != null)
@@ -148,6 +161,37 @@ namespace Mivanix.EslControl
                 default:
                     return RunEslAction(action, new[] { mac }, args);
             }
+        }
+
+        /// <summary>
+        /// Sets a setting on the station and in its row: CHANNEL in decimal, PANID and LANID as
+        /// hex (FFFF is reserved), API_ENDPOINT as an absolute URI.
+        /// </summary>
+        private static string SetBaseStation(EslBaseStation ebs, ESL_ACTION action, string value)
+        {
+            switch (action)
+            {
+                case ESL_ACTION.LOCAL_NAME:
+                    ebs.Name = value;
+                    break;
+                case ESL_ACTION.CHANNEL:
+                    ebs.Channel = byte.Parse(value, CultureInfo.InvariantCulture);
+                    break;
+                case ESL_ACTION.API_ENDPOINT:
+                    ebs.ApiEndpoint = new Uri(value, UriKind.Absolute).ToString();
+                    break;
+                default:
+                    ushort id = ushort.Parse(value, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+                    if (id == 0xFFFF)
+                        return "ERROR: FFFF is reserved";
+                    if (action == ESL_ACTION.PANID)
+                        ebs.PanId = id;
+                    else
+                        ebs.LanId = id;
+                    break;
+            }
+            EbsController.UpdateBaseStationStatus(ebs, info_changed: true);
+            return "OK";
         }
 
         /// <summary>

@@ -1,7 +1,8 @@
-// Stand-in for the label maker's network library (a device boundary): one base station (EBS)
-// and the event arguments, host identity, settings and helpers of that library. The library is
-// not part of this project. This is NOT a real radio network: a station makes no connection,
-// it reports itself connected when started and its labels are the in-process stand-in labels.
+// Stand-in for the label maker's network library (a device boundary): one base station (EBS),
+// station discovery, and the event arguments, host identity, settings and helpers of that
+// library. The library is not part of this project. This is NOT a real radio network: a station
+// makes no connection, it reports itself connected when started and its labels are the
+// in-process stand-in labels.
 // Written from the callers in 001_MivanixEslControl/src (see device-gaps.md §3-§4.1).
 using System.IO;
 using System.Net;
@@ -26,8 +27,8 @@ namespace EslNetworkController
         public EslBaseStationVariant Variant { get; private set; }
         public string VariantAsText => Variant.ToString();
 
-        /// <summary> Name the station reports; "--" while unknown. </summary>
-        public string Name { get; private set; } = "--";
+        /// <summary> Name the station was given; null until it is given one. </summary>
+        public string Name { get; set; }
         public string Version { get; private set; }
         public bool Connected { get; private set; }
         public bool ExternallyConnected { get; private set; }
@@ -37,9 +38,11 @@ namespace EslNetworkController
         /// <summary> Number of labels on this station. </summary>
         public int Count => Net.LabelsOn(this).Count;
 
-        public ushort? LanId { get; private set; }
-        public ushort? PanId { get; private set; }
-        public ushort? Channel { get; private set; }
+        // Radio settings and API endpoint: the station keeps what it is given.
+        public ushort? LanId { get; set; }
+        public ushort? PanId { get; set; }
+        public ushort? Channel { get; set; }
+        public string ApiEndpoint { get; set; }
         public bool? DynamicPollIntervals { get; private set; }
         public bool? RadioTuning_SERange { get; private set; }
 
@@ -50,7 +53,10 @@ namespace EslNetworkController
 
         public event EventHandler<EslEventArgs> EslReactivateEvent;
 
-        /// <summary> Connects the station; it reports the connection through BaseStationConnectionEvent. </summary>
+        /// <summary>
+        /// Connects the station; it reports the connection through BaseStationConnectionEvent, and
+        /// its MAC when it was added without one (the stand-in's is its IPv4 address and port).
+        /// </summary>
         public void Start()
         {
             Connected = true;
@@ -59,6 +65,8 @@ namespace EslNetworkController
                 // a station removed before it answered reports nothing
                 if (!Connected)
                     return;
+                if (MAC == null)
+                    MAC = new MAC_Address(BitConverter.ToString(IpAddress.GetAddressBytes()).Replace("-", "") + Port.ToString("X4"));
                 Net.RaiseBaseStationConnection(new EbsEventArgs { ebs = this, Connected = true });
                 Net.JoinLabelsInRange(this);
             });
@@ -234,6 +242,27 @@ namespace EslNetworkController
 
 namespace EBSfinder
 {
+    /// <summary> Network discovery of base stations. </summary>
+    public static class EBSfinder
+    {
+        /// <summary> The stations that answer: every connected station of the in-process network. </summary>
+        public static List<EBSboardInfo> Discover()
+        {
+            return Net.BaseStations.Where(b => b.Connected).Select(b => new EBSboardInfo
+            {
+                IpAddr = b.IpAddress,
+                Port = b.Port,
+                Mac = b.MAC,
+                Variant = b.Variant,
+                Name = b.Name,
+                LanID = b.LanId ?? 0,
+                PanID = b.PanId ?? 0,
+                Channel = b.Channel ?? 0,
+                Version = b.Version,
+            }).ToList();
+        }
+    }
+
     /// <summary> A base station found by network discovery. </summary>
     public class EBSboardInfo
     {

@@ -99,7 +99,7 @@ namespace MivanixSecurityControl
         }
 
         public MAC_Address MAC { get; }
-        public EslBaseStation BaseStation { get; private set; }
+        public EslBaseStation BaseStation { get; internal set; }
         public EslVariant Variant { get; set; }
         public EslStatusses StatusInfo { get; }
         public EslSettings SettingsInfo { get; }

@@ -3,8 +3,9 @@
 // not part of this project. This is NOT a real radio network: it makes no network traffic.
 // Base stations "connect" at once; every valid label address the product names (through
 // EslVariantByAddress) is treated as a label in range, which joins the first connected base
-// station, polls every PollPeriodMs, and answers commands and image updates through the same
-// events a real network raises, on the thread pool after a short delay.
+// station (with auto-balancing on, the one with the fewest labels), polls every PollPeriodMs,
+// and answers commands and image updates through the same events a real network raises, on the
+// thread pool after a short delay.
 // Written from the callers in 001_MivanixEslControl/src (see device-gaps.md §3.1).
 using System.Net;
 using System.Threading;
@@ -122,10 +123,40 @@ namespace Mivanix.EslControl
 
         private static Timer PollTimer;
         private static int Polling;
+        private static bool AutoBalancing;
 
-        /// <summary> Every label joins the first connected station, so the stand-in has no load to balance. </summary>
+        /// <summary> With auto-balancing on, a label joins the connected station with the fewest labels. </summary>
         public static void EnabledAutoBalancing(bool autoBalancing, int autoBalancingInt, DateTime autoBalancingTime)
         {
+            AutoBalancing = autoBalancing;
+        }
+
+        /// <summary>
+        /// Moves labels from the connected station with the most labels to the one with the fewest
+        /// until their counts differ by at most one; each station answers. Returns the labels moved.
+        /// </summary>
+        public static int BalanceEsls()
+        {
+            List<EslBaseStation> stations = BaseStations.Where(b => b.Connected).ToList();
+            int moved = 0;
+            lock (EslList)
+            {
+                while (stations.Count > 1)
+                {
+                    EslBaseStation fewest = stations.OrderBy(b => b.Count).First();
+                    EslBaseStation most = stations.OrderBy(b => b.Count).Last();
+                    if (most.Count - fewest.Count < 2)
+                        break;
+                    EslLabel esl = LabelsOn(most).Last();
+                    esl.BaseStation = fewest;
+                    esl.StatusInfo.BaseStation = fewest;
+                    esl.ReportAssociation();
+                    moved++;
+                }
+            }
+            foreach (EslBaseStation ebs in stations)
+                Answer(() => BaseStationCommandEvent?.Invoke(new EbsEventArgs { ebs = ebs, CommandCompleted = true }));
+            return moved;
         }
 
         public static void Init(HostInfo hostInfo)
@@ -359,6 +390,8 @@ namespace Mivanix.EslControl
             {
                 if (EslList.ContainsKey(mac.Int64))
                     return;
+                if (AutoBalancing)
+                    ebs = BaseStations.Where(b => b.Connected).OrderBy(b => b.Count).FirstOrDefault() ?? ebs;
                 esl = mac.IsBle ? new BLE_Label(mac, ebs) : new EslLabel(mac, ebs);
                 EslList.Add(mac.Int64, esl);
             }
