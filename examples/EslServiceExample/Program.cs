@@ -16,7 +16,8 @@ namespace EslServiceExample
             "  GetEsls | GetEslInfo mac_or_id\n" +
             "  GetLink mac_or_id | AddLink mac product_id [layer] | DeleteLink mac_or_id\n" +
             "  GetProduct article\n" +
-            "  GetBaseStations | AddEbs mac ip port variant | GetEbsInfo mac\n" +
+            "  GetBaseStations | AddEbs mac ip port variant | GetEbsInfo mac | RemoveEbs mac\n" +
+            "  SetEbsProperty mac property value | GetEbsProperty mac property | DiscoverEbs\n" +
             "  FileUpload path | FileRemove filename\n" +
             "  ExecuteAction action [param]";
 
@@ -68,6 +69,10 @@ namespace EslServiceExample
                 case "getbasestations": return service.GetBaseStations();
                 case "addebs": return service.AddEbs(Arg(1), Arg(2), Arg(3), Arg(4));
                 case "getebsinfo": return service.GetEbsInfo(Arg(1));
+                case "removeebs": return service.RemoveEbs(Arg(1));
+                case "setebsproperty": return service.SetEbsProperty(Arg(1), Arg(2), Arg(3));
+                case "getebsproperty": return service.GetEbsProperty(Arg(1), Arg(2));
+                case "discoverebs": return service.DiscoverEbs();
                 case "fileupload":
                     using (FileStream stream = File.OpenRead(Arg(1)))
                         return service.FileUpload(Path.GetFileName(Arg(1)), stream);
