@@ -95,18 +95,18 @@ namespace Mivanix.EslControl.Tests
         {
             using (var station = new Station(_service))
             {
+                station.Link("B2000001");
+                station.Link("B2000002");
                 // a second station as the start adds a saved one (AddEbs keeps to the demo licence)
                 EbsController.AddBaseStation(IPAddress.Loopback, 7354, EslBaseStationVariant.EBS40, new MAC_Address("AABBCCDDEE53"));
                 try
                 {
                     Assert.Equal(new[] { "AA.BB.CC.DD.EE.50", "AA.BB.CC.DD.EE.53" }, _service.DiscoverEbs().Select(e => e.MAC).OrderBy(m => m));
-                    station.Link("B2000001");
-                    station.Link("B2000002");
-                    int[] Loads() => new[] { "AA.BB.CC.DD.EE.50", "AA.BB.CC.DD.EE.53" }.Select(m => _service.GetEsls().Count(e => e.BASE_STATION == m)).ToArray();
+                    int[] Loads() => _service.GetBaseStations().OrderBy(e => e.MAC).Select(e => e.NR_OF_ESL).ToArray();
                     Assert.Equal(0, Loads()[1]);
 
                     Assert.StartsWith("OK", _service.BalanceEsls().Result);
-                    Assert.InRange(Loads()[0] - Loads()[1], -1, 1);
+                    Assert.True(Station.WaitFor(() => Loads()[1] > 0 && Math.Abs(Loads()[0] - Loads()[1]) <= 1));
                 }
                 finally
                 {
