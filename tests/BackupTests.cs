@@ -1,4 +1,5 @@
 using System.IO;
+using Mivanix.EslControl.Properties;
 using Xunit;
 
 namespace Mivanix.EslControl.Tests
@@ -6,8 +7,11 @@ namespace Mivanix.EslControl.Tests
     [Collection("Engine")]
     public class BackupTests
     {
+        private readonly EslService _service;
+
         public BackupTests(EngineFixture engine)
         {
+            _service = engine.Service;
         }
 
         [Fact]
@@ -29,6 +33,33 @@ namespace Mivanix.EslControl.Tests
             finally
             {
                 AccountTableHelper.DeleteUser("Bert");
+            }
+        }
+
+        [Fact]
+        public void A_backup_brings_back_the_settings_and_station_changed_after_it()
+        {
+            string currency = Settings.Default.CurrencySymbol, zip = Path.Combine(DataFolder.Root, "backup_settings.zip");
+            try
+            {
+                using (new Station(_service))
+                {
+                    Settings.Default.CurrencySymbol = "GBP";
+                    SettingsManager.Save();
+                    using (MemoryStream backup = ImportExportHelper.ExportBackup())
+                        File.WriteAllBytes(zip, backup.ToArray());
+                    Settings.Default.CurrencySymbol = "EUR";
+                }
+
+                Assert.True(ImportExportHelper.ImportBackup(zip, false, false, out _));
+                Assert.Equal("GBP", Settings.Default.CurrencySymbol);
+                Assert.Contains("EBS50:127.0.0.1:7353:AABBCCFFFEDDEE50", Settings.Default.BaseStations.Cast<string>());
+            }
+            finally
+            {
+                _service.RemoveEbs(Station.Mac);
+                Settings.Default.CurrencySymbol = currency;
+                SettingsManager.Save();
             }
         }
     }

@@ -5,8 +5,8 @@ using Xunit;
 namespace Mivanix.EslControl.Tests
 {
     /// <summary>
-    /// J1: the settings step of the boot normalises the database formats, encrypts passwords and
-    /// keeps DatabaseSettings.json in the config folder.
+    /// J1: the settings step of the boot imports an older version's settings, normalises the
+    /// database formats, encrypts passwords and keeps DatabaseSettings.json in the config folder.
     /// </summary>
     [Collection("Engine")]
     public class BootTests
@@ -42,6 +42,33 @@ namespace Mivanix.EslControl.Tests
             {
                 settings.SqlPassword = password;
                 settings.SqlDatabase = database;
+                SettingsManager.Save();
+            }
+        }
+
+        [Fact]
+        public void The_first_start_imports_an_older_versions_settings_and_later_starts_do_not()
+        {
+            Settings settings = Settings.Default;
+            string currency = settings.CurrencySymbol, old = Directory.CreateDirectory(Path.Combine(DataFolder.Root, "0.9.0.0")).FullName;
+            File.WriteAllText(Path.Combine(old, "user.config"), "<configuration><userSettings><EslServer.Properties.Settings><setting name=\"CurrencySymbol\" serializeAs=\"String\"><value>GBP</value></setting></EslServer.Properties.Settings></userSettings></configuration>");
+            EslController.OldConfigFiles.Add(old);
+            try
+            {
+                settings.NeedSettingsUpgrade = true; // as in a store this version has not saved to yet
+                SettingsManager.Save();
+                EslController.InitSettings();
+                Assert.Equal("GBP", settings.CurrencySymbol);
+
+                settings.CurrencySymbol = "EUR";
+                SettingsManager.Save();
+                EslController.InitSettings();
+                Assert.Equal("EUR", settings.CurrencySymbol);
+            }
+            finally
+            {
+                EslController.OldConfigFiles.Remove(old);
+                settings.CurrencySymbol = currency;
                 SettingsManager.Save();
             }
         }

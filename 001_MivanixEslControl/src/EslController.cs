@@ -207,9 +207,10 @@ namespace Mivanix.EslControl
             try
             {
                 var config_file = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal);
-                // Settings from an older version are imported only when this version has no config
-                // file yet. An existing file is never overwritten.
-                if (!config_file.HasFile)
+                // Settings from an older version are imported only while the store in use
+                // (UserSettings.json or Mono's user.config, not the file named above) holds no
+                // settings of this version: the first start saves NeedSettingsUpgrade false.
+                if (Properties.Settings.Default.NeedSettingsUpgrade)
                 {
                     if (!String.IsNullOrEmpty(last_config))
                     {
@@ -217,6 +218,9 @@ namespace Mivanix.EslControl
                         if (ImportExportHelper.ImportBackup(last_config_path, true, true, out bool _))
                         {
                             Trace.WriteLine("Settings found:" + last_config_path);
+                            // The import is the upgrade: Upgrade() would reload the settings from
+                            // user.config, dropping the imported ones on the UserSettings.json store.
+                            Properties.Settings.Default.NeedSettingsUpgrade = false;
                         }
                     }
                 }

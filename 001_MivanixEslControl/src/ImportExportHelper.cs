@@ -11,6 +11,8 @@ using System.Linq;
 using System.Timers;
 using System.Xml.Serialization;
 using System.Xml;
+using System.Xml.Linq;
+using System.Text.RegularExpressions;
 
 namespace Mivanix.EslControl
 {
@@ -263,11 +265,15 @@ namespace Mivanix.EslControl
 
             ExportTemplates(temp_folder).Dispose();
 
-            // export settings
+            // export settings: those of the store in use (UserSettings.json or Mono's user.config,
+            // which OpenExeConfiguration does not name), written as a user.config for ImportBackup.
+            // Mono serializes only assigned values, so each one is assigned again first.
             string filename = Path.Combine(temp_folder, "ESL Server_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".config");
-            System.Configuration.Configuration configFile = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal);
-            if (configFile.HasFile && File.Exists(configFile.FilePath)) // Mono reports HasFile for a user.config that is not there
-                File.Copy(configFile.FilePath, filename);
+            foreach (SettingsPropertyValue value in Properties.Settings.Default.PropertyValues)
+                value.PropertyValue = value.PropertyValue;
+            new XElement("configuration", new XElement("userSettings", new XElement("Mivanix.EslControl.Properties.Settings",
+                Properties.Settings.Default.PropertyValues.Cast<SettingsPropertyValue>().Select(value => new XElement("setting", new XAttribute("name", value.Name), new XAttribute("serializeAs", value.Property.SerializeAs),
+                    new XElement("value", value.Property.SerializeAs == SettingsSerializeAs.Xml && value.SerializedValue is string xml ? XElement.Parse(xml) : value.SerializedValue)))))).Save(filename);
 
             // export license file
             if (File.Exists(Properties.Settings.Default.LicenseFile))
@@ -1214,7 +1220,9 @@ namespace Mivanix.EslControl
             {
                 var text = File.ReadAllText(filename);
                 string sectionGroupHeader = GetSectionGroupHeader(nameSpace);
-                text = text.Substring(text.IndexOf("<userSettings>"));
+                // Only the SystemSettings section is declared, so only it is kept of the body: Mono
+                // rejects the undeclared Settings section.
+                text = "<userSettings>" + Regex.Match(text, "<" + nameSpace + ">.*</" + nameSpace + ">", RegexOptions.Singleline).Value + "</userSettings></configuration>";
 
                 settingFile = settingFile + ".tmp";
 
