@@ -45,7 +45,9 @@ namespace Mivanix.EslControl.Tests
             return $"BEGIN:VEVENT\r\nUID:{uid}\r\nDTSTART:{At(from)}\r\nDTEND:{At(to)}\r\nSUMMARY:{summary}\r\nLOCATION:{summary} room\r\nEND:VEVENT";
         }
 
-        private string Appointment(int n) => ((CalendarEvent)EslImageInfo.GetItemArray(ProductTableHelper.GetRealRow($"CAL{_calendar.CalendarId}_{n}"))[2]).Summary;
+        private CalendarEvent Entry(int n) => (CalendarEvent)EslImageInfo.GetItemArray(ProductTableHelper.GetRealRow($"CAL{_calendar.CalendarId}_{n}"))[2];
+
+        private string Appointment(int n) => Entry(n).Summary;
 
         [Fact]
         public void Calendar_links_give_the_upcoming_appointments_in_order_then_fillers()
@@ -62,7 +64,7 @@ namespace Mivanix.EslControl.Tests
             string folder = Settings.Default.NormalizedTemplateFolder;
             string selection = Settings.Default.DefaultTemplateFile;
             File.WriteAllText(Path.Combine(folder, "c-room.xml"), "<EslLayoutInfo><EslTemplate><Object><Barcode><X>10</X><Y>10</Y><Width>108</Width><Height>108</Height>"
-                + "<Content>%CAL_SUMMARY%|%CAL_LOCATION%</Content><Type>34</Type></Barcode></Object><Variant>B</Variant><IsCalendar>true</IsCalendar><Width>296</Width><Height>128</Height></EslTemplate></EslLayoutInfo>");
+                + "<Content>%CAL_SUMMARY%|%CAL_LOCATION%|%CAL_DTSTART%</Content><Type>34</Type></Barcode></Object><Variant>B</Variant><IsCalendar>true</IsCalendar><Width>296</Width><Height>128</Height></EslTemplate></EslLayoutInfo>");
             File.WriteAllText(Path.Combine(folder, "c-selection.xml"), "<EslLayoutInfo><EslTemplate><Variant>B</Variant><IsCalendar>true</IsCalendar><FileName>c-room.xml</FileName></EslTemplate></EslLayoutInfo>");
             Settings.Default.DefaultTemplateFile = "c-selection.xml";
             var mac = new MAC_Address("B2000E01");
@@ -74,7 +76,7 @@ namespace Mivanix.EslControl.Tests
                     Thread.Sleep(100);
                 Assert.NotNull(row);
                 using (SKBitmap image = SKBitmap.Decode((byte[])row["Image"]))
-                    Assert.Equal("Standup|Standup room", Barcodes.Read(image, ZXing.BarcodeFormat.QR_CODE));
+                    Assert.Equal($"Standup|Standup room|{Entry(1).DtStart.Value} UTC", Barcodes.Read(image, ZXing.BarcodeFormat.QR_CODE));
             }
             finally
             {

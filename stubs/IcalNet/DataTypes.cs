@@ -78,6 +78,13 @@ namespace Ical.Net.DataTypes
         {
             return CompareTo(obj as CalDateTime);
         }
+
+        /// <summary>The date and time (the date alone for a DATE), then the TZID when it has one.</summary>
+        public override string ToString()
+        {
+            string text = HasTime ? Value.ToString() : Value.ToShortDateString();
+            return TzId == null ? text : text + " " + TzId;
+        }
     }
 
     /// <summary>
