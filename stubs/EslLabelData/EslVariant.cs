@@ -14,6 +14,9 @@
 //   BLE29_BWR   F     296x128  2    BWR      every 48-bit (BLE) MAC NrfSingleProtocol  NFC, button
 // ESL29_BWR and BLE29_BWR share one display, so they share templates. Every variant has one
 // page; none is a powered NFC plate (HasPower is false throughout).
+// A variant's firmware tag is the first five characters of its name (EE201, ESL29, ESL42,
+// BLE29): firmware file names carry it and a firmware version starts with it, e.g. the file
+// fw_ESL29_3.0.hex holds version ESL29_3.0, so versions fit ten characters.
 using SkiaSharp;
 
 namespace EslNetworkController
@@ -213,8 +216,11 @@ namespace EslNetworkController
         public ColorVariant ColorInfo { get; }
         public DisplayVariant DisplayType { get; }
 
-        /// <summary> Names of the known variants (firmware file names carry them). </summary>
-        public static IEnumerable<string> SupportedVariants => Catalogue.Select(v => v.Name);
+        /// <summary> Firmware tag: the start of the firmware versions made for this variant. </summary>
+        internal string FirmwareTag => Name.Substring(0, 5);
+
+        /// <summary> Firmware tags of the known variants (firmware file names carry them). </summary>
+        public static IEnumerable<string> SupportedVariants => Catalogue.Select(v => v.FirmwareTag);
 
         /// <summary> The variant a label address belongs to, or UNKNOWN. </summary>
         public static EslVariant ByAddress(MAC_Address mac)

@@ -80,7 +80,7 @@ namespace MivanixSecurityControl
                 BatteryVoltage = 3.0f,
                 HasInfo = ebs != null,
                 // A label reports its firmware version with its info; same form as a station's FirmwareLoaded.
-                Version = Variant + "_1.0",
+                Version = Variant.FirmwareTag + "_1.0",
                 ImageId = 0,
                 LQI = 50,
                 LQI_RX = 50,
@@ -347,17 +347,23 @@ namespace MivanixSecurityControl
             return (byte)(image.Id & 0x7F);
         }
 
+        /// <summary> True when the firmware loaded in the station is made for this label's variant. </summary>
         public bool FirmwareUpdateVariantCheck()
         {
-            return Variant != EslVariant.UNKNOWN;
+            return Variant != EslVariant.UNKNOWN && BaseStation?.FirmwareLoaded?.StartsWith(Variant.FirmwareTag) == true;
         }
 
-        /// <summary> Starts a firmware update from the station: 1 = queued, -1 = no firmware in the station. </summary>
+        /// <summary>
+        /// Starts a firmware update from the station: 1 = queued, -1 = no firmware in the station,
+        /// -2 = the firmware is made for another variant (the label keeps its own).
+        /// </summary>
         public int FirmwareUpdate()
         {
             EslBaseStation ebs = BaseStation;
             if (ebs?.Connected != true || !ebs.HasFirmwareLoaded)
                 return -1;
+            if (!FirmwareUpdateVariantCheck())
+                return -2;
             Net.Answer(() =>
             {
                 lock (DeviceLock)
