@@ -1,9 +1,11 @@
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using Xunit;
 
 namespace Mivanix.EslControl.Tests
 {
-    /// <summary> Product refresh from an SQL source (EslDatabaseWatcher). </summary>
+    /// <summary> Product refresh from an SQL source or API CSV, and the logging connection's recovery (EslDatabaseWatcher). </summary>
     [Collection("Engine")]
     public class EslDatabaseWatcherTests
     {
@@ -72,6 +74,113 @@ namespace Mivanix.EslControl.Tests
                 (settings.DataConnection, data.RefreshMethod, data.Option, tables.Data, tables.DataStaging) = saved;
                 ProductTableHelper.ReloadProductData(data.RefreshMethod, out _);
             }
+        }
+
+        [Fact]
+        public void Api_csv_refreshes_ask_for_the_changes_since_the_last_download_between_full_downloads()
+        {
+            DatabaseSettings settings = DatabaseSettings.Default;
+            Data data = settings.Settings.Data;
+            var saved = (settings.DataConnection, data.RefreshMethod);
+            var queries = new List<string>();
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            int port = ((IPEndPoint)server.LocalEndpoint).Port;
+            Task.Run(async () =>
+            {
+                const string csv = "ID;DESCRIPTION;GROUP;FROMPRICE;PRICE\r\n4711;Apples;Fruit;2.49;1.99\r\n";
+                while (true)
+                {
+                    using TcpClient client = await server.AcceptTcpClientAsync();
+                    var reader = new StreamReader(client.GetStream());
+                    queries.Add(reader.ReadLine());
+                    while (reader.ReadLine() is { Length: > 0 }) { }
+                    byte[] reply = System.Text.Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nDate: {DateTime.UtcNow:R}\r\nContent-Length: {csv.Length}\r\nConnection: close\r\n\r\n{csv}");
+                    client.GetStream().Write(reply, 0, reply.Length);
+                }
+            });
+            settings.DataConnection = new Connection { ApiCsv = new ApiCsv { HostName = $"http://127.0.0.1:{port}/products.csv", CompleteReloadInterval = 1 } };
+            data.RefreshMethod = DataRefreshMethod.ApiCsv;
+            // no connection checks meanwhile: they ask the same address
+            EslDatabaseWatcher.Pause();
+            try
+            {
+                using (new ProductFile("ID;DESCRIPTION;GROUP;FROMPRICE;PRICE"))
+                {
+                    ApiCsvHelper.CurrentReloadCounter = -1;
+                    for (int i = 0; i < 3; i++)
+                        EslDatabaseWatcher.Refresh();
+                }
+            }
+            finally
+            {
+                (settings.DataConnection, data.RefreshMethod) = saved;
+                EslDatabaseWatcher.Resume(false);
+                server.Stop();
+            }
+            Assert.Equal(new[] { false, true, false }, queries.Select(q => q.Contains("?modified_since=")));
+        }
+
+        [Theory]
+        [InlineData("PgSQL")]
+        [InlineData("MariaDB")]
+        public void A_logging_database_down_at_the_start_is_read_and_written_once_it_is_up(string engine)
+        {
+            Sql sql = DatabaseHelperTests.Server(engine);
+            if (sql == null)
+                return;
+            DatabaseSettings settings = DatabaseSettings.Default;
+            Connection saved = settings.LoggingConnection;
+            int interval = Properties.Settings.Default.SqlUpdateIntervalStatusTables;
+            // the database is reached through a port nothing listens on until it "comes up"
+            (string host, int port) = (sql.ServerName, sql.Port);
+            (sql.ServerName, sql.Port) = ("127.0.0.1", FreePort());
+            var proxy = new TcpListener(IPAddress.Loopback, sql.Port);
+            try
+            {
+                // the start's logging steps (EslController.Start) with the database down
+                EslDatabaseWatcher.Stop();
+                settings.LoggingConnection = new Connection { Sql = sql };
+                LogTableHelper.InitLogging(false);
+                Assert.False(LogTableHelper.LoggingConnectionOK);
+
+                proxy.Start();
+                Task.Run(async () =>
+                {
+                    while (true)
+                    {
+                        TcpClient client = await proxy.AcceptTcpClientAsync(), server = new TcpClient(host, port);
+                        _ = client.GetStream().CopyToAsync(server.GetStream());
+                        _ = server.GetStream().CopyToAsync(client.GetStream());
+                    }
+                });
+                Properties.Settings.Default.SqlUpdateIntervalStatusTables = 1;
+                EslDatabaseWatcher.Start();
+                Assert.True(Station.WaitFor(() => LogTableHelper.LoggingConnectionOK && !LogTableHelper.LoggingRecoveryPending, 20000));
+                string word = "recovered" + Guid.NewGuid().ToString("N");
+                EslController.LogUserAction("Tester", word);
+                Assert.Equal(word, LoggingTests.Search(LogTableHelper.LoggingTables.ChangeLog, word)["MESSAGE"]);
+            }
+            finally
+            {
+                EslDatabaseWatcher.Stop();
+                Properties.Settings.Default.SqlUpdateIntervalStatusTables = interval;
+                settings.LoggingConnection = saved;
+                LogTableHelper.InitLogging(false);
+                DatabaseHelper.ReadStatusTables();
+                LinkTableHelper.ReloadLinks(true);
+                EslDatabaseWatcher.Start();
+                proxy.Stop();
+            }
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
     }
 }

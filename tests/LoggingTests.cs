@@ -11,7 +11,7 @@ namespace Mivanix.EslControl.Tests
         }
 
         /// <summary> The row of a log that holds the word, as the log viewer searches it; waits for the periodic write. </summary>
-        private static DataRow Search(LogTableHelper.LoggingTables log, string word)
+        internal static DataRow Search(LogTableHelper.LoggingTables log, string word)
         {
             for (int i = 0; ; i++)
             {

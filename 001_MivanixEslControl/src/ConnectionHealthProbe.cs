@@ -146,6 +146,8 @@ namespace Mivanix.EslControl
             new(ConnectionHealthStatus.Unavailable, DateTimeOffset.UtcNow,
                 timedOut ? "Probe timed out" :
                 ex is PostgresException pg ? $"PostgreSQL SQLSTATE {pg.SqlState}" :
+                // the provider's own code: its DbException.ErrorCode is the same for every error
+                ex is MySqlConnector.MySqlException my ? $"MySQL error {my.ErrorCode}" :
                 ex is DbException db ? $"{ex.GetType().Name}; provider error {db.ErrorCode}" :
                 ex.GetType().Name, ConnectionSourceType.None);
     }

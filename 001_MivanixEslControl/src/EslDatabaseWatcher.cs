@@ -21,6 +21,7 @@ namespace Mivanix.EslControl
         private static DateTime NextRefresh = DateTime.MinValue;
         private static DateTime NextConnectionCheck = DateTime.MinValue;
         private static DateTime LastStatusUpdate = DateTime.MinValue;
+        private static bool? DataConnectionState, LoggingConnectionState;
 
         private static readonly TimeSpan TickInterval = TimeSpan.FromSeconds(1);
         private static readonly TimeSpan DefaultRefreshInterval = TimeSpan.FromSeconds(60);
@@ -44,6 +45,8 @@ namespace Mivanix.EslControl
                 running = true;
                 NextRefresh = FirstRefresh(DateTime.Now);
                 NextConnectionCheck = DateTime.MinValue;
+                // the boot has already reported a failed logging connection (LogTableHelper.InitLogging)
+                (DataConnectionState, LoggingConnectionState) = (null, LogTableHelper.LoggingConnectionOK);
                 ConnectionMonitoringEnabled = true;
                 RefreshTimer = new System.Threading.Timer(OnTick, null, TickInterval, TickInterval);
             }
@@ -126,8 +129,15 @@ namespace Mivanix.EslControl
                 if (now >= NextConnectionCheck)
                 {
                     NextConnectionCheck = now + ConnectionCheckInterval;
-                    ProductTableHelper.CheckDataConnection(out _);
-                    LogTableHelper.CheckLoggingConnection(out _);
+                    LogConnectionState("Product data", ProductTableHelper.CheckDataConnection(out string message), message, ref DataConnectionState);
+                    LogConnectionState("Logging", LogTableHelper.CheckLoggingConnection(out message), message, ref LoggingConnectionState);
+                    // rows kept in memory while the logging database was down are written before
+                    // the recovery reloads the tables from it
+                    if (LogTableHelper.LoggingRecoveryDue)
+                        DatabaseHelper.UpdateStatusTables();
+                    // once recovered, the labels get the images of the links read now, as at the start
+                    if (LogTableHelper.TryRecoverLoggingConnection())
+                        EslImageUpdater.ReadImages();
                 }
                 // status and log tables are kept in memory and written every SqlUpdateIntervalStatusTables seconds
                 if (now >= LastStatusUpdate.AddSeconds(Properties.Settings.Default.SqlUpdateIntervalStatusTables))
@@ -149,6 +159,16 @@ namespace Mivanix.EslControl
             {
                 Monitor.Exit(RefreshLock);
             }
+        }
+
+        /// <summary>
+        /// Logs the state of a connection, with the check's message, when it differs from the last one.
+        /// </summary>
+        private static void LogConnectionState(string connection, bool ok, string message, ref bool? state)
+        {
+            if (state != ok)
+                EslController.LogException(connection + " connection " + (ok ? "OK" : "failed: " + message));
+            state = ok;
         }
 
         /// <summary>
@@ -193,8 +213,15 @@ namespace Mivanix.EslControl
                     if (data.Option == DataOption.Legacy)
                         ApplyLegacyStagingTable();
                     break;
-                case DataRefreshMethod.SFTP:
                 case DataRefreshMethod.ApiCsv:
+                    // only the changes since the last download, but all of it every CompleteReloadInterval refreshes
+                    if (!ApiCsvHelper.IsFullReload(DatabaseSettings.Default.DataConnection))
+                    {
+                        ApiCsvHelper.GetLatestProductTable(DatabaseSettings.Default.DataConnection);
+                        return;
+                    }
+                    break;
+                case DataRefreshMethod.SFTP:
                     break;
                 default:
                     // ManualCSV comes through the file watcher, ManualCMS is managed externally
