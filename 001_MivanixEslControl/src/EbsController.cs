@@ -24,7 +24,8 @@ public class EbsController
 	private static bool stopRequested;
 	private static DateTime? timerEnd;
 	private static string ReactivateStarter;
-	private static DataTable BaseStationTable = null;
+	// the helper's table as it is now: the status tables are read again when the logging database is back
+	private static DataTable BaseStationTable => TableHelper.BaseStations;
 	private static string error = "";
 	private static bool HandlersInstalled = false;
 	private static readonly Timer ReactivateTimeoutTimer = new Timer(delegate
@@ -67,7 +68,6 @@ public class EbsController
 				}
 			}
 		}
-		BaseStationTable = TableHelper.BaseStations;
 		ProcessBaseStationsFromConfig();
 	}
 
