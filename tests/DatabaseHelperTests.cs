@@ -36,20 +36,6 @@ namespace Mivanix.EslControl.Tests
         }
 
         /// <summary>
-        /// The PostgreSQL or MariaDB server named by ESL_TEST_PGSQL / ESL_TEST_MARIADB; null when it is not set up here.
-        /// </summary>
-        internal static Sql Server(string engine)
-        {
-            string value = Environment.GetEnvironmentVariable(engine == "PgSQL" ? "ESL_TEST_PGSQL" : "ESL_TEST_MARIADB");
-            if (string.IsNullOrEmpty(value))
-                return null;
-            var builder = new DbConnectionStringBuilder { ConnectionString = value };
-            string Get(params string[] keys) => keys.Where(builder.ContainsKey).Select(k => Convert.ToString(builder[k])).FirstOrDefault();
-            DBaseType type = engine == "PgSQL" ? DBaseType.PgSQL : DBaseType.MySQL;
-            return new Sql { SqlFormat = type, SqlConnectionFormat = type, ServerName = Get("Host", "Server"), Port = int.Parse(Get("Port")), UserName = Get("Username", "Uid"), Password = Get("Password", "Pwd") ?? "", Database = Get("Database") };
-        }
-
-        /// <summary>
         /// Points the data and logging connections at the engine; false when its server is not set up here.
         /// </summary>
         private static bool Use(string engine)
