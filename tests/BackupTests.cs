@@ -42,14 +42,15 @@ namespace Mivanix.EslControl.Tests
             string currency = Settings.Default.CurrencySymbol, zip = Path.Combine(DataFolder.Root, "backup_settings.zip");
             try
             {
-                using (new Station(_service))
-                {
-                    Settings.Default.CurrencySymbol = "GBP";
-                    SettingsManager.Save();
-                    using (MemoryStream backup = ImportExportHelper.ExportBackup())
-                        File.WriteAllBytes(zip, backup.ToArray());
-                    Settings.Default.CurrencySymbol = "EUR";
-                }
+                // the station only as a saved setting: a live one changes the tables the backup reads
+                Settings.Default.CurrencySymbol = "GBP";
+                Settings.Default.BaseStations.Add("EBS50:127.0.0.1:7353:AABBCCFFFEDDEE50");
+                SettingsManager.Save();
+                using (MemoryStream backup = ImportExportHelper.ExportBackup())
+                    File.WriteAllBytes(zip, backup.ToArray());
+                Settings.Default.CurrencySymbol = "EUR";
+                Settings.Default.BaseStations.Clear();
+                SettingsManager.Save();
 
                 Assert.True(ImportExportHelper.ImportBackup(zip, false, false, out _));
                 Assert.Equal("GBP", Settings.Default.CurrencySymbol);
@@ -58,6 +59,7 @@ namespace Mivanix.EslControl.Tests
             finally
             {
                 _service.RemoveEbs(Station.Mac);
+                Settings.Default.BaseStations.Remove("EBS50:127.0.0.1:7353:AABBCCFFFEDDEE50");
                 Settings.Default.CurrencySymbol = currency;
                 SettingsManager.Save();
             }

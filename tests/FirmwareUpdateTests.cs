@@ -82,7 +82,8 @@ namespace Mivanix.EslControl.Tests
             string table = DatabaseSettings.Default.Settings.Tables.EslStatus;
             using (var station = new Station(_service))
             {
-                string mac = station.Link("B2000705");
+                // a label of its own for each engine, so that each update really changes its version
+                string mac = station.Link(engine == "PgSQL" ? "B2000705" : "B2000706");
                 // the watcher's periodic work is held while the logging database is switched, as for a settings import
                 EslDatabaseWatcher.Pause();
                 DatabaseSettings.Default.LoggingConnection = new Connection { Sql = server };
