@@ -1,3 +1,4 @@
+using System.Data;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -9,8 +10,11 @@ namespace Mivanix.EslControl.Tests
     [Collection("Engine")]
     public class EslDatabaseWatcherTests
     {
+        private readonly EslService _service;
+
         public EslDatabaseWatcherTests(EngineFixture engine)
         {
+            _service = engine.Service;
         }
 
         [Fact]
@@ -119,6 +123,21 @@ namespace Mivanix.EslControl.Tests
                 server.Stop();
             }
             Assert.Equal(new[] { false, true, false }, queries.Select(q => q.Contains("?modified_since=")));
+        }
+
+        [Fact]
+        public void A_label_change_held_in_memory_is_written_before_a_logging_check_reads_the_table_again()
+        {
+            using (var station = new Station(_service))
+            {
+                string mac = station.Link("B2000801");
+                EslDatabaseWatcher.Stop();
+                Assert.Equal("OK", _service.SetEslProperty(mac, "POLL_INTERVAL", new[] { "47" }).Result);
+                // a start checks the connections at its first tick
+                EslDatabaseWatcher.Start();
+                Assert.True(Station.WaitFor(() => DatabaseHelper.GetSqlTable(DatabaseSettings.Default.Settings.Tables.EslStatus, "[POLL_INTERVAL]", $"[MAC]='{mac}'")
+                    .Rows.Cast<DataRow>().Any(row => Convert.ToInt32(row[0]) == 47), 10000));
+            }
         }
 
         [Theory]

@@ -130,6 +130,8 @@ namespace Mivanix.EslControl
                 {
                     NextConnectionCheck = now + ConnectionCheckInterval;
                     LogConnectionState("Product data", ProductTableHelper.CheckDataConnection(out string message), message, ref DataConnectionState);
+                    // a successful check reads the status tables again, so the changes held in memory are written first
+                    DatabaseHelper.UpdateStatusTables();
                     LogConnectionState("Logging", LogTableHelper.CheckLoggingConnection(out message), message, ref LoggingConnectionState);
                     // rows kept in memory while the logging database was down are written before
                     // the recovery reloads the tables from it
