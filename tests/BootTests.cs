@@ -51,7 +51,7 @@ namespace Mivanix.EslControl.Tests
         {
             Settings settings = Settings.Default;
             string currency = settings.CurrencySymbol, old = Directory.CreateDirectory(Path.Combine(DataFolder.Root, "0.9.0.0")).FullName;
-            File.WriteAllText(Path.Combine(old, "user.config"), "<configuration><userSettings><EslServer.Properties.Settings><setting name=\"CurrencySymbol\" serializeAs=\"String\"><value>GBP</value></setting></EslServer.Properties.Settings></userSettings></configuration>");
+            File.WriteAllText(Path.Combine(old, "user.config"), "<configuration><userSettings><EslServer.Properties.Settings><setting name=\"CurrencySymbol\" serializeAs=\"String\"><value>GBP</value></setting></EslServer.Properties.Settings><Mivanix.EslControl.Properties.SystemSettings></Mivanix.EslControl.Properties.SystemSettings></userSettings></configuration>");
             EslController.OldConfigFiles.Add(old);
             try
             {
@@ -70,6 +70,25 @@ namespace Mivanix.EslControl.Tests
                 EslController.OldConfigFiles.Remove(old);
                 settings.CurrencySymbol = currency;
                 SettingsManager.Save();
+            }
+        }
+
+        [Fact]
+        public void A_corrupt_older_file_stops_only_the_first_start()
+        {
+            string old = Directory.CreateDirectory(Path.Combine(DataFolder.Root, "0.8.0.0")).FullName;
+            File.WriteAllText(Path.Combine(old, "user.config"), "<configuration><userSettings><EslServer.Properties.Settings><x</EslServer.Properties.Settings></userSettings></configuration>");
+            EslController.OldConfigFiles.Add(old);
+            try
+            {
+                Settings.Default.NeedSettingsUpgrade = true; // as in a store this version has not saved to yet
+                SettingsManager.Save();
+                Assert.Throws<System.Exception>(() => EslController.InitSettings());
+                EslController.InitSettings(); // runs with default settings, without the import
+            }
+            finally
+            {
+                EslController.OldConfigFiles.Remove(old);
             }
         }
     }

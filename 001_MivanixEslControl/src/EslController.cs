@@ -215,6 +215,10 @@ namespace Mivanix.EslControl
                     if (!String.IsNullOrEmpty(last_config))
                     {
                         string last_config_path = Path.Combine(last_config, Path.GetFileName(config_file.FilePath));
+                        // Saved before the import, so that a broken older file is not imported
+                        // again: the next start runs with default settings.
+                        Properties.Settings.Default.NeedSettingsUpgrade = false;
+                        Properties.SettingsManager.Save();
                         if (ImportExportHelper.ImportBackup(last_config_path, true, true, out bool _))
                         {
                             Trace.WriteLine("Settings found:" + last_config_path);

@@ -1256,7 +1256,9 @@ namespace Mivanix.EslControl
                     text = text.Replace(lowercaseNamespace, nameSpace);
 
                 string sectionGroupHeader = GetSectionGroupHeader(nameSpace);
-                text = text.Substring(text.IndexOf("<userSettings>"));
+                // Only the Settings section is declared, so only it is kept of the body: Mono
+                // rejects the undeclared SystemSettings section.
+                text = "<userSettings>" + Regex.Match(text, "<" + nameSpace + ">.*</" + nameSpace + ">", RegexOptions.Singleline).Value + "</userSettings></configuration>";
 
                 settingFile = settingFile + ".tmp";
 
