@@ -1,6 +1,8 @@
+using System.Data;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using EslNetworkController;
 using Xunit;
 
 namespace Mivanix.EslControl.Tests
@@ -9,8 +11,11 @@ namespace Mivanix.EslControl.Tests
     [Collection("Engine")]
     public class EslDatabaseWatcherTests
     {
+        private readonly EslService _service;
+
         public EslDatabaseWatcherTests(EngineFixture engine)
         {
+            _service = engine.Service;
         }
 
         [Fact]
@@ -165,6 +170,88 @@ namespace Mivanix.EslControl.Tests
             {
                 EslDatabaseWatcher.Stop();
                 Properties.Settings.Default.SqlUpdateIntervalStatusTables = interval;
+                settings.LoggingConnection = saved;
+                LogTableHelper.InitLogging(false);
+                DatabaseHelper.ReadStatusTables();
+                LinkTableHelper.ReloadLinks(true);
+                EslDatabaseWatcher.Start();
+                proxy.Stop();
+            }
+        }
+
+        [Theory]
+        [InlineData("PgSQL")]
+        [InlineData("MariaDB")]
+        public void A_price_dropped_while_the_logging_database_is_down_at_the_start_shows_on_its_label_once_it_is_up(string engine)
+        {
+            Sql sql = DatabaseHelperTests.Server(engine);
+            if (sql == null)
+                return;
+            DatabaseSettings settings = DatabaseSettings.Default;
+            Connection saved = settings.LoggingConnection;
+            string folder = Properties.Settings.Default.NormalizedTemplateFolder, selection = Properties.Settings.Default.DefaultTemplateFile;
+            // a template that shows the description and price as a QR code
+            File.WriteAllText(Path.Combine(folder, "w-price.xml"), "<EslLayoutInfo><EslTemplate><Object><Barcode><X>10</X><Y>10</Y><Width>108</Width><Height>108</Height>"
+                + "<Content>%1% %4%</Content><Type>34</Type></Barcode></Object><Variant>B</Variant><Width>296</Width><Height>128</Height></EslTemplate></EslLayoutInfo>");
+            File.WriteAllText(Path.Combine(folder, "w-selection.xml"), "<EslLayoutInfo><EslTemplate><Variant>B</Variant><FileName>w-price.xml</FileName></EslTemplate></EslLayoutInfo>");
+            Properties.Settings.Default.DefaultTemplateFile = "w-selection.xml";
+            string Shown(string mac)
+            {
+                if (!ImageTableHelper.GetImageFromDatabase(new MAC_Address(mac), out DataRow row))
+                    return null;
+                using (SkiaSharp.SKBitmap image = SkiaSharp.SKBitmap.Decode((byte[])row["Image"]))
+                    return Barcodes.Read(image, ZXing.BarcodeFormat.QR_CODE);
+            }
+            Sql down = DatabaseHelperTests.Server(engine);
+            (down.ServerName, down.Port) = ("127.0.0.1", FreePort());
+            var proxy = new TcpListener(IPAddress.Loopback, down.Port);
+            try
+            {
+                using (new ProductFile("ID;DESCRIPTION;GROUP;FROMPRICE;PRICE", "2501;Apples;Fruit;2.49;1.99", "2502;Pears;Fruit;3.49;2.99"))
+                using (var station = new Station(_service))
+                {
+                    // a first run with the logging database up: the labels' links and images are kept there
+                    EslDatabaseWatcher.Stop();
+                    settings.LoggingConnection = new Connection { Sql = sql };
+                    LogTableHelper.InitLogging(false);
+                    DatabaseHelper.ReadStatusTables();
+                    LinkTableHelper.ReloadLinks(true);
+                    station.Link("B2002501", "2501");
+                    station.Link("B2002502", "2502");
+                    Assert.True(Station.WaitFor(() => Shown("B2002501") == "Apples 1.99" && Shown("B2002502") == "Pears 2.99", 20000));
+                    DatabaseHelper.UpdateStatusTables(true);
+
+                    // the next start, its links not read: the database is reached through a port nothing listens on until it "comes up"
+                    settings.LoggingConnection = saved;
+                    LogTableHelper.InitLogging(false);
+                    DatabaseHelper.ReadStatusTables();
+                    LinkTableHelper.ReloadLinks(true);
+                    settings.LoggingConnection = new Connection { Sql = down };
+                    LogTableHelper.InitLogging(false);
+                    Assert.False(LogTableHelper.LoggingConnectionOK);
+                    StartAndFileDropTests.Drop("w-price.csv", "ID;DESCRIPTION;GROUP;FROMPRICE;PRICE", "2501;Apples;Fruit;2.49;0.55");
+                    Assert.True(Station.WaitFor(() => ProductTableHelper.GetRealRow("2501")?["PRICE"].ToString() == "0.55"));
+
+                    proxy.Start();
+                    Task.Run(async () =>
+                    {
+                        while (true)
+                        {
+                            TcpClient client = await proxy.AcceptTcpClientAsync(), server = new TcpClient(sql.ServerName, sql.Port);
+                            _ = client.GetStream().CopyToAsync(server.GetStream());
+                            _ = server.GetStream().CopyToAsync(client.GetStream());
+                        }
+                    });
+                    EslDatabaseWatcher.Start();
+                    Assert.True(Station.WaitFor(() => LogTableHelper.LoggingConnectionOK && !LogTableHelper.LoggingRecoveryPending, 20000));
+                    Assert.True(Station.WaitFor(() => Shown("B2002501") == "Apples 0.55", 20000), Shown("B2002501"));
+                    Assert.Equal("Pears 2.99", Shown("B2002502"));
+                }
+            }
+            finally
+            {
+                EslDatabaseWatcher.Stop();
+                Properties.Settings.Default.DefaultTemplateFile = selection;
                 settings.LoggingConnection = saved;
                 LogTableHelper.InitLogging(false);
                 DatabaseHelper.ReadStatusTables();

@@ -107,7 +107,7 @@ namespace Mivanix.EslControl.Tests
         }
 
         // Written beside Input first and moved in, so the watcher sees the whole file at once.
-        private static void Drop(string name, params string[] lines)
+        internal static void Drop(string name, params string[] lines)
         {
             string temp = Path.Combine(DataFolder.Root, name + ".tmp");
             File.WriteAllLines(temp, lines);

@@ -135,9 +135,13 @@ namespace Mivanix.EslControl
                     // the recovery reloads the tables from it
                     if (LogTableHelper.LoggingRecoveryDue)
                         DatabaseHelper.UpdateStatusTables();
-                    // once recovered, the labels get the images of the links read now, as at the start
+                    // once recovered, the labels get the images of the links read now, as at the start,
+                    // and those of product rows changed meanwhile (still marked changed) new ones
                     if (LogTableHelper.TryRecoverLoggingConnection())
+                    {
                         EslImageUpdater.ReadImages();
+                        LinkTableHelper.UpdateLinks(TableHelper.Products?.GetChanges(DataRowState.Added | DataRowState.Modified)?.Rows.Cast<DataRow>().SelectMany(row => LinkTableHelper.GetLinksToProduct(row) ?? new List<EslLink>()).ToList());
+                    }
                 }
                 // status and log tables are kept in memory and written every SqlUpdateIntervalStatusTables seconds
                 if (now >= LastStatusUpdate.AddSeconds(Properties.Settings.Default.SqlUpdateIntervalStatusTables))
