@@ -164,16 +164,7 @@ namespace Mivanix.EslControl.Tests
                 LogTableHelper.InitLogging(false);
                 Assert.False(LogTableHelper.LoggingConnectionOK);
 
-                proxy.Start();
-                Task.Run(async () =>
-                {
-                    while (true)
-                    {
-                        TcpClient client = await proxy.AcceptTcpClientAsync(), server = new TcpClient(host, port);
-                        _ = client.GetStream().CopyToAsync(server.GetStream());
-                        _ = server.GetStream().CopyToAsync(client.GetStream());
-                    }
-                });
+                Forward(proxy, host, port);
                 Properties.Settings.Default.SqlUpdateIntervalStatusTables = 1;
                 EslDatabaseWatcher.Start();
                 Assert.True(Station.WaitFor(() => LogTableHelper.LoggingConnectionOK && !LogTableHelper.LoggingRecoveryPending, 20000));
@@ -185,10 +176,7 @@ namespace Mivanix.EslControl.Tests
             {
                 EslDatabaseWatcher.Stop();
                 Properties.Settings.Default.SqlUpdateIntervalStatusTables = interval;
-                settings.LoggingConnection = saved;
-                LogTableHelper.InitLogging(false);
-                DatabaseHelper.ReadStatusTables();
-                LinkTableHelper.ReloadLinks(true);
+                StartLogging(saved);
                 EslDatabaseWatcher.Start();
                 proxy.Stop();
             }
@@ -227,36 +215,21 @@ namespace Mivanix.EslControl.Tests
                 {
                     // a first run with the logging database up: the labels' links and images are kept there
                     EslDatabaseWatcher.Stop();
-                    settings.LoggingConnection = new Connection { Sql = sql };
-                    LogTableHelper.InitLogging(false);
-                    DatabaseHelper.ReadStatusTables();
-                    LinkTableHelper.ReloadLinks(true);
+                    StartLogging(new Connection { Sql = sql });
                     station.Link("B2002501", "2501");
                     station.Link("B2002502", "2502");
                     Assert.True(Station.WaitFor(() => Shown("B2002501") == "Apples 1.99" && Shown("B2002502") == "Pears 2.99", 20000));
                     DatabaseHelper.UpdateStatusTables(true);
 
                     // the next start, its links not read: the database is reached through a port nothing listens on until it "comes up"
-                    settings.LoggingConnection = saved;
-                    LogTableHelper.InitLogging(false);
-                    DatabaseHelper.ReadStatusTables();
-                    LinkTableHelper.ReloadLinks(true);
+                    StartLogging(saved);
                     settings.LoggingConnection = new Connection { Sql = down };
                     LogTableHelper.InitLogging(false);
                     Assert.False(LogTableHelper.LoggingConnectionOK);
                     StartAndFileDropTests.Drop("w-price.csv", "ID;DESCRIPTION;GROUP;FROMPRICE;PRICE", "2501;Apples;Fruit;2.49;0.55");
                     Assert.True(Station.WaitFor(() => ProductTableHelper.GetRealRow("2501")?["PRICE"].ToString() == "0.55"));
 
-                    proxy.Start();
-                    Task.Run(async () =>
-                    {
-                        while (true)
-                        {
-                            TcpClient client = await proxy.AcceptTcpClientAsync(), server = new TcpClient(sql.ServerName, sql.Port);
-                            _ = client.GetStream().CopyToAsync(server.GetStream());
-                            _ = server.GetStream().CopyToAsync(client.GetStream());
-                        }
-                    });
+                    Forward(proxy, sql.ServerName, sql.Port);
                     EslDatabaseWatcher.Start();
                     Assert.True(Station.WaitFor(() => LogTableHelper.LoggingConnectionOK && !LogTableHelper.LoggingRecoveryPending, 20000));
                     Assert.True(Station.WaitFor(() => Shown("B2002501") == "Apples 0.55", 20000), Shown("B2002501"));
@@ -267,13 +240,34 @@ namespace Mivanix.EslControl.Tests
             {
                 EslDatabaseWatcher.Stop();
                 Properties.Settings.Default.DefaultTemplateFile = selection;
-                settings.LoggingConnection = saved;
-                LogTableHelper.InitLogging(false);
-                DatabaseHelper.ReadStatusTables();
-                LinkTableHelper.ReloadLinks(true);
+                StartLogging(saved);
                 EslDatabaseWatcher.Start();
                 proxy.Stop();
             }
+        }
+
+        /// <summary> The start's logging steps (EslController.Start) on the connection, its tables and links read. </summary>
+        private static void StartLogging(Connection connection)
+        {
+            DatabaseSettings.Default.LoggingConnection = connection;
+            LogTableHelper.InitLogging(false);
+            DatabaseHelper.ReadStatusTables();
+            LinkTableHelper.ReloadLinks(true);
+        }
+
+        /// <summary> The database "comes up": the proxy port forwards each connection to the server. </summary>
+        private static void Forward(TcpListener proxy, string host, int port)
+        {
+            proxy.Start();
+            Task.Run(async () =>
+            {
+                while (true)
+                {
+                    TcpClient client = await proxy.AcceptTcpClientAsync(), server = new TcpClient(host, port);
+                    _ = client.GetStream().CopyToAsync(server.GetStream());
+                    _ = server.GetStream().CopyToAsync(client.GetStream());
+                }
+            });
         }
 
         private static int FreePort()
