@@ -102,11 +102,11 @@ namespace Mivanix.EslControl
                         _dtUsers.Columns.Add("RIGHTS", typeof(string));
                         _dtUsers.Columns.Add("SALT", typeof(string));
                         _dtUsers.Columns.Add("ROLE", typeof(string));
-                        _dtUsers.Columns.Add("[IMG]", typeof(byte[]));
-                        _dtUsers.Columns.Add("[LANGUAGE]", typeof(string));
-                        _dtUsers.Columns.Add("[AUTOUPDATE]", typeof(bool));
-                        _dtUsers.Columns.Add("[COLORBLIND]", typeof(bool));
-                        _dtUsers.Columns.Add("[APIKEYHASH]", typeof(string));
+                        _dtUsers.Columns.Add("IMG", typeof(byte[]));
+                        _dtUsers.Columns.Add("LANGUAGE", typeof(string));
+                        _dtUsers.Columns.Add("AUTOUPDATE", typeof(bool));
+                        _dtUsers.Columns.Add("COLORBLIND", typeof(bool));
+                        _dtUsers.Columns.Add("APIKEYHASH", typeof(string));
                     }
 
                     try
