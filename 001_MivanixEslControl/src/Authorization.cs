@@ -51,7 +51,7 @@ namespace Mivanix.EslControl
                         object value = dataRow[permission.ToString()];
                         // An empty cell is decided by whether the role itself holds ManageRoles.
                         if (value is DBNull)
-                            Include = PermissionHelper.HasPermissions(dataRow, Permission.ManageRoles);
+                            Include = Include && PermissionHelper.HasPermissions(dataRow, Permission.ManageRoles);
                         else if (!DatabaseHelper.ReadDatabaseBool(value))
                             Include = false;
                     }
