@@ -34,7 +34,7 @@ namespace Mivanix.EslControl.Barcode
                 Width  = Width,
             };
             // A margin of 0 leaves no quiet zone around the symbol. Hints set here and in
-            // TranslateBarcodeType reach the writer only when Width and Height are both positive.
+            // TranslateBarcodeType always reach the writer.
             encOpts.Hints.Add(ZXing.EncodeHintType.MARGIN, 0);      // same as DM encoder
 
             /* 2️⃣ Create BarcodeWriter and configure it */
@@ -44,8 +44,12 @@ namespace Mivanix.EslControl.Barcode
             };
 
             /* Apply size only when both dimensions are given */
-            if (Width > 0 && Height > 0)
-                writer.Options = encOpts; 
+            if (!(Width > 0 && Height > 0))
+            {
+                encOpts.Width  = writer.Options.Width;
+                encOpts.Height = writer.Options.Height;
+            }
+            writer.Options = encOpts; 
 
             /*  custom colours (optional) */
             if (ForeColor != SKColor.Empty &&
@@ -78,9 +82,12 @@ namespace Mivanix.EslControl.Barcode
                 case BarcodeType.EAN_UPC:
                 case BarcodeType.ISBN:  
                 case BarcodeType.JAN13:
+                case BarcodeType.BOOKLAND:
+                case BarcodeType.UCC13:
                 case BarcodeType.EAN13:
                     return ZXing.BarcodeFormat.EAN_13;
                 case BarcodeType.UPCA:
+                case BarcodeType.UCC12:
                     return ZXing.BarcodeFormat.UPC_A; 
                 case BarcodeType.UPCE:
                     return ZXing.BarcodeFormat.UPC_E;
@@ -95,6 +102,7 @@ namespace Mivanix.EslControl.Barcode
                     return ZXing.BarcodeFormat.ITF;                    
                 case BarcodeType.CODE39:
                 case BarcodeType.CODE39Extended:
+                case BarcodeType.LOGMARS:
                     return ZXing.BarcodeFormat.CODE_39;
                 case BarcodeType.Codabar:
                     return ZXing.BarcodeFormat.CODABAR;                
@@ -118,11 +126,7 @@ namespace Mivanix.EslControl.Barcode
                 case BarcodeType.Standard2of5: 
                 case BarcodeType.Industrial2of5:
                 case BarcodeType.PostNet:
-                case BarcodeType.BOOKLAND:
                 case BarcodeType.CODE11:
-                case BarcodeType.UCC12:
-                case BarcodeType.UCC13:
-                case BarcodeType.LOGMARS:
                 case BarcodeType.TELEPEN:
                 case BarcodeType.USD8:  
                     // These types return default(BarcodeFormat) here instead of throwing.
