@@ -443,17 +443,20 @@ namespace Mivanix.EslControl
         {
             try
             {
-                DataRow dr = ICalendarDataTable.Rows.Find(calendarId);
-                if(dr == null)
+                lock (ICalenderTableLockObject)
                 {
-                    EslController.LogMessage("Removing ICalendar; ID no longer found in database, record was already removed");
-                    return;
-                }
+                    DataRow dr = ICalendarDataTable.Rows.Find(calendarId);
+                    if(dr == null)
+                    {
+                        EslController.LogMessage("Removing ICalendar; ID no longer found in database, record was already removed");
+                        return;
+                    }
 
-                // The database delete runs before the local removal; if it throws, the row stays
-                // in the local table.
-                DatabaseHelper.UpdateData(ICalendarTableName, dr, DataRowState.Deleted, LocalICalendarDataTableConnection);
-                ICalendarDataTable.Rows.Remove(dr);
+                    // The database delete runs before the local removal; if it throws, the row stays
+                    // in the local table.
+                    DatabaseHelper.UpdateData(ICalendarTableName, dr, DataRowState.Deleted, LocalICalendarDataTableConnection);
+                    ICalendarDataTable.Rows.Remove(dr);
+                }
             }
             catch (Exception ex) { throw new Exception("Deleting row iCalendar: " + ex.Message); }
         }
