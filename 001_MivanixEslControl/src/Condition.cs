@@ -84,9 +84,12 @@ public class Condition
         values[keys.Length - 3] = "L";
         values[keys.Length - 2] = "ID";
         values[keys.Length - 1] = "MAC";
-        // ToDictionary throws on duplicate keys, so a product column named like one of the fixed
-        // labels makes this fail.
-        return keys.Zip(values, (k, v) => new { k, v }).ToDictionary(p => p.k, p => p.v);
+        // On duplicate keys the first entry is kept, so a product column named like one of the
+        // fixed labels hides that fixed entry.
+        var columns = new Dictionary<string, string>();
+        for (var i = 0; i < keys.Length; i++)
+            columns.TryAdd(keys[i], values[i]);
+        return columns;
     }
 
     public static (int Column1, int Column2, int Match) GetSelectedIndices
