@@ -195,10 +195,17 @@ namespace Mivanix.EslControl
                 finally
                 {
                     // Runs even when assigning the product key threw. A table with no key gets the
-                    // first column whose values are all distinct.
-                    if (Table.PrimaryKey == null)
+                    // first column whose values are all distinct, if that column can be a key.
+                    if (Table.PrimaryKey == null || Table.PrimaryKey.Length == 0)
                     {
-                        GuessPrimaryKeyColumn();
+                        try
+                        {
+                            GuessPrimaryKeyColumn();
+                        }
+                        catch
+                        {
+                            //don't break on this exception
+                        }
                     }
                 }
             }
