@@ -71,7 +71,7 @@ namespace Mivanix.EslControl
                     {
                         Interval = TimeSpan.FromSeconds(Default.SqlProcessStagingInterval),
                     },
-                    PrimaryKey = new[] { Default.SqlBarcodeField ?? Default.SqlIdField },
+                    PrimaryKey = new[] { string.IsNullOrWhiteSpace(Default.SqlBarcodeField) ? Default.SqlIdField : Default.SqlBarcodeField },
                     Option = Default.LoadOnlyLinkedProducts ? DataOption.NoCaching : DataOption.Default,
                     Writeable = !Default.ReadOnlyProductTable,
                     Columns = new Columns()
