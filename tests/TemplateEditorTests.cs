@@ -97,6 +97,21 @@ namespace Mivanix.EslControl.Tests
         }
 
         [Fact]
+        public void A_template_saved_after_a_failed_parse_reads_back_as_saved()
+        {
+            string bad = Path.Combine(DataFolder.Root, "editor-bad.xml");
+            File.WriteAllText(bad, "<EslLayoutInfo><EslTemplate><Unknown/></EslTemplate></EslLayoutInfo>");
+            var templates = EslImgLayout.ParseTemplateFile(file);
+            // a button whose timeout does nothing (0), which is not the default (9, disabled)
+            templates[0].Objects = new List<EslImgLayout.EslObject> { new EslImgLayout.EslObject { Button = new EslImgLayout.EslButton { TimeoutEvent = 0 } } };
+
+            Assert.Throws<ArgumentException>(() => EslImgLayout.ParseTemplateFile(bad));
+            EslImgLayout.SaveTemplates(file, templates);
+            Assert.Throws<ArgumentException>(() => EslImgLayout.ParseTemplateFile(bad));
+            Assert.Equal(0, EslImgLayout.ParseTemplateFile(file)[0].Objects[0].Button.TimeoutEvent);
+        }
+
+        [Fact]
         public void Templates_are_cloned_and_removed_but_one_is_kept()
         {
             Drag(10, 20, 60, 50);

@@ -62,5 +62,27 @@ namespace Mivanix.EslControl.Tests
                     File.Delete(Path.Combine(folder, file));
             }
         }
+
+        [Fact]
+        public void Each_render_gives_the_label_what_the_template_holds()
+        {
+            var link = new EslLink("7401", new EslVariant("ESL29_BWR"), new MAC_Address("B2000D01"), null);
+            // a code of automatic size (0) and a button that indicates success with option 1
+            var template = new EslTemplate { Width = 296, Height = 128, Objects = new List<EslImgLayout.EslObject>
+            {
+                new EslImgLayout.EslObject { Barcode = new EslImgLayout.EslBarcode { X = 10, Y = 10, Type = 34, Content = "%1%" } },
+                new EslImgLayout.EslObject { Button = new EslImgLayout.EslButton { IndicateOkOptions = 1 } }
+            } };
+            for (int i = 0; i < 2; i++)
+            {
+                SKBitmap bitmap = null;
+                var image = new EslImage();
+                var info = new EslImageInfo { Variant = link.eVariant };
+                EslImgLayout.CreateBitmap(ref bitmap, ref image, template, new object[] { "7401", "Grüße € Ω" }, false, 0, link, true, ref info);
+                using (bitmap)
+                    Assert.Equal("Grüße € Ω", Barcodes.Read(bitmap, ZXing.BarcodeFormat.QR_CODE));
+                Assert.Equal(1, image.ButtonSettings.IndicateOkOptions);
+            }
+        }
     }
 }

@@ -196,7 +196,7 @@ namespace Mivanix.EslControl
             [System.Xml.Serialization.XmlElement("DoubleClickEvent")]
             public int DoubleClickEvent { get; set; } = 9;
             [System.Xml.Serialization.XmlElement("TimeoutEvent")]
-            [System.ComponentModel.DefaultValue(0)]
+            [System.ComponentModel.DefaultValue(9)]
             public int TimeoutEvent { get; set; } = 9;
 
             [System.ComponentModel.DefaultValue(120)]
@@ -540,8 +540,8 @@ namespace Mivanix.EslControl
                 p.Content = this.Content != null ? this.Content.ToString() : Content;
                 p.Type = this.Type;
                 p.Color = this.Color?.ToString();
-                p.HAlignment = this.HAlignment.ToString();
-                p.VAlignment = this.VAlignment.ToString();
+                p.HAlignment = this.HAlignment?.ToString();
+                p.VAlignment = this.VAlignment?.ToString();
                 p.Rotation = this.Rotation;
                 p.Opacity = this.Opacity;
                 return p;
@@ -1789,6 +1789,7 @@ namespace Mivanix.EslControl
         /// <param name="filename">Path to the XML file to be parsed</param>
         public static List<EslTemplate> ParseTemplateFile(string filename)
         {
+            ParsingError = null;
             List<EslTemplate> eslTemplates = null;
             TextReader reader = null;
             if (!File.Exists(filename))
@@ -1859,6 +1860,7 @@ namespace Mivanix.EslControl
         /// <param name="filename">The filename to serialize to</param>
         public static void SaveTemplates(string filename, List<EslTemplate> Templates)
         {
+            ParsingError = null;
             TextWriter xmlWriter = null;
             try
             {
@@ -2529,7 +2531,7 @@ namespace Mivanix.EslControl
                 {
                     if (preview || render)
                     {
-                        string cell_content = ParseString(eslImage.File, row, link);
+                        string cell_content = link != null ? ParseString(eslImage.File, row, link) : ParseString(eslImage.File, row, EslInfo);
                         cell_content = cell_content.Replace('\\', '/');
                         
                         string fullPath;
@@ -3878,11 +3880,11 @@ namespace Mivanix.EslControl
             using (SKBitmap buttonBitmap = SKBitmap.Decode(myAssembly.GetManifestResourceStream("Mivanix.EslControl.Resources.button_20x20.gif")))
             {
                 //Work around to set the static button color for display. Has no bearing on anything else as the indicates are rendered onto the ESLs RTOS 
-                eslButton.IndicateOkOptions = eslButton.IndicateOkOptions == 0 ? 7 
+                int indicateColor = eslButton.IndicateOkOptions == 0 ? 7 
                                             : eslButton.IndicateOkOptions == 3 ? 3 
                                             : eslButton.IndicateOkOptions == 4 ? 2
                                             : eslButton.IndicateOkOptions -1;
-                SKColor tgtColor = EslImgLayout.EslObject.StringToColor(eslButton.IndicateOkOptions.ToString(), true);
+                SKColor tgtColor = EslImgLayout.EslObject.StringToColor(indicateColor.ToString(), true);
                 for (int i = 0; i < buttonBitmap.Width; i++)
                 {
                     for (int j = 0; j < buttonBitmap.Height; j++)
