@@ -13,15 +13,14 @@ namespace Mivanix.EslControl.Tests
         {
         }
 
-        [Fact]
-        public void A_stored_button_rule_runs_its_script_with_the_event_values()
+        /// <summary>
+        /// Stores a button rule that runs the script with the event values, as the rule editor
+        /// stores it (trigger and event by name: TriggerSource, ActionEvent), runs the test and
+        /// removes the rule.
+        /// </summary>
+        private static void WithButtonRule(string script, Action test)
         {
-            string output = Path.Combine(DataFolder.Root, "rule-output.txt");
-            string script = Path.Combine(DataFolder.Root, "rule.sh");
-            File.WriteAllText(script, "#!/bin/sh\necho \"$@\" > " + output + "\n");
             Process.Start("chmod", "+x " + script).WaitForExit();
-
-            // A rule as the rule editor stores it: trigger and event by name (TriggerSource, ActionEvent).
             string table = DatabaseSettings.Default.Settings.Tables.EventAction;
             DataTable rules = EventActionHelper.ReadEventActionTable();
             rules.Rows.Add(null, 1, "BUTTON", "PRESSED", "", script, "%VALUE% %TRIGGER% \"%EVENT%\"", 0, "", "");
@@ -30,18 +29,7 @@ namespace Mivanix.EslControl.Tests
             bool enabled = Settings.Default.TriggerActionsEnabled;
             try
             {
-                Settings.Default.TriggerActionsEnabled = false;
-                Assert.False(EslActionEventWatcher.CheckEventActions(TriggerSource.BUTTON, ActionEvent.PRESSED, "0102"));
-
-                Settings.Default.TriggerActionsEnabled = true;
-                Assert.False(EslActionEventWatcher.CheckEventActions(TriggerSource.BUTTON, ActionEvent.LONG_PRESSED, "0102"));
-                Assert.False(EslActionEventWatcher.CheckEventActions(TriggerSource.NFC, ActionEvent.PRESSED, "0102"));
-                Assert.False(File.Exists(output));
-
-                Assert.True(EslActionEventWatcher.CheckEventActions(TriggerSource.BUTTON, ActionEvent.PRESSED, "0102"));
-                for (int i = 0; i < 100 && (!File.Exists(output) || new FileInfo(output).Length == 0); i++)
-                    Thread.Sleep(100);
-                Assert.Equal("0102 BUTTON PRESSED", File.ReadAllText(output).Trim());
+                test();
             }
             finally
             {
@@ -52,6 +40,50 @@ namespace Mivanix.EslControl.Tests
                 DatabaseHelper.UpdateData(table, rules);
                 EventActionHelper.ReadEventActionTable();
             }
+        }
+
+        /// <summary> What the script wrote, once it has written it (up to 10 s). </summary>
+        private static string Written(string output)
+        {
+            for (int i = 0; i < 100 && (!File.Exists(output) || new FileInfo(output).Length == 0); i++)
+                Thread.Sleep(100);
+            return File.ReadAllText(output).Trim();
+        }
+
+        [Fact]
+        public void A_stored_button_rule_runs_its_script_with_the_event_values()
+        {
+            string output = Path.Combine(DataFolder.Root, "rule-output.txt");
+            string script = Path.Combine(DataFolder.Root, "rule.sh");
+            File.WriteAllText(script, "#!/bin/sh\necho \"$@\" > " + output + "\n");
+            WithButtonRule(script, () =>
+            {
+                Settings.Default.TriggerActionsEnabled = false;
+                Assert.False(EslActionEventWatcher.CheckEventActions(TriggerSource.BUTTON, ActionEvent.PRESSED, "0102"));
+
+                Settings.Default.TriggerActionsEnabled = true;
+                Assert.False(EslActionEventWatcher.CheckEventActions(TriggerSource.BUTTON, ActionEvent.LONG_PRESSED, "0102"));
+                Assert.False(EslActionEventWatcher.CheckEventActions(TriggerSource.NFC, ActionEvent.PRESSED, "0102"));
+                Assert.False(File.Exists(output));
+
+                Assert.True(EslActionEventWatcher.CheckEventActions(TriggerSource.BUTTON, ActionEvent.PRESSED, "0102"));
+                Assert.Equal("0102 BUTTON PRESSED", Written(output));
+            });
+        }
+
+        [Fact]
+        public void A_rule_script_that_writes_much_to_its_error_output_still_runs_to_its_end()
+        {
+            string output = Path.Combine(DataFolder.Root, "rule-stderr-output.txt");
+            string script = Path.Combine(DataFolder.Root, "rule-stderr.sh");
+            // more than a pipe holds
+            File.WriteAllText(script, "#!/bin/sh\nhead -c 200000 /dev/zero >&2\necho \"$@\" > " + output + "\n");
+            WithButtonRule(script, () =>
+            {
+                Settings.Default.TriggerActionsEnabled = true;
+                Assert.True(EslActionEventWatcher.CheckEventActions(TriggerSource.BUTTON, ActionEvent.PRESSED, "0102"));
+                Assert.Equal("0102 BUTTON PRESSED", Written(output));
+            });
         }
     }
 }

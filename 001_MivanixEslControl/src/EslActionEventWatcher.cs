@@ -292,13 +292,13 @@ namespace Mivanix.EslControl
                                 int ImageId_part = (args.data[1] & 0xF0) >> 4;
                                 EslImageInfo EslInfo = EslImageUpdater.EslList.GetItem(args.esl.MAC);
 
-                                EslImage Image = EslInfo.Images.Find(obj => (obj.Id & 0xF) == ImageId_part);
+                                EslImage Image = EslInfo?.Images.Find(obj => (obj.Id & 0xF) == ImageId_part);
                                 itemsIndex = string.Format("{0:X2}", Image?.Id ?? 0);
                                 itemsIndex += string.Format("{0:X2}", args.data[1] & 0x0F);
 
                                 // While an image update is pending or running, the status byte of
                                 // each image is added in order, so rules can see the update state.
-                                if ((EslInfo.ImageStatus & (ImageStatus.UPDATING | ImageStatus.REQUEST_UPDATE | ImageStatus.ACK_UPDATE)) != 0)
+                                if (EslInfo != null && (EslInfo.ImageStatus & (ImageStatus.UPDATING | ImageStatus.REQUEST_UPDATE | ImageStatus.ACK_UPDATE)) != 0)
                                 {
                                     foreach (EslImage img in EslInfo.Images)
                                     {
@@ -378,7 +378,7 @@ namespace Mivanix.EslControl
                     // A timeout on a label known to have an empty battery is logged with a battery
                     // hint, so that rules and the log can tell it apart from other hardware
                     // failures.
-                    if (error == (EslCmdError)(Esl.ERROR_TIMEOUT) && esl.HasInfo && esl.BatteryStatus == MivanixSecurityControl.BatteryLevels.Empty)
+                    if (error == (EslCmdError)(Esl.ERROR_TIMEOUT) && esl != null && esl.HasInfo && esl.BatteryStatus == MivanixSecurityControl.BatteryLevels.Empty)
                     {
                         EventRow = LogTableHelper.AddEventLogRecord(TriggerSource.ESL, ActionEvent.HARDWARE_FAIL, "1", "Battery empty (" + HardwareFailCode.ToString() + ")", null, null, esl);
                     }
@@ -1158,11 +1158,17 @@ namespace Mivanix.EslControl
                     try
                     {
                         process = Process.Start(startInfo);
-                        // The wait is limited to 60 seconds. Reading ExitCode from a process that
-                        // is still running throws, and that is logged as abnormal exit.
-                        process.WaitForExit(60000);
+                        _ = process.StandardError.ReadToEndAsync();
+                        Task<string> stdOutTask = process.StandardOutput.ReadToEndAsync();
+                        // The wait is limited to 60 seconds. A process that is still running is
+                        // then killed, and that is logged as abnormal exit.
+                        if (!process.WaitForExit(60000))
+                        {
+                            process.Kill();
+                            throw new TimeoutException("Script did not finish within 60 seconds");
+                        }
 
-                        string std_err = process.StandardOutput.ReadToEnd();
+                        string std_err = stdOutTask.Result;
                         int retval = process.ExitCode;
                         EslController.LogMessage(ebs, esl, "Script has exited with return value: " + retval.ToString());
                         EslController.LogMessage(ebs, esl, std_err);
