@@ -210,6 +210,11 @@ namespace Mivanix.EslControl
                             this.Group = AssociateEslConfig.Group;
                             this.Version = AssociateEslConfig.Version;
                             this.Label = AssociateEslConfig.Label;
+                            this.ScanChannels = AssociateEslConfig.ScanChannels;
+                            this.DisplayOptions = AssociateEslConfig.DisplayOptions;
+                            this.LedOptions = AssociateEslConfig.LedOptions;
+                            this.NfcOptions = AssociateEslConfig.NfcOptions;
+                            this.TemperatureSetting = AssociateEslConfig.TemperatureSetting;
                         }
                         catch ( InvalidOperationException ex )
                         {
