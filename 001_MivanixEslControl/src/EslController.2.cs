@@ -243,18 +243,20 @@ namespace Mivanix.EslControl {
             string key = mac.ToString();
 			// A key queued for deletion reads as absent even though its row stays in the table
 			// until UpdateEslKeysTable removes it.
-			if (_dtEslKeysDeletes.Contains(key) == true) {
+			lock(EslKeysTableLockObject) {
+				if (_dtEslKeysDeletes.Contains(key) == true) {
+					return false;
+				}
+				if (_indexedEslKeys.TryGetValue(mac.Int64, out keyValue) == true) {
+					return string.IsNullOrWhiteSpace(keyValue) == false;
+				}
+				// Falls back to the table for rows the index missed, and caches the decrypted value
+				// once found.
+				if (TryGetEslKeyFromTable(mac, out keyValue) == true) {
+					return true;
+				}
 				return false;
 			}
-            if (_indexedEslKeys.TryGetValue(mac.Int64, out keyValue) == true) {
-                return string.IsNullOrWhiteSpace(keyValue) == false;
-            }
-            // Falls back to the table for rows the index missed, and caches the decrypted value
-            // once found.
-            if (TryGetEslKeyFromTable(mac, out keyValue) == true) {
-                return true;
-            }
-            return false;
         }
         private static bool TryGetEslKeyFromTable(MAC_Address mac, out string keyValue) {
             keyValue = null;
