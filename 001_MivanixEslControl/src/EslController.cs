@@ -233,7 +233,7 @@ namespace Mivanix.EslControl
             {
                 // The unreadable file is renamed so that the next start finds no file and falls
                 // back to defaults. Startup is then aborted with the exception.
-                File.Move(err.Filename, err.Filename + ".corrupt");
+                File.Move(err.Filename, err.Filename + ".corrupt", true);
                 throw new Exception("Corrupted config-file found. Settings will be restored to default on next start-up!");
             }
 
