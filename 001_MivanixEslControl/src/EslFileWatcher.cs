@@ -716,9 +716,11 @@ namespace Mivanix.EslControl
                         }
                         else
                         {
+                            if (allowErrorBubbling) throw new InvalidOperationException("Link file could not be processed: " + exception.Message, exception);
                             EslController.LogException("Received non-empty link file, but it could not be processed. Exception: " + exception.Message);
                             EslController.LogException("Moved file with name " + Path.GetFileName(LinkFile) + " to 'Processed' folder");
                             DatabaseHelper.MoveFileToProcessed(LinkFile);
+                            return -1;
                         }
                     }
                     catch (Exception e)
