@@ -46,6 +46,23 @@ namespace Mivanix.EslControl.Tests
         }
 
         [Fact]
+        public void With_layering_a_label_relinked_without_a_layer_moves_to_the_new_product()
+        {
+            Assert.True(LinkTableHelper.EnableLayeringAndReloadLinks());
+            try
+            {
+                Assert.Equal("OK", _service.AddLink("B2000B07", "7301").Result);
+                EslLink.LinkEsl("7302", new EslVariant("ESL29_BWR"), new MAC_Address("B2000B07"), null, false);
+                Assert.Equal("7302", Assert.Single(_service.GetLink("B2000B07")).UniqueId);
+            }
+            finally
+            {
+                _service.DeleteLink("B2000B07");
+                Assert.True(LinkTableHelper.DisableLayeringAndReloadLinks());
+            }
+        }
+
+        [Fact]
         public void AddLink_refuses_a_missing_product_an_unknown_label_and_a_fourth_large_label_without_a_licence()
         {
             Assert.StartsWith("ERROR", _service.AddLink("B2000B02", "").Result);

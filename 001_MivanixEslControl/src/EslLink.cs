@@ -329,9 +329,9 @@ namespace Mivanix.EslControl
                                     }
                                 }
 
-                                if ((LINKS.Columns.Count >= 4) && Properties.Settings.Default.Layering && !n[3].Equals(link.Layer))
+                                if ((LINKS.Columns.Count >= 4) && Properties.Settings.Default.Layering && !n[3].Equals((link.Layer != null) ? link.Layer : ""))
                                 {
-                                    n[3] = link.Layer;
+                                    n[3] = (link.Layer != null) ? link.Layer : "";
                                     modified = true;
                                 }
 
