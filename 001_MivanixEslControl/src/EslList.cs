@@ -276,7 +276,7 @@ namespace Mivanix.EslControl
                 if (result)
                 {
                     CachedFilteredLists = new ConcurrentDictionary<StatusFilter, List<EslImageInfo>>();
-                    ReloadFilteredList();
+                    ReloadFilteredList(_Filter);
                 }
                 return result;
             }
@@ -330,7 +330,7 @@ namespace Mivanix.EslControl
         /// Rebuilds the view from a snapshot, then re-applies the current sort. A search string
         /// split by '|' is treated as OR. For each part, _SearchString is overwritten so
         /// UpdateFilteredList tests that part, and Insert_Replace keeps a label from being added
-        /// twice. After the loop, _SearchString holds the last trimmed part.
+        /// twice. After the loop, _SearchString is restored to the full search string.
         /// </summary>
         private void ReloadFilteredList(StatusFilter Filter = (StatusFilter)(-1))
         {
@@ -364,6 +364,8 @@ namespace Mivanix.EslControl
                     catch { }
                 }
 
+                _SearchString = searchString;
+
                 // Sort takes the same two locks again. This works because C# monitors are
                 // re-entrant.
                 Sort(gSortColumn, gSortOrder);
@@ -385,13 +387,15 @@ namespace Mivanix.EslControl
         /// </summary>
         private void UpdateFilteredList(MAC_Address mac)
         {
+            lock (FilteredList)
+            lock (FilteredListIndexes)
             try
             {
                 UInt64 mac64 = mac.Int64;
                 bool Show = true;
 
-                // Read without the view locks. A concurrent rebuild can make the lookup below
-                // throw, and the catch only logs it.
+                // Read under the view locks, so a concurrent rebuild or sort cannot change the
+                // view meanwhile.
                 if (!FilteredListIndexes.ContainsKey(mac64))
                 {
                     EslImageInfo EslInfo = EslImageUpdater.EslList.GetItem(mac);
@@ -403,8 +407,7 @@ namespace Mivanix.EslControl
 
                 if (Show)
                 {
-                    // Throws KeyNotFoundException when the label was just filtered out, and the
-                    // catch logs it. A label not shown yields no row event.
+                    // A label not shown yields no row event.
                     int index = FilteredListIndexes[mac64];
                     if (index >= 0)
                     {
@@ -510,9 +513,9 @@ namespace Mivanix.EslControl
                             matchStr = matchStr.ToUpperInvariant();
                     }
                     // An empty field matches only an empty search. The search is never empty here,
-                    // so this stays false.
+                    // so this is false, or true with Not.
                     if (string.IsNullOrEmpty(matchStr) || string.IsNullOrEmpty(searchVal))
-                        result = string.IsNullOrEmpty(searchVal);
+                        result = string.IsNullOrEmpty(searchVal) ^ matchType.HasFlag(MatchType.Not);
                     else if (matchType.HasFlag(MatchType.LessThan))
                     {
                         result = TryParseColumnNumber(matchStr, (ESL_COLUMNS)column, out float matchFloat) &&
@@ -642,7 +645,7 @@ namespace Mivanix.EslControl
             try
             {
                 var Show = CheckFilter(SelectedFilterMode, EslInfo) 
-                        && CheckSearchString(EslInfo, _SearchColumn, _SearchString, _MatchType);
+                        && (_SearchString ?? "").Split('|').Any(s => CheckSearchString(EslInfo, _SearchColumn, s.Trim(' '), _MatchType));
 
                 bool update = false;
                 if (!Locked)// note that FilteredList must be locked before FilteredListIndexes to avoid deadlock
@@ -763,7 +766,7 @@ namespace Mivanix.EslControl
         /// Stores the column and order, so that reloads re-sort the same way. Labels are grouped by
         /// value in a SortedList, then written ascending from the front or descending from the
         /// back. Labels with equal keys stay in their relative order. Null values take the type's
-        /// default, or the label is skipped if its type has none.
+        /// default, or the label is written after all others if its type has none.
         /// </summary>
         public void Sort(ESL_COLUMNS column, SortOrder order)
         {
@@ -780,6 +783,8 @@ namespace Mivanix.EslControl
                 return;
             }
 
+            lock (FilteredList)
+            lock (FilteredListIndexes)
             try
             {
                 string PropertyName = EslImageInfo.ColumnProperty[column];
@@ -788,8 +793,9 @@ namespace Mivanix.EslControl
                     PropertyType = Nullable.GetUnderlyingType(PropertyType);
 
                 SortedList<object, List<EslImageInfo>> sortedList = new SortedList<object, List<EslImageInfo>>();
-                // The keys are gathered from a copy of the view without the view locks. The
-                // rewrite below assumes the view did not change size in between.
+                List<EslImageInfo> skipped = new List<EslImageInfo>();
+                // The keys are gathered under the view locks, so the view keeps its size until the
+                // rewrite below.
                 foreach (EslImageInfo EslInfo in FilteredList.ToArray())
                 {
                     object PropValue = ReflectionHelper.GetPropertyValue(EslInfo, PropertyName);
@@ -810,7 +816,10 @@ namespace Mivanix.EslControl
                         else if (PropertyType == typeof(int))
                             PropValue = (int)0;
                         else
+                        {
+                            skipped.Add(EslInfo);
                             continue;
+                        }
                     }
                     // Variant values are compared as strings, so keys of mixed types never meet in
                     // the SortedList.
@@ -837,6 +846,12 @@ namespace Mivanix.EslControl
                             FilteredListIndexes[EslInfo.MAC64] = IndexPos;
                             IndexPos = order == SortOrder.Descending ? IndexPos - 1 : IndexPos + 1;
                         }
+                    }
+                    foreach (EslImageInfo EslInfo in skipped)
+                    {
+                        FilteredList[IndexPos] = EslInfo;
+                        FilteredListIndexes[EslInfo.MAC64] = IndexPos;
+                        IndexPos = order == SortOrder.Descending ? IndexPos - 1 : IndexPos + 1;
                     }
 
                     if (FilteredList.Count != 0)
