@@ -205,8 +205,9 @@ namespace Mivanix.EslControl
                 Param5 = o.Param5;
                 Result = o.Result;
             }
-            catch (InvalidOperationException ex)
+            catch (Exception ex)
             {
+                if (!(ex is InvalidOperationException || ex is SerializationException || ex is XmlException)) throw;
                 // JSON failures are handled the same way as XML ones. The fields keep their
                 // defaults.
                 ParsingError = new ArgumentException(ex.Message);
