@@ -60,5 +60,16 @@ namespace Mivanix.EslControl.Tests
                 Assert.Equal("Product not found: 7299", _service.DeleteProduct("7299").Result);
             }
         }
+
+        [Fact]
+        public void A_change_that_cannot_be_stored_is_answered_with_its_error()
+        {
+            using (new ProductFile("ID;DESCRIPTION;PRICE", "7201;Apples;1.99", "7202;Pears;2.49"))
+            {
+                Assert.StartsWith("Errors in your input", _service.ChangeProduct("7201", "WEIGHT", "1"));
+                Assert.StartsWith("New value for the key (7202) is not unique", _service.ChangeProduct("7201", "ID", "7202"));
+                Assert.Equal("Apples", _service.GetProduct("7201").Rows[0]["DESCRIPTION"]);
+            }
+        }
     }
 }

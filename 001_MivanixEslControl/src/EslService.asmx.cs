@@ -414,7 +414,9 @@ namespace Mivanix.EslControl
                 string[] oldKeyValues = DatabaseSettings.Default.Settings.Data.PrimaryKey.Select(p => FoundRows[0][p].ToString()).ToArray();
                 var rowContent = TableHelper.Products.Columns.Cast<DataColumn>().ToDictionary(k => k.ColumnName, v => FoundRows[0][v.ColumnName].ToString());
                 rowContent[field] = value;
-                PersistRowEdits(rowContent, oldKeyValues, false, false);
+                EslServerApiObject persistResult = PersistRowEdits(rowContent, oldKeyValues, false, false);
+                if (!persistResult.Result.Equals("OK"))
+                    return persistResult.Result;
                 return $"Article {article} field {field} changed to \"{value}\"";
             }
             return "Could not find article " + article;
@@ -1090,7 +1092,13 @@ namespace Mivanix.EslControl
                 }
             }
 
-            using (var fileStream = File.Create(Path.Combine(Mivanix.EslControl.Properties.Settings.Default.NormalizedInputFolder, filename)))
+            string targetFile = Path.Combine(Mivanix.EslControl.Properties.Settings.Default.NormalizedInputFolder, filename);
+            if (!IsInsideInputFolder(targetFile))
+            {
+                retval.Result = "ERROR, filename " + filename + " is not located in the Input folder.";
+                return retval;
+            }
+            using (var fileStream = File.Create(targetFile))
             {
                 try
                 {
@@ -1115,6 +1123,11 @@ namespace Mivanix.EslControl
         {
             EslServerApiObject retval = new EslServerApiObject { Action = "UPLOAD (DELETE)", Param1 = filename };
             string inputFile = Path.Combine(Mivanix.EslControl.Properties.Settings.Default.NormalizedInputFolder, filename);
+            if (!IsInsideInputFolder(inputFile))
+            {
+                retval.Result = "ERROR, " + filename + " is not located in the Input folder";
+                return retval;
+            }
             if (File.Exists(inputFile))
             {
                 try
@@ -1134,6 +1147,12 @@ namespace Mivanix.EslControl
                 EslController.LogException("API call to FileUpload. File to remove (" + filename + ") not present in Input folder");
             }
             return retval;
+        }
+
+        private static bool IsInsideInputFolder(string path)
+        {
+            string folder = Path.GetFullPath(Mivanix.EslControl.Properties.Settings.Default.NormalizedInputFolder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            return Path.GetFullPath(path).StartsWith(folder, StringComparison.Ordinal);
         }
 
         /// <summary>
