@@ -1,6 +1,8 @@
 using System.Data;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using Mivanix.EslControl.Properties;
 using Xunit;
 
@@ -84,6 +86,31 @@ namespace Mivanix.EslControl.Tests
                 Assert.True(EslActionEventWatcher.CheckEventActions(TriggerSource.BUTTON, ActionEvent.PRESSED, "0102"));
                 Assert.Equal("0102 BUTTON PRESSED", Written(output));
             });
+        }
+
+        [Fact]
+        public void A_web_request_sends_the_rule_headers()
+        {
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            try
+            {
+                Task<TcpClient> request = server.AcceptTcpClientAsync();
+                EslWebClient.EslWebRequestAsync($"http://127.0.0.1:{((IPEndPoint)server.LocalEndpoint).Port}", "POST", null, "", "", "{}", "Authorization: Bearer 1234\nAccept: application/json");
+                Assert.True(request.Wait(5000));
+                using (var reader = new StreamReader(request.Result.GetStream()))
+                {
+                    var head = new List<string>();
+                    for (string line; !string.IsNullOrEmpty(line = reader.ReadLine());)
+                        head.Add(line);
+                    Assert.Contains("Authorization: Bearer 1234", head);
+                    Assert.Contains("Accept: application/json", head);
+                }
+            }
+            finally
+            {
+                server.Stop();
+            }
         }
     }
 }

@@ -128,8 +128,10 @@ namespace Mivanix.EslControl
                 {
                     // Removing first makes a configured header override the existing value instead
                     // of adding a second one.
-                    message.Headers.Remove(header.Key);
-                    message.Content?.Headers.Remove(header.Key);
+                    if (message.Headers.TryGetValues(header.Key, out _))
+                        message.Headers.Remove(header.Key);
+                    if (message.Content != null && message.Content.Headers.TryGetValues(header.Key, out _))
+                        message.Content.Headers.Remove(header.Key);
 
                     if (!message.Headers.TryAddWithoutValidation(header.Key, header.Value) &&
                         (message.Content == null || !message.Content.Headers.TryAddWithoutValidation(header.Key, header.Value)))
