@@ -133,9 +133,11 @@ namespace Mivanix.EslControl
                     {
                         // A unique temp file is used so a broken download never overwrites the
                         // local copy.
-                        filePath = Path.Combine(Path.GetTempPath(), $"dbase_{Guid.NewGuid()}.csv");
+                        string tempPath = Path.Combine(Path.GetTempPath(), $"dbase_{Guid.NewGuid()}.csv");
                         client.SetWorkingDirectory(DatabaseSettings.Default.Settings.Tables.Data.GetFtpDirectoryName());
-                        downloaded = client.DownloadFile(filePath, DatabaseSettings.Default.Settings.Tables.Data.GetFtpFileName()).IsSuccess();
+                        try { downloaded = client.DownloadFile(tempPath, DatabaseSettings.Default.Settings.Tables.Data.GetFtpFileName()).IsSuccess(); }
+                        finally { if (!downloaded && File.Exists(tempPath)) File.Delete(tempPath); }
+                        if (downloaded) filePath = tempPath;
                     }
                     DatabaseHelper.DataObject result = DatabaseHelper.LoadCsvDataTable(filePath,
                                                                                        "products",
