@@ -318,7 +318,9 @@ namespace Mivanix.EslControl
             {
                 if (CalendarId == -1)
                 {
-                    CalendarHelper.ICalendarDataTable.Rows.Add(ToDataRow());
+                    DataRow newRow = ToDataRow();
+                    CalendarHelper.ICalendarDataTable.Rows.Add(newRow);
+                    CalendarId = Convert.ToInt32(newRow["Id"]);
                 }
                 else
                 {
