@@ -31,5 +31,23 @@ namespace Mivanix.EslControl.Tests
             // A linked label without any image has failed.
             Assert.Equal(TotalStatusSeverity.Pending | TotalStatusSeverity.Image_error, StateOf());
         }
+
+        [Fact]
+        public void A_page_without_an_image_is_stored_as_changed_only_once()
+        {
+            var mac = new MAC_Address("B2000F09");
+            var info = new EslImageInfo(mac) { Id = "imageless" };
+            try
+            {
+                var image = new EslImage { Page = 0 };
+                Assert.True(ImageTableHelper.UpdateImageInTable(mac, ref info, ref image));
+                image = new EslImage { Page = 0 };
+                Assert.False(ImageTableHelper.UpdateImageInTable(mac, ref info, ref image));
+            }
+            finally
+            {
+                ImageTableHelper.ProcessImageDeletesForMac(mac);
+            }
+        }
     }
 }

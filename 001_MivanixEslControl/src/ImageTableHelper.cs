@@ -372,7 +372,7 @@ namespace Mivanix.EslControl
                                 _dtImagesDeletes.Add(changeKey);
                         }
 
-                        if (!rowIsNew && dataRow["Image"] == null && Convert.ToInt64(dataRow["MD5"]) == 0)
+                        if (!rowIsNew && Convert.IsDBNull(dataRow["Image"]) && Convert.ToInt64(dataRow["MD5"]) == 0)
                         {
                             return false;
                         }
