@@ -701,7 +701,16 @@ namespace Mivanix.EslControl
             // The flag is cleared before regeneration starts, so a template change made during the
             // run raises it again.
             EslFileWatcher.PossibleTemplateFileChanged = false;
-            UpdateLinks(IndexedLinksByMac, onBackground);
+            Dictionary<ulong, List<EslLink>> snapshot;
+            lock (LinkTableLockObject)
+            {
+                Dictionary<ulong, List<EslLink>> linksByMac = IndexedLinksByMac;
+                lock (IndexedLinksByMacLockObject)
+                {
+                    snapshot = linksByMac.ToDictionary(p => p.Key, p => new List<EslLink>(p.Value));
+                }
+            }
+            UpdateLinks(snapshot, onBackground);
         }
 
         // Updates only the given links
@@ -1877,9 +1886,10 @@ namespace Mivanix.EslControl
             lock (LinkTableLockObject)
             {
                 bool insert = true;
-                // Column 2 (MAC) alone decides between insert and update. With layering, rows with
-                // different layers for the same MAC update each other's staging row.
+                // Column 2 (MAC) decides between insert and update. With layering, the Layer
+                // column is part of the condition as well.
                 string checkColumn = links.Columns[2].ColumnName;
+                bool checkLayer = Settings.Default.Layering && links.Columns.Contains("Layer");
                 string linkStagingFull = DatabaseHelper.GetFullyQualifiedTableName(DatabaseSettings.Default.Settings.Tables.LinkStaging);
                 // On a SQLite logging connection in staging mode the data connection is used
                 // instead.
@@ -1892,6 +1902,10 @@ namespace Mivanix.EslControl
                         {
                             insert = true;
                             string updateCondition = "[" + checkColumn + "]='" + row[checkColumn]?.ToString().Replace("'", "''") + "'";
+                            if (checkLayer)
+                            {
+                                updateCondition += " AND [Layer]='" + row["Layer"]?.ToString().Replace("'", "''") + "'";
+                            }
                             insert = db.ExecuteScalar("SELECT COUNT(*) FROM " + linkStagingFull + " WHERE " + updateCondition) == 0;
                             // AcceptChanges here clears the row state of the table that was passed
                             // in, so those rows no longer show up as pending changes.
