@@ -294,8 +294,9 @@ namespace Mivanix.EslControl
 
         private static void AddNotificationToList(List<Notification> notificationList, int notificationId)
         {
-            // Assumes the notification table has already been loaded; returns without adding
+            // Loads the notification table when it has not been loaded yet; returns without adding
             // anything when no row has the ID.
+            _dtNotifications ??= NotificationsTable;
             var rows = _dtNotifications!.Select("ID = " + notificationId.ToString());
             if (rows.Length == 0)
             {
