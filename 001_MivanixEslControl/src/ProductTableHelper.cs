@@ -482,7 +482,7 @@ namespace Mivanix.EslControl
                         // RowError = "overwritten" flags a change that is not yet committed to a
                         // source that is read-only or defers its updates.
                         if ((!DatabaseSettings.Default.Settings.Data.Writeable || !DatabaseSettings.Default.Settings.Data.ImmediateUpdates) && isOverwritten)
-                            tableToUpdate.Rows[tableToUpdate.Rows.Count - 1].RowError = Overwritten;
+                            (runtimeRow ?? tableToUpdate.Rows[tableToUpdate.Rows.Count - 1]).RowError = Overwritten;
                         break;
                     case DataRowState.Modified:
                         if (runtimeRow != null)
@@ -528,7 +528,7 @@ namespace Mivanix.EslControl
                         }
 
                         if ((!DatabaseSettings.Default.Settings.Data.Writeable || !DatabaseSettings.Default.Settings.Data.ImmediateUpdates) && isOverwritten)
-                            tableToUpdate.Rows[tableToUpdate.Rows.Count - 1].RowError = Overwritten;
+                            (runtimeRow ?? tableToUpdate.Rows[tableToUpdate.Rows.Count - 1]).RowError = Overwritten;
 
                         break;
                 }
@@ -609,7 +609,8 @@ namespace Mivanix.EslControl
                                 // change handler is called directly so the indexes and link
                                 // descriptions include it. The returned row is the fetched copy,
                                 // not the imported one.
-                                ProductTable_RowChanged(null, new DataRowChangeEventArgs(dtTable.Rows[0], DataRowAction.Add));
+                                var importedRow = ProductTable.Rows[ProductTable.Rows.Count - 1];
+                                ProductTable_RowChanged(null, new DataRowChangeEventArgs(importedRow, DataRowAction.Add));
                             }
                         }
                         return dtTable.Rows[0];
@@ -686,7 +687,8 @@ namespace Mivanix.EslControl
                             if (!ProductTable.Rows.Contains(DatabaseSettings.Default.Settings.Data.PrimaryKey.Select(p => dtTable.Rows[0][p]).ToArray()))
                             {
                                 ProductTable.ImportRow(dtTable.Rows[0]);
-                                ProductTable_RowChanged(null, new DataRowChangeEventArgs(dtTable.Rows[0], DataRowAction.Add));
+                                var importedRow = ProductTable.Rows[ProductTable.Rows.Count - 1];
+                                ProductTable_RowChanged(null, new DataRowChangeEventArgs(importedRow, DataRowAction.Add));
                             }
                         }
                         return dtTable.Rows[0];
@@ -2002,7 +2004,9 @@ namespace Mivanix.EslControl
                         localDataRow.AcceptChanges();
 
                         // calls a variety of functions that store the changes into the local original, update the local change table, etc
-                        ProductTable_RowChanged(null, new DataRowChangeEventArgs(localDataRow,DataRowAction.Add));
+                        var importedRow = table.Rows[table.Rows.Count - 1];
+                        if (ReferenceEquals(table, ProductTable))
+                            ProductTable_RowChanged(null, new DataRowChangeEventArgs(importedRow, DataRowAction.Add));
                     }
                 }
                 else
@@ -2949,6 +2953,12 @@ namespace Mivanix.EslControl
                         }
                     }
 
+                    if (links == null)
+                    {
+                        ProductSyncResult.RecordError("Product data reload from link table error: link table could not be read.");
+                        return null;
+                    }
+
                     sqlQuery = BuildLinkedProductQuery(links);
                 }
 
@@ -3087,7 +3097,7 @@ namespace Mivanix.EslControl
             var pKeys = DatabaseHelper.GetSqlTable(databaseSettings.Settings.Tables.Data, "*", null, 1, connection);
             if (pKeys.PrimaryKey.Length != 0)
             {
-                var primaryKeyColumns = string.Join(",", pKeys.PrimaryKey.Select(p => p.ColumnName).ToArray());
+                var primaryKeyColumns = string.Join("],[", pKeys.PrimaryKey.Select(p => p.ColumnName).ToArray());
                 sqlQueries.Add($"ALTER TABLE {stagingTableFull} ADD CONSTRAINT PK_{stagingTable.ToUpperInvariant()} PRIMARY KEY([{primaryKeyColumns}]);");
             }
             // The flag column is added last, which matches the triggers' "select *, flag" column
