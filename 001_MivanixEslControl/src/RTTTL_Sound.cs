@@ -104,6 +104,11 @@ public class RTTTL_Sound
             newSong.bpm *= num1;
         }
 
+        if (newSong.bpm == 0)
+        {
+            return false;
+        }
+
         newSong.duration = (ushort)(60000 / newSong.bpm / 2);
         foreach (string str2 in strArray3)
         {
