@@ -218,7 +218,7 @@ namespace Mivanix.EslControl
                         Query = Query.Replace("IDENTITY(1,1) PRIMARY KEY", "NOT NULL PRIMARY KEY AUTO_INCREMENT");
                         // Any trailing semicolons are stripped before appending, so "CREATE TABLE
                         // t (...);" ends as "CREATE TABLE t (...) AUTO_INCREMENT=1;".
-                        Query = Query.TrimEnd(';') + " AUTO_INCREMENT=1;";
+                        Query = Query.TrimEnd().TrimEnd(';') + " AUTO_INCREMENT=1;";
                     }
                     Query = Query.Replace("BLOB", "MEDIUMBLOB");
                     // Brackets become backticks before the {blockopen}/{blockclose} markers are
@@ -265,7 +265,7 @@ namespace Mivanix.EslControl
                     Query = Query.Replace("BOOLEAN", "NUMBER(1)");
                     Query = Query.Replace(" IF EXISTS", "");
                     //Make sure the script ends with a valid character for Oracle, (BEGIN/END is exempt)
-                    if (!Query.EndsWith("END;"))
+                    if (!Query.TrimEnd().EndsWith("END;"))
                     {
                         Query = Query.TrimEnd('\r', '\n', ';');
                     }
