@@ -14,7 +14,9 @@ namespace Mivanix.EslControl
 
         public TutorialStep Next()
         {
-            return stepList.Find(this).Next.Value;
+            var node = stepList.First;
+            while (node != null && node.Value.step != step) node = node.Next;
+            return node?.Next?.Value ?? node?.Value;
         }
     }
 
