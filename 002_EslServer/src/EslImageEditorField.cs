@@ -548,11 +548,13 @@ namespace EslServer
                         using (MemoryStream ms = new MemoryStream())
                         {
                             imgdata.SaveTo(ms);
+                            ms.Position = 0;
                             System.Drawing.Bitmap img = (System.Drawing.Bitmap)System.Drawing.Bitmap.FromStream(ms);
                             e.Graphics.DrawImage(img, 0, 0, (int)(Template.Width * ZoomLevel), (int)(Template.Height * ZoomLevel));
                             img.Dispose();
                         }
                     }
+                    image.Dispose();
                 }
             }
             catch (Exception ex)
