@@ -102,6 +102,9 @@ namespace EslServer
                 this.checkBoxSalt.Enabled = true;
                 this.radioButtonHexKey.Enabled = true;
             }
+            this.textBoxPassphrase.Enabled = this.radioButtonPassphrase.Checked;
+            this.textBoxHexKey.ReadOnly = !this.radioButtonHexKey.Checked;
+            this.buttonGenerateHexKey.Enabled = this.radioButtonHexKey.Checked;
             this.radioButtonNoPassword.CheckedChanged += new System.EventHandler(this.RadioButtonPassword_CheckedChanged);
             this.radioButtonStaticPassword.CheckedChanged += new System.EventHandler(this.RadioButtonPassword_CheckedChanged);
             this.radioButtonDynamicPassword.CheckedChanged += new System.EventHandler(this.RadioButtonPassword_CheckedChanged);
