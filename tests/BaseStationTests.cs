@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Mivanix.EslControl.Tests
 {
-    /// <summary> J4: base stations added, saved, read back at start and removed. </summary>
+    /// <summary> Base stations added, saved, read back at start and removed. </summary>
     [Collection("Engine")]
     public class BaseStationTests
     {

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace Mivanix.EslControl.Tests
 {
-    /// <summary> J8: BLE observations received from outside (the key sync needs a cloud and is not tested). </summary>
+    /// <summary> BLE observations received from outside (the key sync needs a cloud and is not tested). </summary>
     [Collection("Engine")]
     public class BleObservationTests
     {

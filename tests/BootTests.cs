@@ -5,7 +5,7 @@ using Xunit;
 namespace Mivanix.EslControl.Tests
 {
     /// <summary>
-    /// J1: the settings step of the boot imports an older version's settings, normalises the
+    /// The settings step of the boot imports an older version's settings, normalises the
     /// database formats, encrypts passwords and keeps DatabaseSettings.json in the config folder.
     /// </summary>
     [Collection("Engine")]

@@ -8,7 +8,7 @@ using Xunit;
 namespace Mivanix.EslControl.Tests
 {
     /// <summary>
-    /// J18: an iCalendar feed stored as a calendar (ICalendarModel); a label linked to
+    /// An iCalendar feed stored as a calendar (ICalendarModel); a label linked to
     /// "&lt;prefix&gt;&lt;calendar&gt;_&lt;n&gt;" shows the n-th upcoming appointment.
     /// </summary>
     [Collection("Engine")]

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Mivanix.EslControl.Tests
 {
-    /// <summary>J25: the condition builder dialog, rebuilt from a condition string and edited.</summary>
+    /// <summary>The condition builder dialog, rebuilt from a condition string and edited.</summary>
     public class ConditionBuilderTests
     {
         public ConditionBuilderTests()

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Mivanix.EslControl.Tests
 {
-    /// <summary> J9: label firmware through a station, sent by the API or dropped into Input. </summary>
+    /// <summary> Label firmware through a station, sent by the API or dropped into Input. </summary>
     [Collection("Engine")]
     public class FirmwareUpdateTests
     {
@@ -69,7 +69,7 @@ namespace Mivanix.EslControl.Tests
             }
         }
 
-        /// <summary> J23: the labelstatus row on PostgreSQL and MariaDB holds the label's variant and firmware version. </summary>
+        /// <summary> The labelstatus row on PostgreSQL and MariaDB holds the label's variant and firmware version. </summary>
         [Theory]
         [InlineData("PgSQL")]
         [InlineData("MariaDB")]

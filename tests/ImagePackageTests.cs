@@ -8,7 +8,7 @@ using Xunit;
 namespace Mivanix.EslControl.Tests
 {
     /// <summary>
-    /// J14: a pre-rendered image package (label XML naming its image) is stored for the label and
+    /// A pre-rendered image package (label XML naming its image) is stored for the label and
     /// sent to it.
     /// </summary>
     [Collection("Engine")]

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Mivanix.EslControl.Tests
 {
-    /// <summary> J7: label commands and property changes through SqlController. </summary>
+    /// <summary> Label commands and property changes through SqlController. </summary>
     [Collection("Engine")]
     public class LabelCommandTests
     {

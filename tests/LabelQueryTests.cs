@@ -2,7 +2,7 @@ using Xunit;
 
 namespace Mivanix.EslControl.Tests
 {
-    /// <summary> J6: what the server knows about its labels. </summary>
+    /// <summary> What the server knows about its labels. </summary>
     [Collection("Engine")]
     public class LabelQueryTests
     {

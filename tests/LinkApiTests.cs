@@ -7,7 +7,7 @@ using Xunit;
 namespace Mivanix.EslControl.Tests
 {
     /// <summary>
-    /// J12: links between labels and products through EslService (AddLink goes through
+    /// Links between labels and products through EslService (AddLink goes through
     /// SqlController, DeleteLink through EslLink.UnlinkEsls).
     /// </summary>
     [Collection("Engine")]

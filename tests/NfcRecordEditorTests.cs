@@ -7,7 +7,7 @@ using static Mivanix.EslControl.EslImgLayout;
 
 namespace Mivanix.EslControl.Tests
 {
-    /// <summary>J27: the NFC record editor fills in the record whose settings a label gets.</summary>
+    /// <summary>The NFC record editor fills in the record whose settings a label gets.</summary>
     public class NfcRecordEditorTests : IDisposable
     {
         const string Salt = "00112233445566778899AABBCCDDEEFF";

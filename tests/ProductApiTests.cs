@@ -5,7 +5,7 @@ using Xunit;
 namespace Mivanix.EslControl.Tests
 {
     /// <summary>
-    /// J11: products created, changed, read and deleted through EslService; with the writeable
+    /// Products created, changed, read and deleted through EslService; with the writeable
     /// ManualCSV source every change is written back to Output/dbase.csv.
     /// </summary>
     [Collection("Engine")]

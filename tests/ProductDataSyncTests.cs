@@ -5,7 +5,7 @@ using Xunit;
 namespace Mivanix.EslControl.Tests
 {
     /// <summary>
-    /// J10: the product table follows its source, here the default ManualCSV source (Output/dbase.csv).
+    /// The product table follows its source, here the default ManualCSV source (Output/dbase.csv).
     /// </summary>
     [Collection("Engine")]
     public class ProductDataSyncTests

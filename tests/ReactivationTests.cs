@@ -2,7 +2,7 @@ using Xunit;
 
 namespace Mivanix.EslControl.Tests
 {
-    /// <summary> J5: range wake-up of the labels of a station. </summary>
+    /// <summary> Range wake-up of the labels of a station. </summary>
     [Collection("Engine")]
     public class ReactivationTests
     {

@@ -8,10 +8,10 @@ using Xunit;
 namespace Mivanix.EslControl.Tests
 {
     /// <summary>
-    /// The program's run (issue 10): the engine is started as EslServer starts it, a product CSV
+    /// The program's run: the engine is started as EslServer starts it, a product CSV
     /// and a link CSV are dropped into Input, and each linked label gets a rendered image that
     /// the base-station stand-in reports delivered; a link removed by file or API takes the
-    /// product and image off its label (issue 13).
+    /// product and image off its label.
     /// </summary>
     [Collection("Engine")]
     public class StartAndFileDropTests

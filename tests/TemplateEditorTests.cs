@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Mivanix.EslControl.Tests
 {
-    /// <summary>J26: the template canvas editor writes what is done on the canvas to the template file.</summary>
+    /// <summary>The template canvas editor writes what is done on the canvas to the template file.</summary>
     public class TemplateEditorTests : IDisposable
     {
         readonly string file = Path.Combine(DataFolder.Root, "editor-test.xml");

@@ -7,7 +7,7 @@ using Xunit;
 namespace Mivanix.EslControl.Tests
 {
     /// <summary>
-    /// J15/J16: templates chosen in the template selection (Template) by their condition, and
+    /// Templates chosen in the template selection (Template) by their condition, and
     /// drawn for a product row with its barcode (EAN) or QR code (EslImgLayout).
     /// </summary>
     [Collection("Engine")]

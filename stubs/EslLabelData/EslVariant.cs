@@ -1,7 +1,6 @@
 // Stand-in for the label maker's variant catalogue (label variants, displays, colours, radio
 // ranges, battery types, base-station variants). The library is not part of this project.
-// Plain data, written from its callers in 001_MivanixEslControl/src and 002_EslServer/src (see
-// device-gaps.md §4.2, §4.6, §4.7).
+// Plain data, written from its callers in 001_MivanixEslControl/src and 002_EslServer/src.
 //
 // The catalogue is small on purpose: EE201 is the only variant the code names; the others give
 // one variant per display colour set the code handles (black/white, black/white/red,

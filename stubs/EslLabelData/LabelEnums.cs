@@ -1,6 +1,6 @@
 // Stand-in for the label maker's label library enums (protocol and settings values of a label).
 // The library is not part of this project. Plain data, written from the callers in
-// 001_MivanixEslControl/src (see device-gaps.md §4.8, §4.13, §5.5). Where the callers use two
+// 001_MivanixEslControl/src. Where the callers use two
 // naming styles for one value, both names are members of the one enum.
 using Net = Mivanix.EslControl.EslNetworkController;
 using UpdateFlags = Mivanix.EslControl.UpdateFlags;

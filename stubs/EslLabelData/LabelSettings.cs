@@ -1,7 +1,7 @@
 // Stand-in for the label maker's label library settings types (LED, NFC and button settings sent
 // with an image). The library is not part of this project. Plain data, written from the callers
 // in 001_MivanixEslControl/src (ESLImgLayout.cs DrawLeds / ToNfcSettings / ToButtonSettings,
-// EslImageInfo.cs, ImageTableHelper.cs; see device-gaps.md §4.10-§4.12). They serialise with
+// EslImageInfo.cs, ImageTableHelper.cs). They serialise with
 // XmlSerializer: inside EslImageInfo as <Led>, <Nfc>, <Button>, and ToXML() gives the same
 // element on its own (stored in the image table and compared for change).
 using System.Xml;

@@ -1,6 +1,6 @@
 // Stand-in for the label maker's label library data type MAC_Address (the library is not part
 // of this project). Plain data, no device I/O; written from its callers in
-// 001_MivanixEslControl/src (see device-gaps.md §4.5).
+// 001_MivanixEslControl/src.
 //
 // Address forms this stand-in accepts (separators ':', '-', '.' and spaces are ignored):
 //   8 hex   "B2401234"            label address (first digit A-F)

@@ -1,6 +1,6 @@
 // Stand-in for the label maker's image manipulation library (ImageManipulation.MonoQuantizer),
-// which is not part of this project. Plain logic, written from the callers in ESLImgLayout.cs
-// (see device-gaps.md §6.1): it reduces colours and rendered pages to a label's palette.
+// which is not part of this project. Plain logic, written from the callers in ESLImgLayout.cs:
+// it reduces colours and rendered pages to a label's palette.
 using SkiaSharp;
 
 namespace ImageManipulation

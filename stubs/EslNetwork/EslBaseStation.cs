@@ -3,7 +3,7 @@
 // library. The library is not part of this project. This is NOT a real radio network: a station
 // makes no connection, it reports itself connected when started and its labels are the
 // in-process stand-in labels.
-// Written from the callers in 001_MivanixEslControl/src (see device-gaps.md §3-§4.1).
+// Written from the callers in 001_MivanixEslControl/src.
 using System.IO;
 using System.Net;
 using MivanixSecurityControl;

@@ -3,7 +3,7 @@
 // real label: it sends nothing over the air. It keeps the state a label would report and
 // answers commands, image and firmware updates through the network controller's events, on the
 // thread pool after a short delay (see EslNetworkController.cs).
-// Written from the callers in 001_MivanixEslControl/src (see device-gaps.md §4.3, §4.4, §5.1).
+// Written from the callers in 001_MivanixEslControl/src.
 using System.Threading;
 using EslNetwork;
 using EslImage = Mivanix.EslControl.EslImage;

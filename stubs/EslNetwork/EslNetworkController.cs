@@ -6,7 +6,7 @@
 // station (with auto-balancing on, the one with the fewest labels), polls every PollPeriodMs,
 // and answers commands and image updates through the same events a real network raises, on the
 // thread pool after a short delay.
-// Written from the callers in 001_MivanixEslControl/src (see device-gaps.md §3.1).
+// Written from the callers in 001_MivanixEslControl/src.
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;

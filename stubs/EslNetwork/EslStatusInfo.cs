@@ -2,7 +2,7 @@
 // snapshots a label reports (EslLabel.StatusInfo / EslLabel.SettingsInfo). The library is not
 // part of this project; in the stand-in these hold what the in-process stand-in label reports.
 // EslSettings here is the label's device settings, not Mivanix.EslControl.Configuration.EslSettings.
-// Written from the callers in EslImageInfo.cs (see device-gaps.md §4.9).
+// Written from the callers in EslImageInfo.cs.
 using Net = Mivanix.EslControl.EslNetworkController;
 
 namespace EslNetwork
