@@ -1512,9 +1512,9 @@ namespace Mivanix.EslControl
             get
             {
                 // The top nibble of the label's image id marks images managed outside this
-                // program. 0xE marks a gallery image and 0xF a template image, the same values as
-                // the fingerprint constants above. This only applies to BLE labels.
-                return (MAC?.IsBle == true && ImageId_ESL != null) && ((ImageId_ESL & 0xF0000000) == 0xE0000000 || (ImageId_ESL & 0xF0000000) == 0xF0000000);
+                // program. 0xE marks a gallery image and 0xF a template image. This only applies
+                // to BLE labels.
+                return (MAC?.IsBle == true && ImageId_ESL != null) && ((ImageId_ESL & EslConnectFingerprintMask) == EslConnectGalleryFingerprint || (ImageId_ESL & EslConnectFingerprintMask) == EslConnectTemplateFingerprint);
             }
         }
 
@@ -1523,7 +1523,7 @@ namespace Mivanix.EslControl
         {
             get
             {
-                return (MAC?.IsBle == true && ImageId_ESL != null) && ((ImageId_ESL & 0xF0000000) == 0xE0000000);
+                return (MAC?.IsBle == true && ImageId_ESL != null) && ((ImageId_ESL & EslConnectFingerprintMask) == EslConnectGalleryFingerprint);
             }
         }
 
