@@ -15,7 +15,7 @@ public class Condition
     /// two operands, odd index the text appended after the second. CONTAINS and START_WITH share
     /// "=" and rely on the '*' markers.
     /// </summary>
-    private static readonly string[] MatchConditionS = ["", "", "=", "", "=", "", "=*", "*", "=", "*", "<", "", ">", "", "<=", "", ">=", ""];
+    private static readonly string[] MatchConditionTexts = ["", "", "=", "", "=", "", "=*", "*", "=", "*", "<", "", ">", "", "<=", "", ">=", ""];
 
     public static Dictionary<string, string> GetColumns(bool calendar = false, bool background = false)
     {
@@ -124,8 +124,8 @@ public class Condition
                 // Scans from the last pair down so longer operators win: "<=" is tested before "<"
                 // and "=", and "=*" before "=". Empty entries always match, so a condition with no
                 // operator falls through to NOT_EMPTY.
-                for (var i = MatchConditionS.Length - 2; i >= 0; i -= 2)
-                    if (Condition.Contains(MatchConditionS[i]))
+                for (var i = MatchConditionTexts.Length - 2; i >= 0; i -= 2)
+                    if (Condition.Contains(MatchConditionTexts[i]))
                     {
                         var m = (MatchConditions)(i / 2);
                         // START_WITH is hit for any "=*" or "=" text; the real match is decided
@@ -219,11 +219,11 @@ public class Condition
             // NOT_EMPTY (0) writes only the operand; EMPTY (1) adds the operator but no second
             // operand.
             if (match > 0)
-                condition += MatchConditionS[match * 2];
+                condition += MatchConditionTexts[match * 2];
             if (match > 1)
             {
                 condition += text2 ? column2Value : @"%" + column2Value + @"%";
-                condition += MatchConditionS[match * 2 + 1];
+                condition += MatchConditionTexts[match * 2 + 1];
             }
         }
         return condition;

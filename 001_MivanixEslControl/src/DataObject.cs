@@ -257,9 +257,8 @@ namespace Mivanix.EslControl
         {
             //Check for commas semicolons and TABs first
             char[] supportedDelimiters = [',', ';', '\t', '|', ':', '^'];
-            // Despite the name, this samples the last 10 lines. Trailing rows are less likely to
-            // be header or comment lines.
-            List<string> firstRows = CSVInfo.Lines.Skip(Math.Max(0, CSVInfo.Lines.Count - 10)).ToList();
+            // Trailing rows are less likely to be header or comment lines.
+            List<string> lastRows = CSVInfo.Lines.Skip(Math.Max(0, CSVInfo.Lines.Count - 10)).ToList();
             var delimiterTable = new Dictionary<char, Tuple<int, bool>>();
             foreach (var delimiter in supportedDelimiters)
             {
@@ -269,14 +268,14 @@ namespace Mivanix.EslControl
                 // outside a quoted section. The delimiter is escaped with a backslash because |
                 // and ^ are regex metacharacters.
                 Regex Split = new Regex("\\" + delimiter + "(?=(?:[^\"]*\"[^\"]*\")*(?![^\"]*\"))");
-                foreach (var row in firstRows)
+                foreach (var row in lastRows)
                 {
                     if (!string.IsNullOrEmpty(row))
                     {
                         // Lines starting with # are treated as comments. They are still used when
                         // only one line is sampled, so a one-line file can still choose a
                         // delimiter.
-                        if ((!row.StartsWith("#")) || firstRows.Count <= 1) //Ignore inputs with a # Only if there's more than 1 line though...
+                        if ((!row.StartsWith("#")) || lastRows.Count <= 1) //Ignore inputs with a # Only if there's more than 1 line though...
                         {
                             var splitResult = Split.Split(row);
                             if (Splits == -1)

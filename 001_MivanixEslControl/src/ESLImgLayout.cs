@@ -2845,9 +2845,7 @@ namespace Mivanix.EslControl
                                 imagePaint.Color = SKColors.Black.WithAlpha(80);
                             }
 
-                            // Despite its name, sourceRect is the destination rectangle on the
-                            // canvas.
-                            SKRect sourceRect = new SKRect(X, Y, X + targetWidth, Y + targetHeight);
+                            SKRect destinationRect = new SKRect(X, Y, X + targetWidth, Y + targetHeight);
                             SKSize bmpSize = new SKSize(bmpWidth, bmpHeight);
                             SKEncodedOrigin origin = eslImage.Rotation switch
                             {
@@ -2861,7 +2859,7 @@ namespace Mivanix.EslControl
 
                             gImage.DrawBitmap(bitmap,
                                 new SKRect(0, 0, bitmap.Width, bitmap.Height),
-                                sourceRect, imagePaint);
+                                destinationRect, imagePaint);
 
                         }
 

@@ -1168,10 +1168,10 @@ namespace Mivanix.EslControl
                             throw new TimeoutException("Script did not finish within 60 seconds");
                         }
 
-                        string std_err = stdOutTask.Result;
+                        string std_out = stdOutTask.Result;
                         int retval = process.ExitCode;
                         EslController.LogMessage(ebs, esl, "Script has exited with return value: " + retval.ToString());
-                        EslController.LogMessage(ebs, esl, std_err);
+                        EslController.LogMessage(ebs, esl, std_out);
                     }
                     catch (Exception e)
                     {

@@ -766,14 +766,14 @@ namespace Mivanix.EslControl
                 List<EslTemplate> templates = EslImgLayout.ParseTemplateFile(Path.Combine(Settings.Default.NormalizedTemplateFolder, Settings.Default.DefaultTemplateFile));
 
                 // Iterate over a snapshot of the per-MAC link lists.
-                foreach (List<EslLink> eSLs in linksByMac.Values.ToList())
+                foreach (List<EslLink> labelLinks in linksByMac.Values.ToList())
                 {
                     // The NFC redirect links are only uploaded when the generator reports a
                     // change, to avoid re-sending unchanged labels.
-                    if (EslImageGenerator.GenerateImage(templates, eslInfo, eSLs) != UpdateFlags.None)
+                    if (EslImageGenerator.GenerateImage(templates, eslInfo, labelLinks) != UpdateFlags.None)
                     {
                         // a new image was created, so the ESLs need to be updated
-                        EslDatabaseWatcher.UploadNfcRedirectLinks(eSLs, null, false);
+                        EslDatabaseWatcher.UploadNfcRedirectLinks(labelLinks, null, false);
                     }
                 }
             }
