@@ -616,7 +616,7 @@ namespace Mivanix.EslControl
                         }
                     }
 
-                    EslImageGenerator.CreateEslInfo(out var _espInfo);
+                    EslImageGenerator.CreateEslInfo(out _);
                     List<EslLink> Links = new List<EslLink>();
                     // New MACs accepted from this file count towards the demo limit as well
                     int newSmall = 0, newLarge = 0;
@@ -855,7 +855,7 @@ namespace Mivanix.EslControl
                                     Dictionary<String, List<EslLink>> LinksByID = LinkTableHelper.IndexedLinksByID;
                                     Dictionary<UInt64, List<EslLink>> LinksByMAC = LinkTableHelper.IndexedLinksByMac;
 
-                                    EslImageGenerator.CreateEslInfo(out var _espInfo);
+                                    EslImageGenerator.CreateEslInfo(out _);
                                     List<int> KeyColumns = new List<int>();
                                     int firstCommandCol = FileHasUniqueData ? 1 : 0;
                                     int changedImages = 0;
