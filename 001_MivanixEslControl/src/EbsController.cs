@@ -83,45 +83,45 @@ public class EbsController
 	/// </summary>
 	private static List<int> ReadBaseStationsFromConfig()
 	{
-		string[] array = new string[Settings.Default.BaseStations.Count];
-		Settings.Default.BaseStations.CopyTo(array, 0);
-		List<int> list = new List<int>();
-		for (int i = 0; i < array.Length; i++)
+		string[] entries = new string[Settings.Default.BaseStations.Count];
+		Settings.Default.BaseStations.CopyTo(entries, 0);
+		List<int> found = new List<int>();
+		for (int i = 0; i < entries.Length; i++)
 		{
-			string[] array2 = array[i]?.Split(':') ?? Array.Empty<string>();
-			if (array2.Length < 3)
+			string[] parts = entries[i]?.Split(':') ?? Array.Empty<string>();
+			if (parts.Length < 3)
 			{
 				continue;
 			}
 			try
 			{
 				// The result is ignored. An unknown variant name leaves the default enum value.
-				Enum.TryParse<EslBaseStationVariant>(array2[0], out var result);
-				IPAddress ip = IPAddress.Parse(array2[1]);
-				ushort port = ushort.Parse(array2[2]);
-				MAC_Address mAC = null;
-				if (array2.Length >= 4)
+				Enum.TryParse<EslBaseStationVariant>(parts[0], out var variant);
+				IPAddress ip = IPAddress.Parse(parts[1]);
+				ushort port = ushort.Parse(parts[2]);
+				MAC_Address mac = null;
+				if (parts.Length >= 4)
 				{
-					string value = array2[3];
+					string value = parts[3];
 					// A MAC of 16 or more characters is cut to 12 by joining its first six
 					// characters with characters 10 to 15.
-					if (array2[3].Length >= 16)
+					if (parts[3].Length >= 16)
 					{
 						value = value.Substring(0, 6) + value.Substring(10, 6);
 					}
-					mAC = new MAC_Address(value);
+					mac = new MAC_Address(value);
 				}
 				// Only one EBS50 is kept. A saved EBS50 is skipped when one already exists, such
 				// as the local one added in Start.
-				if (result == EslBaseStationVariant.EBS50 && EslNetworkController.BaseStations.Find((EslBaseStation obj) => obj.Variant == EslBaseStationVariant.EBS50) != null)
+				if (variant == EslBaseStationVariant.EBS50 && EslNetworkController.BaseStations.Find((EslBaseStation obj) => obj.Variant == EslBaseStationVariant.EBS50) != null)
 				{
 					continue;
 				}
-				EslBaseStation eslBaseStation = AddBaseStation(ip, port, result, mAC);
+				EslBaseStation eslBaseStation = AddBaseStation(ip, port, variant, mac);
 				if (BaseStationTable != null && eslBaseStation.MAC != null && BaseStationTable.Rows.Contains(eslBaseStation.MAC.ToHex48String()))
 				{
 					DataRow dataRow = BaseStationTable.Rows.Find(eslBaseStation.MAC.ToHex48String());
-					list.Add(BaseStationTable.Rows.IndexOf(dataRow));
+					found.Add(BaseStationTable.Rows.IndexOf(dataRow));
 				}
 			}
 			catch (Exception ex)
@@ -129,7 +129,7 @@ public class EbsController
 				EslController.LogException("ReadBaseStationsFromConfig: " + ex.Message);
 			}
 		}
-		return list;
+		return found;
 	}
 
 	/// <summary>
@@ -146,15 +146,15 @@ public class EbsController
 			}
 			try
 			{
-				MAC_Address mAC = new MAC_Address(BaseStationTable.Rows[i]["MAC"].ToString());
+				MAC_Address mac = new MAC_Address(BaseStationTable.Rows[i]["MAC"].ToString());
 				foreach (EslBaseStation baseStation in EslNetworkController.BaseStations)
 				{
-					if (baseStation.MAC != null && baseStation.MAC.Int64 == mAC.Int64 && !EslNetworkController.IsLocalEbs50(baseStation) && !EslNetworkController.IsEslConnect(baseStation))
+					if (baseStation.MAC != null && baseStation.MAC.Int64 == mac.Int64 && !EslNetworkController.IsLocalEbs50(baseStation) && !EslNetworkController.IsEslConnect(baseStation))
 					{
 						EslNetworkController.RemoveBaseStation(baseStation);
 					}
 				}
-				BaseStationTableHelper.UpdateBaseStationRow(mAC, null, info_changed: true, "Removed");
+				BaseStationTableHelper.UpdateBaseStationRow(mac, null, info_changed: true, "Removed");
 			}
 			catch
 			{
@@ -203,7 +203,7 @@ public class EbsController
 				message = "Reactivation duration must be positive.";
 				return false;
 			}
-			string text = "NOTE: This will reactivate ALL ESLs in range";
+			string note = "NOTE: This will reactivate ALL ESLs in range";
 			MAC_Address rangeStart = null;
 			MAC_Address rangeEnd = null;
 			EslVariant eslVariant = EslVariant.UNKNOWN;
@@ -225,12 +225,12 @@ public class EbsController
 					message = Strings.InvalidRange;
 					return false;
 				}
-				text = string.Empty;
+				note = string.Empty;
 				// A range outside the variant's known range, or a variant with no known range, is
 				// still allowed. Only a warning note is added to the message.
 				if (!EslNetworkController.EslRangeByVariant(eslVariant, out var Start, out var End) || rangeStart.Int64 < Start.Int64 || rangeEnd.Int64 > End.Int64)
 				{
-					text = "NOTE: Values for range outside of known range. Your ESLs may ignore the wakeup call if the variant is incorrect.";
+					note = "NOTE: Values for range outside of known range. Your ESLs may ignore the wakeup call if the variant is incorrect.";
 				}
 				Settings.Default.ReactivateVariant = eslVariant.ToString();
 				Settings.Default.ReactivateRangeStart = from;
@@ -279,7 +279,7 @@ public class EbsController
 				throw;
 			}
 			operationId = id;
-			message = $"Reactivation started on EBS {baseStation.Name}, range from {rangeStart?.ToString() ?? "B0000000"} to {rangeEnd?.ToString() ?? "BFFFFFFF"}.{((text.Length == 0) ? "" : (" " + text))}";
+			message = $"Reactivation started on EBS {baseStation.Name}, range from {rangeStart?.ToString() ?? "B0000000"} to {rangeEnd?.ToString() ?? "BFFFFFFF"}.{((note.Length == 0) ? "" : (" " + note))}";
 			return true;
 		}
 	}
@@ -340,8 +340,8 @@ public class EbsController
 		const int LOOP_MILLIS = 3000;
 		const int MAX_CONSECUTIVE_TIMEOUTS = 3;
 		string message = null;
-		bool flag = false;
-		int num = 0;
+		bool startSent = false;
+		int consecutiveTimeouts = 0;
 		try
 		{
 			while (true)
@@ -358,8 +358,8 @@ public class EbsController
 					message = Strings.EBSConnectionError;
 					break;
 				}
-				flag = true;
-				int num2 = ((rangeStart == null || rangeEnd == null) ? baseStation.ReactivateESLs(start: true, RESPONSE_MILLIS) : baseStation.ReactivateESLs(start: true, RESPONSE_MILLIS, rangeStart, rangeEnd, variant));
+				startSent = true;
+				int result = ((rangeStart == null || rangeEnd == null) ? baseStation.ReactivateESLs(start: true, RESPONSE_MILLIS) : baseStation.ReactivateESLs(start: true, RESPONSE_MILLIS, rangeStart, rangeEnd, variant));
 				// Checked again after the command because the call can block. A stop requested
 				// during the call must not be followed by a wait and a progress event.
 				lock (ReactivateLock)
@@ -369,39 +369,39 @@ public class EbsController
 						break;
 					}
 				}
-				if (num2 >= 0)
+				if (result >= 0)
 				{
-					num = 0;
+					consecutiveTimeouts = 0;
 					if (!baseStation.Reactivating)
 					{
 						baseStation.Reactivating = true;
 						ReactivationStateChanged?.Invoke();
 					}
 				}
-				else if (num2 == -1 && baseStation.Connected && ++num < MAX_CONSECUTIVE_TIMEOUTS)
+				else if (result == -1 && baseStation.Connected && ++consecutiveTimeouts < MAX_CONSECUTIVE_TIMEOUTS)
 				{
-					EslController.LogMessage(baseStation, $"No reactivation reply ({num}/{MAX_CONSECUTIVE_TIMEOUTS}); retrying.");
+					EslController.LogMessage(baseStation, $"No reactivation reply ({consecutiveTimeouts}/{MAX_CONSECUTIVE_TIMEOUTS}); retrying.");
 				}
 				else
 				{
 					// Results -2 and -3 mean the station needs an upgrade. Any other failure, or a
 					// -1 after the station has gone offline, is reported as a connection error.
-					message = ((num2 == -2 || num2 == -3) ? ((baseStation.Variant == EslBaseStationVariant.EBS30) ? Strings.UpgradeEBS30 : Strings.UpgradeEBS40) : Strings.EBSConnectionError);
-					EslController.LogException(baseStation, $"Reactivation command failed with result {num2}.");
+					message = ((result == -2 || result == -3) ? ((baseStation.Variant == EslBaseStationVariant.EBS30) ? Strings.UpgradeEBS30 : Strings.UpgradeEBS40) : Strings.EBSConnectionError);
+					EslController.LogException(baseStation, $"Reactivation command failed with result {result}.");
 					break;
 				}
 				lock (ReactivateLock)
 				{
 					if (!stopRequested)
 					{
-						Monitor.Wait(ReactivateLock, (num2 == -1) ? 500 : LOOP_MILLIS);
+						Monitor.Wait(ReactivateLock, (result == -1) ? 500 : LOOP_MILLIS);
 					}
 					if (stopRequested)
 					{
 						break;
 					}
 				}
-				if (num2 >= 0)
+				if (result >= 0)
 				{
 					ProgressEvent?.Invoke(null, new ReactivateEventArgs
 					{
@@ -410,10 +410,10 @@ public class EbsController
 				}
 			}
 		}
-		catch (Exception ex2)
+		catch (Exception ex)
 		{
 			message = Strings.EBSConnectionError;
-			EslController.LogException(baseStation, "Reactivation failed: " + ex2.Message);
+			EslController.LogException(baseStation, "Reactivation failed: " + ex.Message);
 		}
 		finally
 		{
@@ -427,7 +427,7 @@ public class EbsController
 			{
 				// The stop command is sent only if a start was sent at least once. A run that
 				// ended before its first pass sends nothing to the station.
-				if (flag)
+				if (startSent)
 				{
 					if (baseStation.ReactivateESLs(start: false, 0) != 0 && message == null)
 					{
@@ -439,10 +439,10 @@ public class EbsController
 					}
 				}
 			}
-			catch (Exception ex4)
+			catch (Exception ex)
 			{
 				message = message ?? Strings.EBSConnectionError;
-				EslController.LogException(baseStation, "Could not stop reactivation: " + ex4.Message);
+				EslController.LogException(baseStation, "Could not stop reactivation: " + ex.Message);
 			}
 			finally
 			{
@@ -472,9 +472,9 @@ public class EbsController
 				Error = message
 			});
 		}
-		catch (Exception ex5)
+		catch (Exception ex)
 		{
-			EslController.LogException(baseStation, "Could not report reactivation failure: " + ex5.Message);
+			EslController.LogException(baseStation, "Could not report reactivation failure: " + ex.Message);
 		}
 	}
 
@@ -586,11 +586,11 @@ public class EbsController
 	{
 		lock (ReactivateLock)
 		{
-			bool num = ReactivateThread != null && !stopRequested;
+			bool running = ReactivateThread != null && !stopRequested;
 			return new string[2]
 			{
-				num ? $"{ReactivatedESLs.Count} units woken up (approximately)" : "not activating",
-				(num && timerEnd.HasValue) ? $"{timerEnd.Value - DateTime.UtcNow} remaining" : ""
+				running ? $"{ReactivatedESLs.Count} units woken up (approximately)" : "not activating",
+				(running && timerEnd.HasValue) ? $"{timerEnd.Value - DateTime.UtcNow} remaining" : ""
 			};
 		}
 	}
@@ -617,26 +617,26 @@ public class EbsController
 	/// </summary>
 	private static void SaveBaseStationToConfig(EslBaseStation ebs, IPAddress ip, EslBaseStationVariant variant, MAC_Address mac)
 	{
-		string text = ip?.ToString() ?? ebs.IpAddress?.ToString();
-		if (string.IsNullOrWhiteSpace(text))
+		string address = ip?.ToString() ?? ebs.IpAddress?.ToString();
+		if (string.IsNullOrWhiteSpace(address))
 		{
 			return;
 		}
-		string text2 = ebs.Variant.ToString() + ":" + text + ":" + ebs.Port;
+		string entry = ebs.Variant.ToString() + ":" + address + ":" + ebs.Port;
 		if (ebs.MAC == null && mac != null)
 		{
 			ebs.MAC = mac;
 		}
 		for (int i = 0; i < Settings.Default.BaseStations.Count; i++)
 		{
-			string text3 = Settings.Default.BaseStations[i];
+			string savedEntry = Settings.Default.BaseStations[i];
 			// i is stepped back after RemoveAt so the next entry, which has shifted down, is not
 			// skipped.
-			if (text3 == null || text3.Contains(":" + text + ":"))
+			if (savedEntry == null || savedEntry.Contains(":" + address + ":"))
 			{
 				Settings.Default.BaseStations.RemoveAt(i--);
 			}
-			else if ((ebs.MAC?.Int64 ?? 0) != 0L && text3.Contains(":" + ebs.MAC.ToLongString()))
+			else if ((ebs.MAC?.Int64 ?? 0) != 0L && savedEntry.Contains(":" + ebs.MAC.ToLongString()))
 			{
 				Settings.Default.BaseStations.RemoveAt(i--);
 			}
@@ -645,17 +645,17 @@ public class EbsController
 		{
 			if (!ip.ToString().Equals(ebs.IpAddress?.ToString() ?? "-"))
 			{
-				text2 = ebs.Variant.ToString() + ":" + ip.ToString() + ":" + ebs.Port + ":" + ebs.MAC.ToLongString();
-				if (Settings.Default.BaseStations.Contains(text2))
+				entry = ebs.Variant.ToString() + ":" + ip.ToString() + ":" + ebs.Port + ":" + ebs.MAC.ToLongString();
+				if (Settings.Default.BaseStations.Contains(entry))
 				{
-					Settings.Default.BaseStations.Remove(text2);
+					Settings.Default.BaseStations.Remove(entry);
 				}
 			}
-			text2 = ebs.Variant.ToString() + ":" + ebs.IpAddress.ToString() + ":" + ebs.Port + ":" + ebs.MAC.ToLongString();
+			entry = ebs.Variant.ToString() + ":" + ebs.IpAddress.ToString() + ":" + ebs.Port + ":" + ebs.MAC.ToLongString();
 		}
-		if (!Settings.Default.BaseStations.Contains(text2))
+		if (!Settings.Default.BaseStations.Contains(entry))
 		{
-			Settings.Default.BaseStations.Add(text2);
+			Settings.Default.BaseStations.Add(entry);
 			SettingsManager.Save();
 		}
 	}
@@ -719,17 +719,17 @@ public class EbsController
 			{
 				return;
 			}
-			string text = ebs.IpAddress.ToString();
-			string text2 = ebs.Variant.ToString() + ":" + text + ":" + ebs.Port;
+			string address = ebs.IpAddress.ToString();
+			string entry = ebs.Variant.ToString() + ":" + address + ":" + ebs.Port;
 			// Entries may be saved with or without a MAC. The MAC form is tried when the short
 			// form is not present.
-			if (!Settings.Default.BaseStations.Contains(text2) && ebs.MAC != null)
+			if (!Settings.Default.BaseStations.Contains(entry) && ebs.MAC != null)
 			{
-				text2 = text2 + ":" + ebs.MAC.ToLongString();
+				entry = entry + ":" + ebs.MAC.ToLongString();
 			}
-			if (Settings.Default.BaseStations.Contains(text2))
+			if (Settings.Default.BaseStations.Contains(entry))
 			{
-				Settings.Default.BaseStations.Remove(text2);
+				Settings.Default.BaseStations.Remove(entry);
 				SettingsManager.Save();
 			}
 		}
@@ -809,10 +809,10 @@ public class EbsController
 
 	public static void UpdateBaseStationStatus(EslBaseStation ebs, bool info_changed, string status = null)
 	{
-		MAC_Address mAC = ebs?.MAC;
-		if (!(mAC == null))
+		MAC_Address mac = ebs?.MAC;
+		if (!(mac == null))
 		{
-			BaseStationTableHelper.UpdateBaseStationRow(mAC, ebs, info_changed, status);
+			BaseStationTableHelper.UpdateBaseStationRow(mac, ebs, info_changed, status);
 		}
 	}
 }
