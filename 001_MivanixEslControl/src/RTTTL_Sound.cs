@@ -11,27 +11,27 @@ public class RTTTL_Sound
     public static bool ParseRTTL(string RTTL, out Song newSong)
     {
         EslMidiSoundOptionType defaultDuration = EslMidiSoundOptionType.HalfNote;
-        string[] strArray = RTTL.ToLower().Split(':');
+        string[] sections = RTTL.ToLower().Split(':');
         newSong = new Song();
-        if (strArray.Length != 3)
+        if (sections.Length != 3)
         {
             return false;
         }
 
-        newSong.name = strArray[0];
-        int num1 = 1;
+        newSong.name = sections[0];
+        int tempoFactor = 1;
         int DefaultOctave = 6;
-        int num2 = 0;
-        string[] source = Regex.Replace(strArray[1], "\\s", "").Split(',');
-        foreach (string str in source)
+        int octaveShift = 0;
+        string[] settings = Regex.Replace(sections[1], "\\s", "").Split(',');
+        foreach (string str in settings)
         {
-            string[] strArray2 = str.Split('=');
-            if (strArray2.Length == 2)
+            string[] setting = str.Split('=');
+            if (setting.Length == 2)
             {
-                switch (strArray2[0])
+                switch (setting[0])
                 {
                     case "d":
-                        if (ushort.TryParse(strArray2[1], out var result))
+                        if (ushort.TryParse(setting[1], out var result))
                         {
                             switch (result)
                             {
@@ -49,11 +49,11 @@ public class RTTTL_Sound
                                     continue;
                                 case 16:
                                     defaultDuration = EslMidiSoundOptionType.None;
-                                    num1 = 2;
+                                    tempoFactor = 2;
                                     continue;
                                 case 32:
                                     defaultDuration = EslMidiSoundOptionType.None;
-                                    num1 = 4;
+                                    tempoFactor = 4;
                                     continue;
                                 default:
                                     defaultDuration = EslMidiSoundOptionType.None;
@@ -63,10 +63,10 @@ public class RTTTL_Sound
 
                         continue;
                     case "o":
-                        int.TryParse(strArray2[1], out DefaultOctave);
+                        int.TryParse(setting[1], out DefaultOctave);
                         continue;
                     case "b":
-                        int.TryParse(strArray2[1], out newSong.bpm);
+                        int.TryParse(setting[1], out newSong.bpm);
                         continue;
                     default:
                         continue;
@@ -74,34 +74,34 @@ public class RTTTL_Sound
             }
         }
 
-        string[] strArray3 = Regex.Replace(strArray[2], "\\s", "").Split(',');
+        string[] notes = Regex.Replace(sections[2], "\\s", "").Split(',');
         string[] toneScale =
         {
             "c", "cs", "d_", "d", "ds", "e_", "e", "f", "fs", "g_", "g", "g#", "a_", "a", "a#", "b_", "b"
         };
-        string str1 = strArray3.Where(p => !p.Contains('p') && !p.Contains('x'))
+        string lowestNote = notes.Where(p => !p.Contains('p') && !p.Contains('x'))
             .Select(p => p.TrimEnd('.') + (!char.IsDigit(p[p.Length - 1]) ? DefaultOctave.ToString() : "")).OrderBy(
                 p => p[p.Length - 1])
             .ThenBy(p => Array.IndexOf<string>(toneScale, new Regex("[\\d]").Replace(p, ""))).ToArray().First();
-        if (str1[str1.Length - 1] < '6' && (str1[str1.Length - 1] != '5' || str1[str1.Length - 2] != 'b'))
+        if (lowestNote[lowestNote.Length - 1] < '6' && (lowestNote[lowestNote.Length - 1] != '5' || lowestNote[lowestNote.Length - 2] != 'b'))
         {
-            num2 = 6 - (str1[str1.Length - 1] - '0');
+            octaveShift = 6 - (lowestNote[lowestNote.Length - 1] - '0');
         }
 
-        foreach (string str2 in strArray3)
+        foreach (string note in notes)
         {
-            if (str2.StartsWith("32") && num1 < 4)
+            if (note.StartsWith("32") && tempoFactor < 4)
             {
-                num1 = 4;
-            } else if (str2.StartsWith("16") && num1 < 2)
+                tempoFactor = 4;
+            } else if (note.StartsWith("16") && tempoFactor < 2)
             {
-                num1 = 2;
+                tempoFactor = 2;
             }
         }
 
-        if (num1 > 1)
+        if (tempoFactor > 1)
         {
-            newSong.bpm *= num1;
+            newSong.bpm *= tempoFactor;
         }
 
         if (newSong.bpm == 0)
@@ -110,19 +110,19 @@ public class RTTTL_Sound
         }
 
         newSong.duration = (ushort)(60000 / newSong.bpm / 2);
-        foreach (string str2 in strArray3)
+        foreach (string note in notes)
         {
             int index = 0;
-            int num3 = 0;
-            for (; index < str2.Length && str2[index] >= '0' && str2[index] <= '9'; ++index)
+            int duration = 0;
+            for (; index < note.Length && note[index] >= '0' && note[index] <= '9'; ++index)
             {
-                num3 = num3 * 10 + (str2[index] - '0');
+                duration = duration * 10 + (note[index] - '0');
             }
 
             EslMidiSoundOptionType eslMidiSoundOptionType;
-            if (index < str2.Length)
+            if (index < note.Length)
             {
-                switch (str2[index++])
+                switch (note[index++])
                 {
                     case 'a':
                         eslMidiSoundOptionType = EslMidiSoundOptionType.A1;
@@ -158,9 +158,9 @@ public class RTTTL_Sound
                 eslMidiSoundOptionType = EslMidiSoundOptionType.None;
             }
 
-            if (index < str2.Length && eslMidiSoundOptionType != EslMidiSoundOptionType.EndTune)
+            if (index < note.Length && eslMidiSoundOptionType != EslMidiSoundOptionType.EndTune)
             {
-                switch (str2[index])
+                switch (note[index])
                 {
                     case '_':
                         --eslMidiSoundOptionType;
@@ -175,8 +175,8 @@ public class RTTTL_Sound
 
             if (eslMidiSoundOptionType != EslMidiSoundOptionType.EndTune)
             {
-                num3 /= num1;
-                switch (num3)
+                duration /= tempoFactor;
+                switch (duration)
                 {
                     case 1:
                         eslMidiSoundOptionType |= EslMidiSoundOptionType.WholeNote;
@@ -198,37 +198,37 @@ public class RTTTL_Sound
                         break;
                 }
 
-                if (index < str2.Length && str2[index] == '.')
+                if (index < note.Length && note[index] == '.')
                 {
                     eslMidiSoundOptionType |= EslMidiSoundOptionType.RepeatNote;
                     ++index;
                 }
             }
 
-            int num4 = DefaultOctave;
-            if (index < str2.Length && str2[index] >= '0' && str2[index] <= '9')
+            int octave = DefaultOctave;
+            if (index < note.Length && note[index] >= '0' && note[index] <= '9')
             {
-                num4 = str2[index] - '0';
+                octave = note[index] - '0';
             }
 
             if (eslMidiSoundOptionType != EslMidiSoundOptionType.EndTune)
             {
-                num4 += num2;
-                int num5 = (int)eslMidiSoundOptionType & 31;
-                if (num5 != 0)
+                octave += octaveShift;
+                int pitch = (int)eslMidiSoundOptionType & 31;
+                if (pitch != 0)
                 {
-                    if (num5 + (num4 - 6) * 12 < 1)
+                    if (pitch + (octave - 6) * 12 < 1)
                     {
                         eslMidiSoundOptionType |= EslMidiSoundOptionType.OctaveLowerLimit;
                     }
-                    else if (num5 + (num4 - 6) * 12 > 29)
+                    else if (pitch + (octave - 6) * 12 > 29)
                     {
                         eslMidiSoundOptionType |= EslMidiSoundOptionType.OctaveUpperLimit;
                     }
                     else
                     {
                         eslMidiSoundOptionType &= unchecked((EslMidiSoundOptionType)~31);
-                        eslMidiSoundOptionType |= (EslMidiSoundOptionType)(num5 + (num4 - 6) * 12);
+                        eslMidiSoundOptionType |= (EslMidiSoundOptionType)(pitch + (octave - 6) * 12);
                     }
                 }
             }
@@ -236,8 +236,8 @@ public class RTTTL_Sound
             newSong.notes.Add(eslMidiSoundOptionType);
             if (eslMidiSoundOptionType == EslMidiSoundOptionType.EndTune)
             {
-                newSong.notes.Add((EslMidiSoundOptionType)(num4 - 1));
-                newSong.notes.Add((EslMidiSoundOptionType)(num3 - 1));
+                newSong.notes.Add((EslMidiSoundOptionType)(octave - 1));
+                newSong.notes.Add((EslMidiSoundOptionType)(duration - 1));
             }
         }
 
