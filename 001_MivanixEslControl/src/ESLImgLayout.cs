@@ -714,10 +714,10 @@ namespace Mivanix.EslControl
                     }
 
                     SKRect r = new SKRect(
-                        (float)(p.X),
-                        (float)(p.Y),
-                        (float)(p.X + p.Width),
-                        (float)(p.Y + p.Height));
+                        p.X,
+                        p.Y,
+                        p.X + p.Width,
+                        p.Y + p.Height);
                     // A negative size flips the rectangle so Left <= Right. The final -1 makes the
                     // right and bottom edges inclusive pixel positions.
                     if (p.Width < 0)
@@ -2401,10 +2401,10 @@ namespace Mivanix.EslControl
                 // Example: with Size 3 the stroke centre is inset by 1 at the top-left and by 2 at
                 // the bottom-right. A 3px stroke then stays inside X..X+Width.
                 SKRect r = new SKRect(
-                        (float)(eslRectangle.X + eslRectangle.Size / 2),
-                        (float)(eslRectangle.Y + eslRectangle.Size / 2),
-                        (float)(eslRectangle.X + eslRectangle.Width - (eslRectangle.Size + 1) / 2),
-                        (float)(eslRectangle.Y + eslRectangle.Height - (eslRectangle.Size + 1) / 2));
+                        eslRectangle.X + eslRectangle.Size / 2,
+                        eslRectangle.Y + eslRectangle.Size / 2,
+                        eslRectangle.X + eslRectangle.Width - (eslRectangle.Size + 1) / 2,
+                        eslRectangle.Y + eslRectangle.Height - (eslRectangle.Size + 1) / 2);
 
                 using (SKPaint paint = new SKPaint()
                 {
@@ -2444,10 +2444,10 @@ namespace Mivanix.EslControl
             if (eslEllipse != null && (preview || render))
             {
                 SKRect r = new SKRect(
-                        (float)(eslEllipse.X + eslEllipse.Size / 2),
-                        (float)(eslEllipse.Y + eslEllipse.Size / 2),
-                        (float)(eslEllipse.X + eslEllipse.Width - eslEllipse.Size / 2 - 1),
-                        (float)(eslEllipse.Y + eslEllipse.Height - eslEllipse.Size / 2 - 1));
+                        eslEllipse.X + eslEllipse.Size / 2,
+                        eslEllipse.Y + eslEllipse.Size / 2,
+                        eslEllipse.X + eslEllipse.Width - eslEllipse.Size / 2 - 1,
+                        eslEllipse.Y + eslEllipse.Height - eslEllipse.Size / 2 - 1);
 
 
                 using (SKPaint paint = new SKPaint()
@@ -3672,9 +3672,9 @@ namespace Mivanix.EslControl
                     // Sections always span the full canvas width. Only their Y and Height are
                     // taken from the template.
                     SKRect r = new SKRect(0,
-                            (float)(eslSection.Y),
+                            eslSection.Y,
                             (float)(gImage.LocalClipBounds.Width - 3),
-                            (float)(eslSection.Y + eslSection.Height - 1));
+                            eslSection.Y + eslSection.Height - 1);
 
                     using (SKPaint paint = new SKPaint()
                     {
