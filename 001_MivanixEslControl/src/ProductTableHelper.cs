@@ -2382,28 +2382,28 @@ namespace Mivanix.EslControl
                     // Each trigger statement is added separately, because SQL Server requires
                     // CREATE TRIGGER to be the first statement in its batch.
                     sqlQueries.Add($"CREATE TRIGGER {mssqlSchema}{_trigger_insert} ON {dataTableFull} AFTER INSERT AS BEGIN MERGE INTO {stagingTableFull} AS TARGET USING (SELECT inserted.*, null AS [DELETE] FROM inserted) " +
-                                        $"AS SRC ON ({ String.Join("AND ", databaseSettings.Settings.Data.PrimaryKey.Select(p => $"TARGET.[{p}] = SRC.[{p}] "))}{msSqlLinkedGate}) WHEN MATCHED THEN UPDATE SET {String.Join(", ", ((IEnumerable)stagingTableToTrigger.Columns).Cast<DataColumn>().Select(p => $"TARGET.[{p.ColumnName}] = SRC.[{p.ColumnName}]"))} WHEN NOT MATCHED BY TARGET THEN INSERT " +
-                                        $"({String.Join(", ", ((IEnumerable)stagingTableToTrigger.Columns).Cast<DataColumn>().Select(p => $"[{p.ColumnName}]"))}) VALUES ({String.Join(", ", ((IEnumerable)stagingTableToTrigger.Columns).Cast<DataColumn>().Select(p => $"SRC.[{p.ColumnName}]"))}); END");
+                                        $"AS SRC ON ({ String.Join("AND ", databaseSettings.Settings.Data.PrimaryKey.Select(p => $"TARGET.[{p}] = SRC.[{p}] "))}{msSqlLinkedGate}) WHEN MATCHED THEN UPDATE SET {String.Join(", ", stagingTableToTrigger.Columns.Cast<DataColumn>().Select(p => $"TARGET.[{p.ColumnName}] = SRC.[{p.ColumnName}]"))} WHEN NOT MATCHED BY TARGET THEN INSERT " +
+                                        $"({String.Join(", ", stagingTableToTrigger.Columns.Cast<DataColumn>().Select(p => $"[{p.ColumnName}]"))}) VALUES ({String.Join(", ", stagingTableToTrigger.Columns.Cast<DataColumn>().Select(p => $"SRC.[{p.ColumnName}]"))}); END");
 
                     sqlQueries.Add($"USE [{db}] DROP TRIGGER IF EXISTS {mssqlSchema}{_trigger_update_drop_old};");
                     sqlQueries.Add($"CREATE TRIGGER {mssqlSchema}{_trigger_update_drop_old} ON {dataTableFull} AFTER UPDATE AS BEGIN MERGE INTO {stagingTableFull} AS TARGET USING (SELECT deleted.*, 1 AS [DELETE] FROM deleted) " +
-                                        $"AS SRC ON ({String.Join("AND ", databaseSettings.Settings.Data.PrimaryKey.Select(p => $"TARGET.[{p}] = SRC.[{p}] "))}{msSqlLinkedGate}) WHEN MATCHED THEN UPDATE SET {String.Join(", ", ((IEnumerable)stagingTableToTrigger.Columns).Cast<DataColumn>().Select(p => $"TARGET.[{p.ColumnName}] = SRC.[{p.ColumnName}]"))} WHEN NOT MATCHED BY TARGET THEN INSERT " +
-                                        $"({String.Join(", ", ((IEnumerable)stagingTableToTrigger.Columns).Cast<DataColumn>().Select(p => $"[{p.ColumnName}]"))}) VALUES ({String.Join(", ", ((IEnumerable)stagingTableToTrigger.Columns).Cast<DataColumn>().Select(p => $"SRC.[{p.ColumnName}]"))}); END");
+                                        $"AS SRC ON ({String.Join("AND ", databaseSettings.Settings.Data.PrimaryKey.Select(p => $"TARGET.[{p}] = SRC.[{p}] "))}{msSqlLinkedGate}) WHEN MATCHED THEN UPDATE SET {String.Join(", ", stagingTableToTrigger.Columns.Cast<DataColumn>().Select(p => $"TARGET.[{p.ColumnName}] = SRC.[{p.ColumnName}]"))} WHEN NOT MATCHED BY TARGET THEN INSERT " +
+                                        $"({String.Join(", ", stagingTableToTrigger.Columns.Cast<DataColumn>().Select(p => $"[{p.ColumnName}]"))}) VALUES ({String.Join(", ", stagingTableToTrigger.Columns.Cast<DataColumn>().Select(p => $"SRC.[{p.ColumnName}]"))}); END");
 
                     sqlQueries.Add($"USE [{db}] DROP TRIGGER IF EXISTS {mssqlSchema}{_trigger_update_insert_new};");
                     sqlQueries.Add($"CREATE TRIGGER {mssqlSchema}{_trigger_update_insert_new} ON {dataTableFull} AFTER UPDATE AS BEGIN MERGE INTO {stagingTableFull} AS TARGET USING (SELECT inserted.*, null AS [DELETE] FROM inserted) " +
-                                        $"AS SRC ON ({ String.Join("AND ", databaseSettings.Settings.Data.PrimaryKey.Select(p => $"TARGET.[{p}] = SRC.[{p}] "))}{msSqlLinkedGate}) WHEN MATCHED THEN UPDATE SET {String.Join(", ", ((IEnumerable)stagingTableToTrigger.Columns).Cast<DataColumn>().Select(p => $"TARGET.[{p.ColumnName}] = SRC.[{p.ColumnName}]"))} WHEN NOT MATCHED BY TARGET THEN INSERT " +
-                                        $"({String.Join(", ", ((IEnumerable)stagingTableToTrigger.Columns).Cast<DataColumn>().Select(p => $"[{p.ColumnName}]"))}) VALUES ({String.Join(", ", ((IEnumerable)stagingTableToTrigger.Columns).Cast<DataColumn>().Select(p => $"SRC.[{p.ColumnName}]"))}); END");
+                                        $"AS SRC ON ({ String.Join("AND ", databaseSettings.Settings.Data.PrimaryKey.Select(p => $"TARGET.[{p}] = SRC.[{p}] "))}{msSqlLinkedGate}) WHEN MATCHED THEN UPDATE SET {String.Join(", ", stagingTableToTrigger.Columns.Cast<DataColumn>().Select(p => $"TARGET.[{p.ColumnName}] = SRC.[{p.ColumnName}]"))} WHEN NOT MATCHED BY TARGET THEN INSERT " +
+                                        $"({String.Join(", ", stagingTableToTrigger.Columns.Cast<DataColumn>().Select(p => $"[{p.ColumnName}]"))}) VALUES ({String.Join(", ", stagingTableToTrigger.Columns.Cast<DataColumn>().Select(p => $"SRC.[{p.ColumnName}]"))}); END");
 
                     sqlQueries.Add($"USE [{db}] DROP TRIGGER IF EXISTS {mssqlSchema}{_trigger_delete};");
                     sqlQueries.Add($"CREATE TRIGGER {mssqlSchema}{_trigger_delete} ON {dataTableFull} AFTER DELETE AS BEGIN MERGE INTO {stagingTableFull} AS TARGET USING (SELECT deleted.*, 1 AS [DELETE] FROM deleted) " +
-                                        $"AS SRC ON ({ String.Join("AND ", databaseSettings.Settings.Data.PrimaryKey.Select(p => $"TARGET.[{p}] = SRC.[{p}] "))}{msSqlLinkedGate}) WHEN MATCHED THEN UPDATE SET {String.Join(", ", ((IEnumerable)stagingTableToTrigger.Columns).Cast<DataColumn>().Select(p => $"TARGET.[{p.ColumnName}] = SRC.[{p.ColumnName}]"))} WHEN NOT MATCHED BY TARGET THEN INSERT " +
-                                        $"({String.Join(", ", ((IEnumerable)stagingTableToTrigger.Columns).Cast<DataColumn>().Select(p => $"[{p.ColumnName}]"))}) VALUES ({String.Join(", ", ((IEnumerable)stagingTableToTrigger.Columns).Cast<DataColumn>().Select(p => $"SRC.[{p.ColumnName}]"))}); END");
+                                        $"AS SRC ON ({ String.Join("AND ", databaseSettings.Settings.Data.PrimaryKey.Select(p => $"TARGET.[{p}] = SRC.[{p}] "))}{msSqlLinkedGate}) WHEN MATCHED THEN UPDATE SET {String.Join(", ", stagingTableToTrigger.Columns.Cast<DataColumn>().Select(p => $"TARGET.[{p.ColumnName}] = SRC.[{p.ColumnName}]"))} WHEN NOT MATCHED BY TARGET THEN INSERT " +
+                                        $"({String.Join(", ", stagingTableToTrigger.Columns.Cast<DataColumn>().Select(p => $"[{p.ColumnName}]"))}) VALUES ({String.Join(", ", stagingTableToTrigger.Columns.Cast<DataColumn>().Select(p => $"SRC.[{p.ColumnName}]"))}); END");
 
                     break;
                 case DBaseType.Oracle:
-                    var dataTableColumnNames = ((IEnumerable)stagingTableToTrigger.Columns).Cast<DataColumn>().Take(stagingTableToTrigger.Columns.Count - 1); // skip deleted: it is malformed
-                    var dataTableColumnNamesExceptPrimary = ((IEnumerable)stagingTableToTrigger.Columns).Cast<DataColumn>().Take(stagingTableToTrigger.Columns.Count - 1).Where(s => !databaseSettings.Settings.Data.PrimaryKey.Contains(s.ColumnName));
+                    var dataTableColumnNames = stagingTableToTrigger.Columns.Cast<DataColumn>().Take(stagingTableToTrigger.Columns.Count - 1); // skip deleted: it is malformed
+                    var dataTableColumnNamesExceptPrimary = stagingTableToTrigger.Columns.Cast<DataColumn>().Take(stagingTableToTrigger.Columns.Count - 1).Where(s => !databaseSettings.Settings.Data.PrimaryKey.Contains(s.ColumnName));
 
                     // Support LINK=programs (StagingLinked): must not stage products changed outside the EBS EDP link set.
                     string oracleLinkedGate = "";
@@ -3779,7 +3779,7 @@ namespace Mivanix.EslControl
             if (ProductStagingTable.Columns.Contains("DEL"))
                 deleteColumn = "DEL";
 
-            var sourceColumns = ((IEnumerable)ProductTable.Columns).Cast<DataColumn>().ToList();
+            var sourceColumns = ProductTable.Columns.Cast<DataColumn>().ToList();
             var primaryKey = DatabaseSettings.Default.Settings.Data.PrimaryKey;
             // Non-deleted staged rows are upserted into the main table. Rows flagged for deletion
             // are not applied by this statement.
