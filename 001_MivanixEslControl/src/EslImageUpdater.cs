@@ -273,7 +273,7 @@ namespace Mivanix.EslControl
                     : (byte)(eslInfo.ImageId_ESL & 0x7F).Value;
                 // Null when the event gave no id or gave id 0. The completion check at the table
                 // then runs without an event id to compare.
-                int? eventImageId = (args.data == null || args.data.Length == 0 || imgId == 0) ? (int?)null : (int?)imgId;
+                int? eventImageId = (args.data == null || args.data.Length == 0 || imgId == 0) ? null : imgId;
 
                 if (eslInfo.Images.Any(obj => ((obj.Id & 0x7F) == imgId)))
                     image = eslInfo.Images.First(obj => ((obj.Id & 0x7F) == imgId));
@@ -640,7 +640,7 @@ namespace Mivanix.EslControl
                         // locks the label object.
                         lock (eslInfo.Esl)
                         {
-                            eslInfo.Esl = (EslLabel)null;
+                            eslInfo.Esl = null;
                         }
                     }
 
@@ -785,7 +785,7 @@ namespace Mivanix.EslControl
                         LabelStatusHelper.UpdateLabelStatus(eslInfo);
                     }
 
-                    if (eslInfo.HasAssignedId && eslInfo.MAC64 != (ulong)0)
+                    if (eslInfo.HasAssignedId && eslInfo.MAC64 != 0)
                     {
                         try
                         {
@@ -1239,20 +1239,20 @@ namespace Mivanix.EslControl
                 }
                 // A label is counted as newly pending only if it was not already pending, queued
                 // or in error. This avoids double counting.
-                if (((updateFlags & (UpdateFlags.ImgUpd_Pending | UpdateFlags.ImgUpd_Error)) != (UpdateFlags)0) &&
-                    ((EslInfo.ImageStatus & (UpdateFlags.ImgUpd_Pending | UpdateFlags.ImgUpd_Queued | UpdateFlags.ImgUpd_Error)) == (UpdateFlags)0))
+                if (((updateFlags & (UpdateFlags.ImgUpd_Pending | UpdateFlags.ImgUpd_Error)) != 0) &&
+                    ((EslInfo.ImageStatus & (UpdateFlags.ImgUpd_Pending | UpdateFlags.ImgUpd_Queued | UpdateFlags.ImgUpd_Error)) == 0))
                 {
                     tempPendingCount++;
                 }
 
                 foreach (EslImage image in EslInfo.Images)
                 {
-                    if ((updateFlags & UpdateFlags.ImgUpd_Pending) != (UpdateFlags)0)
+                    if ((updateFlags & UpdateFlags.ImgUpd_Pending) != 0)
                     {
                         // n.b. don't clear the transaction flags for images already Queued.
                         image.Status = UpdateFlags.ImgUpd_Pending | (image.Status & (UpdateFlags.ImgUpd_Transaction | UpdateFlags.ImgUpd_Final));
                     }
-                    else if ((updateFlags & UpdateFlags.ImgUpd_Error) != (UpdateFlags)0)
+                    else if ((updateFlags & UpdateFlags.ImgUpd_Error) != 0)
                     {
                         image.Status = UpdateFlags.ImgUpd_Error;
                     }
