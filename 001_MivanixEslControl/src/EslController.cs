@@ -550,7 +550,7 @@ namespace Mivanix.EslControl
                     {
                         if (!DatabaseHelper.TableExists(DatabaseSettings.Default.Settings.Tables.DataStaging, null))
                         {
-                            ProductTableHelper.CreateProductStagingTable(true, (DatabaseSettings)null, (Connection)null);
+                            ProductTableHelper.CreateProductStagingTable(true, null, null);
                             LogException("Created product staging table '" + DatabaseSettings.Default.Settings.Tables.DataStaging + "' during startup.");
                         }
 
