@@ -478,11 +478,11 @@ namespace Mivanix.EslControl
                 }
                 else if (args.Ebs != null)
                 {
-                    EventRow = LogTableHelper.AddEventLogRecord(TriggerSource.BASESTATION, ActionEvent.EXCEPTION, null, messageActual, args.User, args.Ebs, (EslLabel)null);
+                    EventRow = LogTableHelper.AddEventLogRecord(TriggerSource.BASESTATION, ActionEvent.EXCEPTION, null, messageActual, args.User, args.Ebs, null);
                 }
                 else
                 {
-                    EventRow = LogTableHelper.AddEventLogRecord(TriggerSource.APPLICATION, ActionEvent.EXCEPTION, null, messageActual, args.User, args.Ebs, (EslLabel)null);
+                    EventRow = LogTableHelper.AddEventLogRecord(TriggerSource.APPLICATION, ActionEvent.EXCEPTION, null, messageActual, args.User, args.Ebs, null);
                 }
 
                 if (EventRow != null)
@@ -556,7 +556,7 @@ namespace Mivanix.EslControl
                 return;
             }
 
-            DataRow Row = LogTableHelper.AddEventLogRecord(TriggerSource.BASESTATION, ebs.Connected ? ActionEvent.ONLINE : ActionEvent.OFFLINE, ebs.Connected ? "1" : "0", ebs.IpAddress?.ToString() ?? "", null, ebs, (EslLabel)null);
+            DataRow Row = LogTableHelper.AddEventLogRecord(TriggerSource.BASESTATION, ebs.Connected ? ActionEvent.ONLINE : ActionEvent.OFFLINE, ebs.Connected ? "1" : "0", ebs.IpAddress?.ToString() ?? "", null, ebs, null);
 
             if (Row != null)
             {
