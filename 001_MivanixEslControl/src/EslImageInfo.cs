@@ -417,7 +417,7 @@ namespace Mivanix.EslControl
                         // Otherwise it is true when nothing is queued, so the label shows a
                         // default image that must be replaced, and false when a queue already
                         // exists.
-                        bool?   AddDefaultImage = (!IsEslConnectManagedImage && ImageId_ESL != null && (Images.Any(obj => ((obj.Id & 0x7F) == (ImageId_ESL & 0x7F))) == false)) ? (ImageStatus & UpdateFlags.ImageQueued) == 0 : (bool?)null;
+                        bool?   AddDefaultImage = (!IsEslConnectManagedImage && ImageId_ESL != null && (Images.Any(obj => ((obj.Id & 0x7F) == (ImageId_ESL & 0x7F))) == false)) ? (ImageStatus & UpdateFlags.ImageQueued) == 0 : null;
                         bool?   QueueExists = Images.Any(image => image.IsPending || image.IsQueued);
                         bool?   ResetStatus = Images.All(image => image.Status == UpdateFlags.IsPending);
 
@@ -818,7 +818,7 @@ namespace Mivanix.EslControl
 
         protected void OnEslImageInfo_UnknownAttribute(object sender, XmlAttributeEventArgs e)
         {
-            System.Xml.XmlAttribute attr = e.Attr as System.Xml.XmlAttribute;
+            System.Xml.XmlAttribute attr = e.Attr;
             String msg = "Unknown Attribute " + attr.Name + "='" + attr.Value + "' in XML document (" + e.LineNumber + ", " + e.LinePosition + ").";
             ParsingError = new System.ArgumentException(msg);
         }
@@ -858,7 +858,7 @@ namespace Mivanix.EslControl
             }
         }
 
-        [System.ComponentModel.DefaultValueAttribute((int)0)]
+        [System.ComponentModel.DefaultValueAttribute(0)]
         public int X
         {
             get
@@ -875,7 +875,7 @@ namespace Mivanix.EslControl
             }
         }
 
-        [System.ComponentModel.DefaultValueAttribute((int)0)]
+        [System.ComponentModel.DefaultValueAttribute(0)]
         public int Y
         {
             get
@@ -983,7 +983,7 @@ namespace Mivanix.EslControl
             }
         }
 
-        [System.ComponentModel.DefaultValueAttribute((int)0)]
+        [System.ComponentModel.DefaultValueAttribute(0)]
         public int HOffset
         {
             get
@@ -1000,7 +1000,7 @@ namespace Mivanix.EslControl
             }
         }
 
-        [System.ComponentModel.DefaultValueAttribute((int)0)]
+        [System.ComponentModel.DefaultValueAttribute(0)]
         public int VOffset
         {
             get
@@ -2147,7 +2147,7 @@ namespace Mivanix.EslControl
             EslImageInfo    info = EslImageUpdater.EslList.GetItem(new MAC_Address(MAC.Trim()));
             string          eText = null;
             isError = false;
-            TotalStatusSeverity     status = (TotalStatusSeverity)(info?.TotalStatus ?? TotalStatusSeverity.Offline);
+            TotalStatusSeverity     status = info?.TotalStatus ?? TotalStatusSeverity.Offline;
             if (status.HasFlag(TotalStatusSeverity.Deactivated))
             {
                 eText = "Deactivated";
@@ -2408,11 +2408,11 @@ namespace Mivanix.EslControl
                     {
                         if (FI != null)
                         {
-                            ((System.Reflection.FieldInfo)FI).SetValue(this, obj);
+                            FI.SetValue(this, obj);
                         }
                         else if (MI != null)
                         {
-                            ((System.Reflection.PropertyInfo)MI).SetValue(this, obj, null);
+                            MI.SetValue(this, obj, null);
                         }
                     }
                 }
@@ -2543,7 +2543,7 @@ namespace Mivanix.EslControl
             {
                 if (tc != TypeCode.DBNull && float.TryParse(obj.ToString(), out var tmp))
                 {
-                    obj = (float)tmp;
+                    obj = tmp;
                 }
                 else
                 {
