@@ -176,7 +176,7 @@ namespace EslServer
                 // Assigning Value raises ValueChanged, which writes the same duration back.
                 // Template.Duration must lie within the control's range (0 to 100000), or the
                 // assignment throws.
-                numericUpDownDuration.Value = (decimal)Template.Duration;
+                numericUpDownDuration.Value = Template.Duration;
                 buttonColor.Visible = true;
 
                 // The colour is carried as raw 32-bit ARGB. The uint to int cast keeps the bits,
@@ -695,12 +695,12 @@ namespace EslServer
                     if (P.X < 0)
                         P.X = 0;
                     else if (P.X > Template.Width)
-                        P.X = (int)Template.Width;
+                        P.X = Template.Width;
 
                     if (P.Y < 0)
                         P.Y = 0;
                     else if (P.Y > Template.Height)
-                        P.Y = (int)Template.Height;
+                        P.Y = Template.Height;
 
                     if (SelectedObject.Section == null || Template == null)
                     {
