@@ -328,9 +328,7 @@ namespace Mivanix.EslControl
 
         /// <summary>
         /// Rebuilds the view from a snapshot, then re-applies the current sort. A search string
-        /// split by '|' is treated as OR. For each part, _SearchString is overwritten so
-        /// UpdateFilteredList tests that part, and Insert_Replace keeps a label from being added
-        /// twice. After the loop, _SearchString is restored to the full search string.
+        /// split by '|' is treated as OR, as UpdateFilteredList tests each part.
         /// </summary>
         private void ReloadFilteredList(StatusFilter Filter = (StatusFilter)(-1))
         {
@@ -341,7 +339,6 @@ namespace Mivanix.EslControl
                 FilteredListIndexes.Clear();
 
                 var allEsls = List;
-                string searchString = _SearchString;
 
                 foreach (var kvp in allEsls)
                 {
@@ -350,21 +347,10 @@ namespace Mivanix.EslControl
                         var esl = kvp.Value;
                         if(esl == null) continue;
 
-                        if (searchString != null)
-                        {
-                            string[] searchStrings = searchString.Split('|');
-                            foreach (string searchStr in searchStrings)
-                            {
-                                _SearchString = searchStr.Trim(' ');
-                                UpdateFilteredList(esl, Filter, true);
-                            }
-                        }
-                        else UpdateFilteredList(esl, Filter, true);
+                        UpdateFilteredList(esl, Filter, true);
                     }
                     catch { }
                 }
-
-                _SearchString = searchString;
 
                 // Sort takes the same two locks again. This works because C# monitors are
                 // re-entrant.
