@@ -69,5 +69,15 @@ namespace Mivanix.EslControl.Tests
                 }
             }
         }
+
+        [Fact]
+        public void An_sftp_source_test_with_a_bad_fingerprint_or_no_user_answers_false_with_the_reason()
+        {
+            var badFingerprint = new Connection { Ssh = new Ssh { HostName = "localhost", UserName = "esl", VerifyHostKey = true, HostKeyFingerprint = "SHA256:" } };
+            Assert.False(SftpHelper.TestConnection(badFingerprint, out string message));
+            Assert.Equal(Languages.Strings.SftpHostKeyFingerprintInvalid, message);
+            Assert.False(SftpHelper.TestConnection(new Connection { Ssh = new Ssh { HostName = "localhost" } }, out message));
+            Assert.Contains("username", message);
+        }
     }
 }

@@ -594,9 +594,9 @@ namespace Mivanix.EslControl
                 connection.Ssh.Password = "";
             if (connection.Ssh.Port < 0 || connection.Ssh.Port > 65535)
                 connection.Ssh.Port = 22;
-            using var sftp = GetSftpClient(connection);
             try
             {
+                using var sftp = GetSftpClient(connection);
                 sftp.Connect();
                 SftpConnectionMessage = sftp.IsConnected ? "OK" : "Could not connect to SFTP server.";
                 return sftp.IsConnected;
