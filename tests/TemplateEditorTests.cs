@@ -112,6 +112,17 @@ namespace Mivanix.EslControl.Tests
         }
 
         [Fact]
+        public void A_redo_after_undoing_every_edit_counts_as_a_change()
+        {
+            var buffer = new UndoBuffer { Text = "edited" };
+            var message = new Message();
+            Assert.True(buffer.ProcessKeyEvent(ref message, Keys.Control | Keys.Z));
+            Assert.False(buffer.Modified);
+            Assert.True(buffer.ProcessKeyEvent(ref message, Keys.Control | Keys.Y));
+            Assert.Equal(("edited", true), (buffer.Text, buffer.Modified));
+        }
+
+        [Fact]
         public void Templates_are_cloned_and_removed_but_one_is_kept()
         {
             Drag(10, 20, 60, 50);

@@ -27,7 +27,7 @@ namespace EslServer
                     redoStack.Push(_Text); // Store current state for redo
                     _Text = undoStack.Pop();
                     // Emptying the undo stack returns to the oldest state, so the text counts as
-                    // unchanged; redo never sets Modified back.
+                    // unchanged; a redo moves away from it again.
                     Modified = undoStack.Count != 0; // Modified is false if the stack is empty
                     return true;
                 }
@@ -38,6 +38,7 @@ namespace EslServer
                 {
                     undoStack.Push(_Text); // Store current state for undo
                     _Text = redoStack.Pop();
+                    Modified = true;
                     return true;
                 }
             }
