@@ -28,6 +28,18 @@ namespace Mivanix.EslControl.Tests
         }
 
         [Fact]
+        public void A_one_off_query_answers_its_own_search_under_the_same_filter()
+        {
+            using (var station = new Station(_service))
+            {
+                station.Link("B2000303", "303");
+                station.Link("B2000304", "304");
+                Assert.Equal("B2000303", Assert.Single(EslImageUpdater.EslList.Filter(SearchString: "B2000303", SearchColumn: ESL_COLUMNS.MAC)).MAC.ToString());
+                Assert.Equal("B2000304", Assert.Single(EslImageUpdater.EslList.Filter(SearchString: "B2000304", SearchColumn: ESL_COLUMNS.MAC)).MAC.ToString());
+            }
+        }
+
+        [Fact]
         public void Unknown_properties_addresses_and_labels_are_answered()
         {
             Assert.Equal("Invalid property name", _service.GetEslProperty("B2000302", "NO_SUCH").Result);

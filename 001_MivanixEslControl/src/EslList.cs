@@ -36,7 +36,7 @@ namespace Mivanix.EslControl
         /// </summary>
         private void OnResetFilteredListsCacheEvent(object source, ElapsedEventArgs e)
         {
-            CachedFilteredLists = new ConcurrentDictionary<StatusFilter, List<EslImageInfo>>();
+            CachedFilteredLists = new ConcurrentDictionary<(StatusFilter, string, ESL_COLUMNS?, MatchType), List<EslImageInfo>>();
         }
 
         /// <summary>
@@ -57,7 +57,7 @@ namespace Mivanix.EslControl
         private StatusFilter _Filter = StatusFilter.ANY;
         private ESL_COLUMNS gSortColumn = ESL_COLUMNS.MAC;
         private SortOrder gSortOrder = SortOrder.Ascending;
-        private ConcurrentDictionary<StatusFilter, List<EslImageInfo>> CachedFilteredLists { get; set; } = new ConcurrentDictionary<StatusFilter, List<EslImageInfo>>();
+        private ConcurrentDictionary<(StatusFilter, string, ESL_COLUMNS?, MatchType), List<EslImageInfo>> CachedFilteredLists { get; set; } = new ConcurrentDictionary<(StatusFilter, string, ESL_COLUMNS?, MatchType), List<EslImageInfo>>();
         private System.Timers.Timer resetFilteredListsCacheTimer { get; set; } = new System.Timers.Timer();
 
         /// <summary>
@@ -275,7 +275,7 @@ namespace Mivanix.EslControl
                 // ReloadFilteredList takes _List again through List and also takes the view locks.
                 if (result)
                 {
-                    CachedFilteredLists = new ConcurrentDictionary<StatusFilter, List<EslImageInfo>>();
+                    CachedFilteredLists = new ConcurrentDictionary<(StatusFilter, string, ESL_COLUMNS?, MatchType), List<EslImageInfo>>();
                     ReloadFilteredList(_Filter);
                 }
                 return result;
@@ -901,17 +901,15 @@ namespace Mivanix.EslControl
         }
 
         /// <summary>
-        /// A one-off query that leaves the live view alone. Results are cached per filter only when
-        /// there is a search string, and for up to 5 seconds. The cache key ignores the search
-        /// text, column and match type, so a different search under the same filter within that
-        /// time gets the earlier result.
+        /// A one-off query that leaves the live view alone. Results are cached per filter, search
+        /// text, column and match type only when there is a search string, and for up to 5 seconds.
         /// </summary>
         public List<EslImageInfo> Filter(StatusFilter Filter = (StatusFilter)(-1), string SearchString = null, ESL_COLUMNS? SearchColumn = null, MatchType MatchType = MatchType.Default)
         {
-            if (CachedFilteredLists.ContainsKey(Filter) && !string.IsNullOrEmpty(SearchString))
+            if (CachedFilteredLists.ContainsKey((Filter, SearchString, SearchColumn, MatchType)) && !string.IsNullOrEmpty(SearchString))
             {
                 var results = new List<EslImageInfo>();
-                CachedFilteredLists.TryGetValue(Filter, out results);
+                CachedFilteredLists.TryGetValue((Filter, SearchString, SearchColumn, MatchType), out results);
                 return results;
             }
 
@@ -950,7 +948,7 @@ namespace Mivanix.EslControl
             }
             
             if(!string.IsNullOrEmpty(SearchString))
-                CachedFilteredLists.TryAdd(Filter, FilteredList);
+                CachedFilteredLists.TryAdd((Filter, SearchString, SearchColumn, MatchType), FilteredList);
 
             return FilteredList;
         }
