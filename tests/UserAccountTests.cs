@@ -29,6 +29,9 @@ namespace Mivanix.EslControl.Tests
                 AccountTableHelper.ChangeUser("Anna", "secret 2");
                 Assert.Throws<Exception>(() => AccountTableHelper.VerifyUser("Anna", "secret 1"));
                 Assert.Equal((PermissionFlags)2, AccountTableHelper.VerifyUser("Anna", "secret 2"));
+                // The name in other capitals, as the login takes it, changes the same user.
+                AccountTableHelper.ChangeUser("anna", "secret 3");
+                Assert.Equal((PermissionFlags)2, AccountTableHelper.VerifyUser("Anna", "secret 3"));
 
                 DataRow role = PermissionHelper.GetUserRole("Anna");
                 Assert.Equal("Clerk", role["ROLE"]);

@@ -634,7 +634,7 @@ namespace Mivanix.EslControl
                                 accessRights = Convert.ToUInt16(foundRow["RIGHTS"]);
                             }
                             string salt = Guid.NewGuid().ToString().ToUpper();
-                            password = CreateHash(user, password, accessRights.ToString() ?? "", salt);
+                            password = CreateHash(foundRow["USER"].ToString(), password, accessRights.ToString() ?? "", salt);
 
                             foundRow["PASSWORD"] = password;
                             foundRow["SALT"] = salt;
