@@ -112,5 +112,13 @@ namespace Mivanix.EslControl.Tests
                 server.Stop();
             }
         }
+
+        [Fact]
+        public void Requests_to_the_servers_own_port_are_sent_after_the_first()
+        {
+            // Nothing need listen on the server's own port (80 here): each call is sent and refused.
+            for (int i = 0; i < 2; i++)
+                Assert.DoesNotContain("already started", EslWebClient.EslWebRequestAsync("http://localhost", "POST", null, "", "", "{}").Result.Result);
+        }
     }
 }

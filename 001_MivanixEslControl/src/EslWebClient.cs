@@ -25,7 +25,9 @@ namespace Mivanix.EslControl
             if (IsLocalLoopBackUri(u.AbsoluteUri))
             {
                 httpClient = HttpClientHelper.GetHttpClient(HttpClientHelper.ClientName.NoVerification);
-                httpClient.Timeout = TimeSpan.FromSeconds(5);
+                // The shared client takes its timeout once: it refuses changes after its first request.
+                if (httpClient.Timeout != TimeSpan.FromSeconds(5))
+                    httpClient.Timeout = TimeSpan.FromSeconds(5);
             }
             else
             {
