@@ -906,10 +906,11 @@ namespace Mivanix.EslControl
         /// </summary>
         public List<EslImageInfo> Filter(StatusFilter Filter = (StatusFilter)(-1), string SearchString = null, ESL_COLUMNS? SearchColumn = null, MatchType MatchType = MatchType.Default)
         {
-            if (CachedFilteredLists.ContainsKey((Filter, SearchString, SearchColumn, MatchType)) && !string.IsNullOrEmpty(SearchString))
+            var cacheKey = (Filter, SearchString, SearchColumn, MatchType);
+            if (CachedFilteredLists.ContainsKey(cacheKey) && !string.IsNullOrEmpty(SearchString))
             {
                 var results = new List<EslImageInfo>();
-                CachedFilteredLists.TryGetValue((Filter, SearchString, SearchColumn, MatchType), out results);
+                CachedFilteredLists.TryGetValue(cacheKey, out results);
                 return results;
             }
 
@@ -948,7 +949,7 @@ namespace Mivanix.EslControl
             }
             
             if(!string.IsNullOrEmpty(SearchString))
-                CachedFilteredLists.TryAdd((Filter, SearchString, SearchColumn, MatchType), FilteredList);
+                CachedFilteredLists.TryAdd(cacheKey, FilteredList);
 
             return FilteredList;
         }
